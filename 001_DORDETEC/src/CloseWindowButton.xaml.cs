@@ -1,0 +1,33 @@
+using System.Windows; 
+
+using System.Windows.Controls; 
+
+
+using System.Windows.Ink; 
+
+
+
+using System.Windows.Media.Animation; 
+
+
+
+ 
+
+namespace DORDETEC 
+
+{ 
+    public partial class CloseWindowButton : UserControl 
+
+    { 
+
+        public CloseWindowButton() 
+
+        { 
+
+            InitializeComponent(); 
+
+        } 
+
+    } 
+
+} 

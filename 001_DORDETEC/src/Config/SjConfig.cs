@@ -1,0 +1,477 @@
+#region Using Directives
+
+using System;
+using System.IO;
+using System.Text;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Collections.Concurrent;
+using DORDETEC.Helper;
+
+
+using DORDETEC.Main;
+using DORDETEC.Main.Helpers;
+using DORDETEC.Windows;
+
+using BRAVOVEL.Base;
+
+using agsXMPP;
+
+using OTRLib;
+using System.Runtime.Serialization;
+using SJ.Extentions;
+using DORDETEC.SjException;
+
+#endregion Using Directives
+
+namespace DORDETEC.Config
+{
+    [Serializable]
+    public class SjUserProfile : ISerializable
+    {
+        public bool PGPConfigured;
+        public string PGPPassword = string.Empty;
+
+        public string RsaSign = string.Empty;
+
+        public MyState LastState = MyState.Online;
+
+        public bool AutoStart = false;
+        public bool TopMost = false;
+        public bool SendByEnter = false;
+        public bool LogHistory = true;
+        public bool OpenChatWindow = false;
+        public bool UseTrayIcon = true;
+        public string AppLanguage = string.Empty;
+        public bool SendCrashReports = true;
+
+        // Main Window
+        public bool ShowGroups = true;
+        public bool ShowOffline = true;
+        public bool ShowTyping = true;
+        public bool ShowSmiles = true;
+        public bool BlinkTrayIcon = true;
+        public bool ShowBalloon = true;
+        public bool IgnoreStrangers = true;
+        public int BaloonTime = 3;
+
+        // OTR
+        private AuthViewMode _otrAuthMode = AuthViewMode.SharedSecret;
+
+        private bool _closeOtrSessionWhenWindowClose = true;
+        private bool _closeOtrSessionWhenContactGoOffline = true;
+
+        // Sounds
+        public bool SoundsEnabled = true;
+        public string MessageSound = "sounds/message.wav";
+        public string EncryptedSound = "sounds/cmessagw.wav";
+        public string SystemSound = "sounds/system.wav";
+
+        private SjUserProfile(SerializationInfo info, StreamingContext ctxt)
+        {
+            ExecuteWrapperHelper.WrapperExecute(
+                () => PGPConfigured = info.GetBoolean("PGPConfigured"));
+            ExecuteWrapperHelper.WrapperExecute(
+                () => PGPPassword = info.GetString("PGPPassword"));
+            ExecuteWrapperHelper.WrapperExecute(
+                () => RsaSign = info.GetString("RSASign"));
+
+            ReflectionHelper.SetLowerNameProperties(this, info);
+        }
+
+        [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, Flags = System.Security.Permissions.SecurityPermissionFlag.SerializationFormatter)]
+        public void GetObjectData(SerializationInfo info, StreamingContext ctxt)
+        {
+            var members = ReflectionHelper.GetObjectProperties(this);
+            Array.ForEach(members.Keys.ToArray(), x => info.AddValue(x, members[x]));
+        }
+
+        #region Otr props
+        public AuthViewMode DefaultAuthMode
+        {
+            get { return _otrAuthMode; }
+            set { _otrAuthMode = value; }
+        }
+
+        public bool IsCloseOtrSessionWhenChatWindowClose
+        {
+            get { return _closeOtrSessionWhenWindowClose; }
+            set { _closeOtrSessionWhenWindowClose = value; }
+        }
+
+        public bool IsCloseOtrSessionWhenContactGoOffline
+        {
+            get { return _closeOtrSessionWhenContactGoOffline; }
+            set { _closeOtrSessionWhenContactGoOffline = value; }
+        }
+        #endregion
+
+        public SjUserProfile(){}
+
+        public SjUserProfile Copy()
+        {
+            var up = new SjUserProfile();
+            const System.Reflection.BindingFlags bindings =
+                System.Reflection.BindingFlags.Instance |
+                System.Reflection.BindingFlags.Public |
+                System.Reflection.BindingFlags.NonPublic;
+
+            var ufi = GetType().GetFields(bindings);
+            Array.ForEach(ufi, fi => fi.SetValue(up, fi.GetValue(this)));
+            return up;
+        }
+    }
+
+    [Serializable]
+    public class GroupProfile : ISerializable
+    {
+        public string GroupName { get; set; }
+        public string ProfileName { get; set; }
+        public bool IsExpanded { get; set; }
+
+        public GroupProfile()
+        { }
+
+        public GroupProfile(string profileName, string groupName, bool expanded)
+        {
+            ProfileName = profileName;
+            GroupName = groupName;
+            IsExpanded = expanded;
+        }
+
+        private GroupProfile(SerializationInfo info, StreamingContext ctxt)
+        {
+            ReflectionHelper.SetLowerNameProperties(this, info);
+        }
+
+        [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, Flags = System.Security.Permissions.SecurityPermissionFlag.SerializationFormatter)]
+        public void GetObjectData(SerializationInfo info, StreamingContext ctxt)
+        {
+            var members = ReflectionHelper.GetObjectProperties(this);
+            Array.ForEach(members.Keys.ToArray(), x => info.AddValue(x, members[x]));
+        }
+    }
+
+    [Serializable]
+    public class SjImProfile : ISerializable
+    {
+        public string ProfileName = string.Empty;
+        public string ImId = string.Empty;
+
+        public DORDETEC.Main.Enums.Protocols Proto;
+
+        public string Host = string.Empty;
+        public int Port = 5222;
+        public string UserName = string.Empty;
+        public string EncryptedPassword = string.Empty;
+
+        public bool UseSSL;
+        public bool UseStartTls;
+        public MyState LastState = MyState.Online;
+
+        private bool _isExpanded = true;
+
+        public SjImProfile()
+        { }
+
+        private SjImProfile(SerializationInfo info, StreamingContext ctxt)
+        {
+            ReflectionHelper.SetLowerNameProperties(this, info);
+        }
+
+        [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, Flags = System.Security.Permissions.SecurityPermissionFlag.SerializationFormatter)]
+        public void GetObjectData(SerializationInfo info, StreamingContext ctxt)
+        {
+            var members = ReflectionHelper.GetObjectProperties(this);
+            Array.ForEach(members.Keys.ToArray(), x => info.AddValue(x, members[x]));
+        }
+
+        #region Proxy
+
+        public bool UseProxy { get; set; }
+        public int ProxyType { get; set; }
+        public string ProxyHost { get; set; }
+        public string ProxyPort { get; set; }
+        public bool UseProxyAuth { get; set; }
+        public string ProxyUser { get; set; }
+        public string ProxyPass { get; set; }
+
+        #endregion
+
+        public bool IsExpanded
+        {
+            get { return _isExpanded; }
+            set { _isExpanded = value; }
+        }
+
+        public SjImProfile Copy()
+        {
+            var ip = new SjImProfile();
+            const System.Reflection.BindingFlags bindings =
+                System.Reflection.BindingFlags.Instance |
+                System.Reflection.BindingFlags.Public |
+                System.Reflection.BindingFlags.NonPublic;
+
+            var fi = GetType().GetFields(bindings);
+            foreach (var fi2 in fi)
+            {
+                fi2.SetValue(ip, fi2.GetValue(this));
+            }
+            return ip;
+        }
+    }
+
+    [Serializable]
+    public class SjConfig : ISerializable
+    {
+        public bool Configured;
+        public SjUserProfile UserProfile = new SjUserProfile();
+
+        public SortedList ImProfileList = new SortedList();
+        public ArrayList GroupProfileList;
+
+        public SjConfig()
+        {
+            GroupProfileList = new ArrayList();
+        }
+
+        private SjConfig(SerializationInfo info, StreamingContext ctxt)
+        {
+            ReflectionHelper.SetProperties(this, info);
+        }
+
+        [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, Flags = System.Security.Permissions.SecurityPermissionFlag.SerializationFormatter)]
+        public void GetObjectData(SerializationInfo info, StreamingContext ctxt)
+        {
+            var props = ReflectionHelper.GetObjectProperties(this);
+
+            Array.ForEach(props.Keys.ToArray(), 
+                          x => info.AddValue(x.FirstCharToUpper(), props[x]));
+        }
+
+        public GroupProfile GetGroupProfileByName(string profileName, string groupName)
+        {
+            return GroupProfileList != null
+                ? GroupProfileList.Cast<GroupProfile>().
+                      SingleOrDefault(profile => profile.ProfileName == profileName && profile.GroupName == groupName)
+                : null;
+        }
+
+        public SjImProfile GetProfileByName(string name)
+        {
+            return ImProfileList.Values.Cast<SjImProfile>().
+                FirstOrDefault(profile => profile.ProfileName == name);
+        }
+
+        #region Static Settings
+
+        public static string GetUserSettingsDir()
+        {
+            var appDataEnv = Environment.GetEnvironmentVariable("LOCALAPPDATA")
+                             ?? Environment.GetEnvironmentVariable("USERPROFILE") +
+                                "\\Local Settings\\Application Data";
+
+            return appDataEnv + "\\SJ\\";
+        }
+
+        public static string GetSettingsDir()
+        {
+            if (Directory.Exists(GetPortablePath()))
+            {
+                return GetPortablePath();
+            }
+            
+            return GetUserSettingsDir();
+        }
+
+        public static string GetProfilesDir()
+        {
+            var profileDir = GetSettingsDir() + "Profiles";
+            return profileDir;
+        }
+
+        public static string GetHistoryFileName()
+        {
+            var dbFilePath = GetSettingsDir() + "history.db3";
+            return dbFilePath;
+        }
+
+        public static string GetContactsFileName()
+        {
+            var dbFilePath = GetSettingsDir() + "contacts.db3";
+            return dbFilePath;
+        }
+
+        public static string GetDbConnectionString()
+        {
+            var dbConnectionString = "Data Source=" + GetHistoryFileName();
+            return dbConnectionString;
+        }
+
+        public static string GetContactsConnectionString()
+        {
+            var dbConnectionString = "Data Source=" + GetContactsFileName() + ";Version=3;Pooling=True;Max Pool Size=25;";
+            return dbConnectionString;
+        }
+
+        public static string GetPublicKeyFileName()
+        {
+            var pbpPath = GetSettingsDir() + "public.asc";
+
+            return pbpPath;
+        }
+
+        public static string GetPrivateKeyFileName()
+        {
+            var pbpPath = GetSettingsDir() + "private.asc";
+
+            return pbpPath;
+        }
+
+        public static string GetConfigFileName()
+        {
+            var cfgPath = GetSettingsDir() + "profile.cfg";
+            return cfgPath;
+        }
+
+        public static string GetPortablePath()
+        {
+            return AppDomain.CurrentDomain.BaseDirectory + "portable\\";
+        }
+
+        public static bool CheckPortable()
+        {
+            if (Directory.Exists(GetPortablePath()))
+                return true;
+            return false;
+        }
+
+        public static void SetPortable(bool portable)
+        {
+            App.Instance().HistoryWindow.DisconnectDb();
+            if (portable)
+            {
+                if (!CheckPortable())
+                {
+                    var res = MBox.Confirm(Resources.CommonConfirm, Resources.PortableRequest, "", "");
+
+                    if (res.GetValueOrDefault(false) && res != null)
+                    {
+                        try
+                        {
+                            App.SaveConfig();
+                            FileSystemTools.MoveDirectory(GetUserSettingsDir(), GetPortablePath());
+                        }
+                        catch (UnauthorizedAccessException)
+                        {
+                            MBox.Show(Resources.CommonError, string.Format(Resources.UnauthorizedAccessError, GetPortablePath()));
+                        }
+                        catch (Exception ex)
+                        {
+                            MBox.Error(ex, ex.Message);
+                        }
+                    }
+                }
+            }
+            else
+            {
+                if (CheckPortable())
+                {
+                    var res = MBox.Confirm(Resources.CommonConfirm, Resources.NonPortableRequest, "", "");
+
+                    if (res.GetValueOrDefault(false) && res != null)
+                    {
+                        try
+                        {
+                            App.SaveConfig();
+                            FileSystemTools.MoveDirectory(GetPortablePath(), GetUserSettingsDir());
+                        }
+                        catch (UnauthorizedAccessException)
+                        {
+                            MBox.Show(Resources.CommonError, string.Format(Resources.UnauthorizedAccessError, GetUserSettingsDir()));
+                        }
+                        catch (Exception ex)
+                        {
+                            MBox.Error(ex, ex.Message);
+                        }
+                    }
+                }
+            }
+            App.Instance().HistoryWindow.ConnectDb();
+        }
+
+        #endregion Static Settings
+
+        public void Reload()
+        {
+            var path = GetConfigFileName();
+
+            if (File.Exists(path))
+            {
+                LogWindow.Log("Loading config from " + path);
+
+                try
+                {
+                    SjConfig objUserSettings;
+
+                    using (Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
+                    {
+                        var deserializer = new BinaryFormatter() { Binder = new SmartCompatibilityBinder() };
+                        objUserSettings = deserializer.Deserialize(stream) as SjConfig;
+                    }
+
+                    if (objUserSettings != null)
+                    {
+                        UserProfile = objUserSettings.UserProfile;
+                        UserProfile.AppLanguage = 
+                            UserProfile.AppLanguage ?? string.Empty;
+
+                        if (objUserSettings.ImProfileList != null)
+                        {
+                            ImProfileList =
+                                objUserSettings.ImProfileList;
+                        }
+                        else
+                        {
+                            ImProfileList.Clear();
+                        }
+
+                        if (objUserSettings.GroupProfileList != null && objUserSettings.GroupProfileList.Count > 0)
+                        {
+                            GroupProfileList = objUserSettings.GroupProfileList;
+                        }
+                    }
+
+                    LogWindow.Log("Loading config done");
+                }
+                catch (Exception ex)
+                {
+                    LogWindow.Log(string.Format("Error occured while loading config: {0}", ex.Message));
+                }
+            }
+        }
+
+        public void Save()
+        {
+            var configPath = GetSettingsDir();
+            var path = GetConfigFileName();
+
+            if (!Directory.Exists(configPath) && !CheckPortable())
+            {
+                LogWindow.Log("Creating path " + configPath);
+                Directory.CreateDirectory(configPath);
+
+                ProcessHelper.SetDirectorySecurity(configPath);
+            }
+
+            LogWindow.Log("Saving config into " + path);
+            using (Stream stream = File.Open(path, FileMode.Create))
+            {
+                var binFormatter = new BinaryFormatter();
+                binFormatter.Serialize(stream, this);
+            }
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using System.Text.RegularExpressions;
+
+namespace DORDETEC.Helper
+{
+    public class RegExpHelper
+    {
+        private static readonly Regex JabberIdRegex = new Regex(@"^[A-Za-z0-9@._-]+$");
+        private static readonly Regex OnlyLatinRegex = new Regex(@"^[A-Za-z_-]+$");
+
+        public static bool IsLatinLetter(string data)
+        {
+            return OnlyLatinRegex.IsMatch(data);
+        }
+
+        public static bool IsValidJabberId(string data)
+        {
+            return JabberIdRegex.IsMatch(data);
+        }
+
+        /// <summary>
+        /// This uses the same pattern as IsLatinLetter, so digits and dots are rejected in the
+        /// local part.
+        /// </summary>
+        public static bool IsValidJabberIdWithoutServer(string data)
+        {
+            return OnlyLatinRegex.IsMatch(data);
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using System;
+using System.Runtime.Serialization.Formatters;
+using Utilities.Encryption;
+using System.Runtime.Serialization.Formatters.Binary;
+using BRAVOVEL.Base;
+namespace DORDETEC.Main
+{
+    public class SJPluginContext : ISJPluginContext
+    {
+        private SJabberClient _Client = null;
+        private RosterContact _Contact = null;
+        private PGP.PGPProtectedStorage _Storage = null;
+
+        public SJPluginContext(SJabberClient client)
+        {
+            _Client = client;
+        }
+
+        public override string Version
+        {
+            get { return "2.2"; }
+        }
+
+        public override string Build
+        {
+            get { return "13020500"; }
+        }
+
+        public override ISJContact Contact
+        {
+            get { return _Contact; }
+        }
+
+        public override ISJProtectedStorage Storage
+        {
+            get { return _Storage; }
+        }
+
+        public override void SendMessage(ISJPluginContext context, ISJContact to, bool encrypt, string message)
+        {
+            agsXMPP.protocol.client.Message m = null;
+
+            if (encrypt && context.Contact.PGPKeyAssigned)
+            {
+                string s = PGP.PGPTools.EncryptWithTextKey(message, context.Contact.PGPPublicKey);
+                s = PGP.PGPTools.RemoveHeaderAndFooter(s);
+                agsXMPP.Xml.Dom.Element entry = new agsXMPP.Xml.Dom.Element("x", s, "jabber:x:encrypted");
+                m = new agsXMPP.protocol.client.Message(new agsXMPP.Jid(to.FullJID), new agsXMPP.Jid(context.Contact.FullJID), agsXMPP.protocol.client.MessageType.chat, "encrypted message");
+                m.AddChild(entry);
+            }
+            else
+            {
+                m = new agsXMPP.protocol.client.Message(new agsXMPP.Jid(to.FullJID), new agsXMPP.Jid(context.Contact.FullJID), agsXMPP.protocol.client.MessageType.chat, message);                
+            }
+
+            _Client.xmpp.Send(m);
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using BRAVOVEL.FileSystem;
+using BRAVOVEL.Base;
+using System.Threading;
+
+namespace DORDETEC.Main
+{
+    public class SjProtectedStorage : ISJProtectedStorage
+    {
+        private static SjProtectedStorage _singletone = null;
+
+        public static SjProtectedStorage Singletone
+        {
+            get
+            {
+                return LazyInitializer.EnsureInitialized<SjProtectedStorage>(ref _singletone, () => new SjProtectedStorage());
+            }
+        }
+
+        #region IProtectedStorage Members
+
+        private SjProtectedStorage()
+        {}
+
+        public object LoadObject(string name)
+        {
+            return null;
+        }
+
+        public bool SaveObject(string name, object obj)
+        {
+
+            return false;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+
+
+namespace DORDETEC
+{
+    public partial class WaitProgress : UserControl
+    {
+        public WaitProgress()
+        {
+            InitializeComponent();
+        }
+    }
+}
