@@ -1,4 +1,3 @@
-using BRAVOVEL.FileSystem;
 using BRAVOVEL.Base;
 using System.Threading;
 

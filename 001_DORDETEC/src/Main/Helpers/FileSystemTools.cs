@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
 using System.IO;
-using SJ.Tools;
 
 namespace DORDETEC.Main.Helpers
 {
