@@ -19,7 +19,6 @@ using BRAVOVEL.Base;
 
 using agsXMPP;
 
-using OTRLib;
 using System.Runtime.Serialization;
 using SJ.Extentions;
 using DORDETEC.SjException;
@@ -29,33 +28,33 @@ using DORDETEC.SjException;
 namespace DORDETEC.Config
 {
     [Serializable]
-    public class SjUserProfile : ISerializable
+    public class SJUserProfile : ISerializable
     {
-        public bool PGPConfigured;
-        public string PGPPassword = string.Empty;
+        public bool pgpConfigured;
+        public string pgpPassword = string.Empty;
 
-        public string RsaSign = string.Empty;
+        public string RSASign = string.Empty;
 
-        public MyState LastState = MyState.Online;
+        public MyState lastState = MyState.S_ONLINE;
 
-        public bool AutoStart = false;
-        public bool TopMost = false;
-        public bool SendByEnter = false;
-        public bool LogHistory = true;
-        public bool OpenChatWindow = false;
-        public bool UseTrayIcon = true;
-        public string AppLanguage = string.Empty;
-        public bool SendCrashReports = true;
+        public bool autoStart = false;
+        public bool topMost = false;
+        public bool sendByEnter = false;
+        public bool logHistory = true;
+        public bool openChatWindow = false;
+        public bool useTrayIcon = true;
+        public string appLanguage = string.Empty;
+        public bool sendCrashReports = true;
 
         // Main Window
-        public bool ShowGroups = true;
-        public bool ShowOffline = true;
-        public bool ShowTyping = true;
-        public bool ShowSmiles = true;
-        public bool BlinkTrayIcon = true;
-        public bool ShowBalloon = true;
-        public bool IgnoreStrangers = true;
-        public int BaloonTime = 3;
+        public bool showGroups = true;
+        public bool showOffline = true;
+        public bool showTyping = true;
+        public bool showSmiles = true;
+        public bool blinkTrayIcon = true;
+        public bool showBalloon = true;
+        public bool ignoreStrangers = true;
+        public int baloonTime = 3;
 
         // OTR
         private AuthViewMode _otrAuthMode = AuthViewMode.SharedSecret;
@@ -64,19 +63,19 @@ namespace DORDETEC.Config
         private bool _closeOtrSessionWhenContactGoOffline = true;
 
         // Sounds
-        public bool SoundsEnabled = true;
-        public string MessageSound = "sounds/message.wav";
-        public string EncryptedSound = "sounds/cmessagw.wav";
-        public string SystemSound = "sounds/system.wav";
+        public bool soundsEnabled = true;
+        public string messageSound = "sounds/message.wav";
+        public string encryptedSound = "sounds/cmessagw.wav";
+        public string systemSound = "sounds/system.wav";
 
-        private SjUserProfile(SerializationInfo info, StreamingContext ctxt)
+        private SJUserProfile(SerializationInfo info, StreamingContext ctxt)
         {
             ExecuteWrapperHelper.WrapperExecute(
-                () => PGPConfigured = info.GetBoolean("PGPConfigured"));
+                () => pgpConfigured = info.GetBoolean("PGPConfigured"));
             ExecuteWrapperHelper.WrapperExecute(
-                () => PGPPassword = info.GetString("PGPPassword"));
+                () => pgpPassword = info.GetString("PGPPassword"));
             ExecuteWrapperHelper.WrapperExecute(
-                () => RsaSign = info.GetString("RSASign"));
+                () => RSASign = info.GetString("RSASign"));
 
             ReflectionHelper.SetLowerNameProperties(this, info);
         }
@@ -108,11 +107,11 @@ namespace DORDETEC.Config
         }
         #endregion
 
-        public SjUserProfile(){}
+        public SJUserProfile(){}
 
-        public SjUserProfile Copy()
+        public SJUserProfile Copy()
         {
-            var up = new SjUserProfile();
+            var up = new SJUserProfile();
             const System.Reflection.BindingFlags bindings =
                 System.Reflection.BindingFlags.Instance |
                 System.Reflection.BindingFlags.Public |
@@ -155,28 +154,28 @@ namespace DORDETEC.Config
     }
 
     [Serializable]
-    public class SjImProfile : ISerializable
+    public class SJIMProfile : ISerializable
     {
-        public string ProfileName = string.Empty;
-        public string ImId = string.Empty;
+        public string profileName = string.Empty;
+        public string imId = string.Empty;
 
-        public DORDETEC.Main.Enums.Protocols Proto;
+        public DORDETEC.Main.Protocols proto;
 
-        public string Host = string.Empty;
-        public int Port = 5222;
-        public string UserName = string.Empty;
-        public string EncryptedPassword = string.Empty;
+        public string host = string.Empty;
+        public int port = 5222;
+        public string userName = string.Empty;
+        public string encryptedPassword = string.Empty;
 
-        public bool UseSSL;
-        public bool UseStartTls;
-        public MyState LastState = MyState.Online;
+        public bool useSSL;
+        public bool useStartTLS;
+        public MyState lastState = MyState.S_ONLINE;
 
         private bool _isExpanded = true;
 
-        public SjImProfile()
+        public SJIMProfile()
         { }
 
-        private SjImProfile(SerializationInfo info, StreamingContext ctxt)
+        private SJIMProfile(SerializationInfo info, StreamingContext ctxt)
         {
             ReflectionHelper.SetLowerNameProperties(this, info);
         }
@@ -190,13 +189,13 @@ namespace DORDETEC.Config
 
         #region Proxy
 
-        public bool UseProxy { get; set; }
-        public int ProxyType { get; set; }
-        public string ProxyHost { get; set; }
-        public string ProxyPort { get; set; }
-        public bool UseProxyAuth { get; set; }
-        public string ProxyUser { get; set; }
-        public string ProxyPass { get; set; }
+        public bool useProxy { get; set; }
+        public int proxyType { get; set; }
+        public string proxyHost { get; set; }
+        public string proxyPort { get; set; }
+        public bool useProxyAuth { get; set; }
+        public string proxyUser { get; set; }
+        public string proxyPass { get; set; }
 
         #endregion
 
@@ -206,9 +205,9 @@ namespace DORDETEC.Config
             set { _isExpanded = value; }
         }
 
-        public SjImProfile Copy()
+        public SJIMProfile Copy()
         {
-            var ip = new SjImProfile();
+            var ip = new SJIMProfile();
             const System.Reflection.BindingFlags bindings =
                 System.Reflection.BindingFlags.Instance |
                 System.Reflection.BindingFlags.Public |
@@ -224,20 +223,20 @@ namespace DORDETEC.Config
     }
 
     [Serializable]
-    public class SjConfig : ISerializable
+    public class SJConfig : ISerializable
     {
         public bool Configured;
-        public SjUserProfile UserProfile = new SjUserProfile();
+        public SJUserProfile UserProfile = new SJUserProfile();
 
         public SortedList ImProfileList = new SortedList();
         public ArrayList GroupProfileList;
 
-        public SjConfig()
+        public SJConfig()
         {
             GroupProfileList = new ArrayList();
         }
 
-        private SjConfig(SerializationInfo info, StreamingContext ctxt)
+        private SJConfig(SerializationInfo info, StreamingContext ctxt)
         {
             ReflectionHelper.SetProperties(this, info);
         }
@@ -259,10 +258,10 @@ namespace DORDETEC.Config
                 : null;
         }
 
-        public SjImProfile GetProfileByName(string name)
+        public SJIMProfile GetProfileByName(string name)
         {
-            return ImProfileList.Values.Cast<SjImProfile>().
-                FirstOrDefault(profile => profile.ProfileName == name);
+            return ImProfileList.Values.Cast<SJIMProfile>().
+                FirstOrDefault(profile => profile.profileName == name);
         }
 
         #region Static Settings
@@ -350,7 +349,7 @@ namespace DORDETEC.Config
 
         public static void SetPortable(bool portable)
         {
-            App.Instance().HistoryWindow.DisconnectDb();
+            App.Instance().historyWindow.DisconnectDb();
             if (portable)
             {
                 if (!CheckPortable())
@@ -399,7 +398,7 @@ namespace DORDETEC.Config
                     }
                 }
             }
-            App.Instance().HistoryWindow.ConnectDb();
+            App.Instance().historyWindow.ConnectDb();
         }
 
         #endregion Static Settings
@@ -414,19 +413,19 @@ namespace DORDETEC.Config
 
                 try
                 {
-                    SjConfig objUserSettings;
+                    SJConfig objUserSettings;
 
                     using (Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
                     {
                         var deserializer = new BinaryFormatter() { Binder = new SmartCompatibilityBinder() };
-                        objUserSettings = deserializer.Deserialize(stream) as SjConfig;
+                        objUserSettings = deserializer.Deserialize(stream) as SJConfig;
                     }
 
                     if (objUserSettings != null)
                     {
                         UserProfile = objUserSettings.UserProfile;
-                        UserProfile.AppLanguage = 
-                            UserProfile.AppLanguage ?? string.Empty;
+                        UserProfile.appLanguage = 
+                            UserProfile.appLanguage ?? string.Empty;
 
                         if (objUserSettings.ImProfileList != null)
                         {
