@@ -18,8 +18,6 @@ using DORDETEC.Main;
 using DORDETEC.Main.Interfaces;
 using DORDETEC.Main.Helpers;
 using DORDETEC.Config;
-using SJ.Net;
-using SJ.Net.xmpp;
 using DORDETEC.Windows;
 
 using System.Runtime.InteropServices;
@@ -319,6 +317,8 @@ namespace DORDETEC
             }
 
             roster.Show();
+
+            PluginsStartup();
         }
 
         public void RunRoster()
@@ -456,6 +456,8 @@ namespace DORDETEC
                 Shutdown();
                 return;
             }
+            LoadPlugins();
+
             if (!App.configuration.UserProfile.pgpConfigured)
             {
                 RunFirstConfig();
@@ -465,6 +467,77 @@ namespace DORDETEC
                 RunRoster();
             }
         }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            PluginsShutdown();
+            base.OnExit(e);
+        }
+
+        #region Plugins
+        /// <summary>
+        /// Plugins are the DLLs of the "plugins" folder beside the exe.
+        /// </summary>
+        protected void LoadPlugins()
+        {
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugins");
+            if (Directory.Exists(path))
+                pluginManager.InitPath(path);
+        }
+
+        /// <summary>
+        /// Each account has one plugin context, registered under its profile name and announced to
+        /// the plugins; a context already there for that name goes first.
+        /// </summary>
+        public static void AddPluginContext(ISJIMClient client)
+        {
+            RemovePluginContext(client.profile.profileName);
+            SJPluginContext context = new SJPluginContext(client as SJXmppClient);
+            pluginManager.AddContext(client.profile.profileName, context);
+            pluginManager.OnLoadPluginContext(context);
+        }
+
+        public static void RemovePluginContext(string profileName)
+        {
+            ISJPluginContext context = pluginManager.GetContext(profileName);
+            if (context != null)
+            {
+                pluginManager.OnUnloadPluginContext(context);
+                pluginManager.RemoveContext(profileName);
+            }
+        }
+
+        /// <summary>
+        /// The text shown for an incoming message: what the account's plugin handler makes of it.
+        /// </summary>
+        public static string PluginMessage(string profileName, ISJContact from, bool encrypted, string message)
+        {
+            ISJPluginContext context = pluginManager.GetContext(profileName);
+            if (context != null && context.onMessageHandler != null)
+                context.onMessageHandler(context, from, encrypted, message, out message);
+            return message;
+        }
+
+        private void PluginsStartup()
+        {
+            foreach (SJIMProfile profile in configuration.ImProfileList.Values)
+            {
+                ISJPluginContext context = pluginManager.GetContext(profile.profileName);
+                if (context != null && context.onStartupHandler != null)
+                    context.onStartupHandler(context);
+            }
+        }
+
+        private void PluginsShutdown()
+        {
+            foreach (SJIMProfile profile in configuration.ImProfileList.Values)
+            {
+                ISJPluginContext context = pluginManager.GetContext(profile.profileName);
+                if (context != null && context.onShutdownHandler != null)
+                    context.onShutdownHandler(context);
+            }
+        }
+        #endregion
 
         public static void HandleError(string message)
         {

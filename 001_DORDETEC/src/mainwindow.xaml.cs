@@ -680,6 +680,7 @@ namespace DORDETEC
             client.SetRosterWindow(this);
 
             mainRoster.Items.Add(client);
+            App.AddPluginContext(client);
 
             client.LoadRoster(client.profile.profileName);
 
@@ -719,6 +720,7 @@ namespace DORDETEC
 
                 mainRoster.Items.Remove(client);
             }
+            App.RemovePluginContext(profileName);
 
             InitAddContactMenu();
 
@@ -874,6 +876,7 @@ namespace DORDETEC
                 // The new client takes the old one's index, so the loop in
                 // ChangeAllCurrentPresence keeps its position.
                 mainRoster.Items.Insert(pos, client);
+                App.AddPluginContext(client);
                 // Update tab handlers if have
                 ChatWindow window = App.Instance().GetChatWindow(client.profile.profileName);
                 // Open chat tabs still point to the replaced client, so they are rebound and their

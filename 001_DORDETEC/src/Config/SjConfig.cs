@@ -17,7 +17,6 @@ using DORDETEC.Windows;
 
 using BRAVOVEL.Base;
 
-using agsXMPP;
 
 using System.Runtime.Serialization;
 using SJ.Extentions;

@@ -1,19 +1,19 @@
 using System;
 using System.Runtime.Serialization.Formatters;
-using Utilities.Encryption;
 using System.Runtime.Serialization.Formatters.Binary;
 using BRAVOVEL.Base;
 namespace DORDETEC.Main
 {
     public class SJPluginContext : ISJPluginContext
     {
-        private SJabberClient _Client = null;
+        private SJXmppClient _Client = null;
         private RosterContact _Contact = null;
         private PGP.PGPProtectedStorage _Storage = null;
 
-        public SJPluginContext(SJabberClient client)
+        public SJPluginContext(SJXmppClient client)
         {
             _Client = client;
+            _Storage = new PGP.PGPProtectedStorage();
         }
 
         public override string Version
