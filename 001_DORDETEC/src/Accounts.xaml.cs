@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 
-using SJ.Lib;
 using DORDETEC.Config;
 using DORDETEC.Main;
 using DORDETEC.Main.Interfaces;

@@ -9,7 +9,6 @@ using agsXMPP.protocol.client;
 
 
 using BRAVOVEL;
-using SJ.Lib;
 using DORDETEC.Main;
 using DORDETEC.Main.Interfaces;
 
@@ -99,7 +98,7 @@ namespace DORDETEC {
                         if (group.Length > 0) {
                             client.AddContact(thisJid, nick, group);
                         } else {
-                            client.AddContact(thisJid, nick, null);
+                            client.AddContact(thisJid, nick, (string)null);
                         }
 
                         // Requests the contact's presence and also pre-approves the contact seeing

@@ -45,42 +45,42 @@ namespace DORDETEC
         private void GtalkButton_Click(object sender, RoutedEventArgs e)
         {
             SelectedProto = Protocols.XMPP;
-            SuggestedServer = Enums.XmppServers.GTALK; 
+            SuggestedServer = Main.Enums.XmppServers.GTALK; 
             DialogResult = true;
         }
 
         private void FbButton_Click(object sender, RoutedEventArgs e)
         {
             SelectedProto = Protocols.XMPP;
-            SuggestedServer = Enums.XmppServers.FB;
+            SuggestedServer = Main.Enums.XmppServers.FB;
             DialogResult = true;
         }
 
         private void VkButton_Click(object sender, RoutedEventArgs e)
         {
             SelectedProto = Protocols.XMPP;
-            SuggestedServer = Enums.XmppServers.VK;
+            SuggestedServer = Main.Enums.XmppServers.VK;
             DialogResult = true;
         }
 
         private void YaOnlineButton_Click(object sender, RoutedEventArgs e)
         {
             SelectedProto = Protocols.XMPP;
-            SuggestedServer = Enums.XmppServers.YAONLINE;
+            SuggestedServer = Main.Enums.XmppServers.YAONLINE;
             DialogResult = true;
         }
 
         private void QipButton_Click(object sender, RoutedEventArgs e)
         {
             SelectedProto = Protocols.XMPP;
-            SuggestedServer = Enums.XmppServers.QIP;
+            SuggestedServer = Main.Enums.XmppServers.QIP;
             DialogResult = true;
         }
 
         private void SjButton_Click(object sender, RoutedEventArgs e)
         {
             SelectedProto = Protocols.XMPP;
-            SuggestedServer = Enums.XmppServers.SJ;
+            SuggestedServer = Main.Enums.XmppServers.DORDETEC;
             DialogResult = true;
         }
 

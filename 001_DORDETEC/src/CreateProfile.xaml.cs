@@ -8,7 +8,7 @@ namespace DORDETEC
     public partial class CreateProfile : Window
     {
         /// <summary>
-        /// Set by callers; this class never reads or writes it.
+        /// Bound to the "Register new account" checkbox.
         /// </summary>
         public bool RegisterNewAcc { get; set; }
         public CreateProfile()
@@ -55,12 +55,12 @@ namespace DORDETEC
             // Empty name is reported separately from invalid names before any folder is touched.
             if (AccountName.Text.Length == 0)
             {
-                Main.MBox.Error(Properties.Resources.ErrorEmptyAccountName);
+                Main.MBox.Error(DORDETEC.Resources.ErrorEmptyAccountName);
                 AccountName.Focus();
             }
             else if (!ValidateProfileName(AccountName.Text))
             {
-                Main.MBox.Error(Properties.Resources.ErrorInvalidAccountName);
+                Main.MBox.Error(DORDETEC.Resources.ErrorInvalidAccountName);
                 AccountName.Focus();
             }
             else

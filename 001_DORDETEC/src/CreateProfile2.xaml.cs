@@ -12,7 +12,6 @@ using DORDETEC.Main;
 using DORDETEC.Config;
 using DORDETEC.Main.Clients;
 using agsXMPP.Xml.Dom;
-using SJ.Schedulers;
 using System.Windows.Threading;
 
 namespace DORDETEC
@@ -229,7 +228,7 @@ namespace DORDETEC
                 // or more than one is rejected.
                 if (this.JabberID.Text.Length == 0 || GetServerFromJID(this.JabberID.Text).Length == 0)
                 {
-                    MBox.Error(Resources.ErrorInvalidJID);
+                    MBox.Error(DORDETEC.Resources.ErrorInvalidJID);
                     this.JabberID.Focus();
                     return;
                 }
@@ -240,7 +239,7 @@ namespace DORDETEC
             {
                 if (JabberID.Text.Length == 0)
                 {
-                    MBox.Error(Resources.ErrorInvalidJID);
+                    MBox.Error(DORDETEC.Resources.ErrorInvalidJID);
                     return;
                 }
 
@@ -251,21 +250,21 @@ namespace DORDETEC
             // accepts any password, including an empty one.
             if (registerNew && this.PasswordTextBox.Password.Length < 6)
             {
-                MBox.Error(Resources.ErrorShortKeyPassword);
+                MBox.Error(DORDETEC.Resources.ErrorShortKeyPassword);
                 this.PasswordTextBox.Focus();
                 return;
             }
 
             if (this.PasswordTextBox.Password != this.PasswordRepeatTextBox.Password)
             {
-                MBox.Error(Resources.ErrorPasswordMatch);
+                MBox.Error(DORDETEC.Resources.ErrorPasswordMatch);
                 this.PasswordTextBox.Focus();
                 return;
             }
 
             if (this.ServerTextBox.Text.Length == 0)
             {
-                MBox.Error(Resources.ErrorInvalidServerName);
+                MBox.Error(DORDETEC.Resources.ErrorInvalidServerName);
                 this.ServerTextBox.Focus();
                 return;
             }
@@ -273,7 +272,7 @@ namespace DORDETEC
             // TryParse accepts any Int32, so 0, negative or values above 65535 pass this check.
             if (this.PortTextBox.Text.Length == 0 || !Int32.TryParse(this.PortTextBox.Text, out port))
             {
-                MBox.Error(Resources.ErrorPortValue);
+                MBox.Error(DORDETEC.Resources.ErrorPortValue);
                 this.PortTextBox.Focus();
                 return;
             }
@@ -348,14 +347,14 @@ namespace DORDETEC
                 this.client.session.OnReadXml += new XmlHandler(xmpp_OnReadXml);
                 this.client.session.OnWriteXml += new XmlHandler(xmpp_OnWriteXml);
                 this.client.session.OnClose += new agsXMPP.ObjectHandler(this.reg_OnClose);
-                Wait(Resources.CheckAccountDataWait);
+                Wait(DORDETEC.Resources.CheckAccountDataWait);
                 this.client.session.Open();
             }
             catch (Exception ex)
             {
                 // Open or setup failed synchronously, so no handler will stop the wait window.
                 WaitWindow.StopWait();
-                App.HandleError(Resources.ErrorAccountCheck + ": " + ex.Message, ex);
+                App.HandleError(DORDETEC.Resources.ErrorAccountCheck + ": " + ex.Message, ex);
             }
         }
 
@@ -375,13 +374,13 @@ namespace DORDETEC
                 this.client.session.OnRegistered += new agsXMPP.ObjectHandler(this.reg_Registered);
                 this.client.session.OnRegisterError += new agsXMPP.XmppElementHandler(this.reg_OnRegisterError);
                 this.client.session.OnRegisterInformation += new RegisterEventHandler(this.reg_OnRegisterInformation);
-                Wait(Resources.ConnectingWait);
+                Wait(DORDETEC.Resources.ConnectingWait);
                 this.client.session.Open(); 
             }
             catch (Exception ex)
             {
                 WaitWindow.StopWait();
-                App.HandleError(Resources.ErrorRegistration + ": " + ex.Message, ex);
+                App.HandleError(DORDETEC.Resources.ErrorRegistration + ": " + ex.Message, ex);
             }
         }
         
@@ -401,7 +400,7 @@ namespace DORDETEC
             this.Dispatch(() =>
             {
                 this.StopWait();
-                MBox.Show(Resources.CommonMessage, Resources.CommonAccountCheckComplete);
+                MBox.Show(DORDETEC.Resources.CommonMessage, DORDETEC.Resources.CommonAccountCheckComplete);
                 this.client.session.Close();
                 // Setting DialogResult closes the dialog with the profile as filled in by
                 // NextButton_Click.
@@ -415,7 +414,7 @@ namespace DORDETEC
             this.Dispatch(() =>
             {
                 this.StopWait();
-                MBox.Error(Resources.ErrorAuthorization);
+                MBox.Error(DORDETEC.Resources.ErrorAuthorization);
                 this.client.session.Close();
             });
         }
@@ -425,23 +424,23 @@ namespace DORDETEC
             switch (code)
             {
                 case agsXMPP.protocol.client.ErrorCode.NotAcceptable:
-                    return Resources.XEPErrorNotAcceptable;
+                    return DORDETEC.Resources.XEPErrorNotAcceptable;
 
                 case agsXMPP.protocol.client.ErrorCode.BadRequest:
-                    return Resources.XEPErrorBadRequest;
+                    return DORDETEC.Resources.XEPErrorBadRequest;
 
                 case agsXMPP.protocol.client.ErrorCode.Unauthorized:
-                    return Resources.XEPErrorUnauthorized;
+                    return DORDETEC.Resources.XEPErrorUnauthorized;
 
                 case agsXMPP.protocol.client.ErrorCode.NotAllowed:
-                    return Resources.XEPErrorNotAllowed;
+                    return DORDETEC.Resources.XEPErrorNotAllowed;
 
                 case agsXMPP.protocol.client.ErrorCode.Conflict:
-                    return Resources.XEPErrorConflict;
+                    return DORDETEC.Resources.XEPErrorConflict;
                     
             }
             // Codes with no specific message fall back to the generic text plus the enum name.
-            return Resources.XEPErrorUnknown + " - " + code.ToString();
+            return DORDETEC.Resources.XEPErrorUnknown + " - " + code.ToString();
         }
 
         private void reg_OnClose(object sender)
@@ -452,7 +451,7 @@ namespace DORDETEC
                 if (!expectClose)
                 {
                     this.StopWait();
-                    MBox.Error(Resources.ErrorAccountCheck);
+                    MBox.Error(DORDETEC.Resources.ErrorAccountCheck);
                 }
             });
         }
@@ -481,12 +480,12 @@ namespace DORDETEC
                 {
                     agsXMPP.protocol.client.Error err = e.SelectSingleElement("error") as agsXMPP.protocol.client.Error;
                     if (err != null)
-                        MBox.Error(Resources.CommonStreamError + ": " + GetRegErrorMsg(err.Code));
+                        MBox.Error(DORDETEC.Resources.CommonStreamError + ": " + GetRegErrorMsg(err.Code));
                     else
-                        MBox.Error(Resources.CommonUnexpectedError + ": " + e.ToString());
+                        MBox.Error(DORDETEC.Resources.CommonUnexpectedError + ": " + e.ToString());
                 }
                 else
-                    MBox.Error(Resources.CommonStreamError + ": " + (e.LastNode as Element).Value);
+                    MBox.Error(DORDETEC.Resources.CommonStreamError + ": " + (e.LastNode as Element).Value);
                 
                 this.client.session.Close();
             });
@@ -500,9 +499,9 @@ namespace DORDETEC
                 this.StopWait();
                 agsXMPP.protocol.client.Error err = e.SelectSingleElement("error") as agsXMPP.protocol.client.Error;
                 if (err != null)
-                    MBox.Error(Resources.CommonRegistrationError + ": " + GetRegErrorMsg(err.Code));
+                    MBox.Error(DORDETEC.Resources.CommonRegistrationError + ": " + GetRegErrorMsg(err.Code));
                 else
-                    MBox.Error(Resources.CommonUnexpectedError + ": " + e.ToString());
+                    MBox.Error(DORDETEC.Resources.CommonUnexpectedError + ": " + e.ToString());
                  
                 this.client.session.Close();
             });
@@ -514,7 +513,7 @@ namespace DORDETEC
             this.Dispatch(() =>
             {
                 this.StopWait();
-                MBox.Show(Resources.CommonMessage, Resources.CommonRegistrationSuccessful);
+                MBox.Show(DORDETEC.Resources.CommonMessage, DORDETEC.Resources.CommonRegistrationSuccessful);
                 this.client.session.Close();
                 this.DialogResult = true;
             });
@@ -527,7 +526,7 @@ namespace DORDETEC
                 this.StopWait();
                 // Swaps the connecting caption for the registering one; the server has asked for
                 // registration fields.
-                Wait(Resources.RegisteringWait);
+                Wait(DORDETEC.Resources.RegisteringWait);
             });
             // Fields are filled synchronously, outside the dispatch, so they are set before the
             // handler returns to the library.

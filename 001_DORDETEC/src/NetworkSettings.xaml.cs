@@ -55,17 +55,17 @@ namespace DORDETEC
             if (ServerTextbox.Text != string.Empty && PortTextbox.Text == string.Empty)
             {
                 flag = false;
-                Main.MBox.Error(Properties.Resources.ProfileProxyPortEmpty);
+                Main.MBox.Error(DORDETEC.Resources.ProfileProxyPortEmpty);
             }
             else if (ServerTextbox.Text == string.Empty && PortTextbox.Text != string.Empty)
             {
                 flag = false;
-                Main.MBox.Error(Properties.Resources.ProfileProxyHostEmpty);
+                Main.MBox.Error(DORDETEC.Resources.ProfileProxyHostEmpty);
             }
             else if (ServerTextbox.Text == string.Empty && PortTextbox.Text == string.Empty)
             {
                 flag = false;
-                Main.MBox.Error(Properties.Resources.ProfileProxyEmpty);
+                Main.MBox.Error(DORDETEC.Resources.ProfileProxyEmpty);
             }
             if (!flag)
                 return;

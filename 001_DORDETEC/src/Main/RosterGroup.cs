@@ -68,7 +68,7 @@ namespace DORDETEC.Main
                         }
                         else
                         {
-                            if (cont.presence == Presence.Online)
+                            if (cont.presence == agsXMPP.protocol.client.PresenceType.available)
                                 onlineCount++;
                         }
                     }

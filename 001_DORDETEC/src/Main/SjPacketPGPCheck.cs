@@ -13,9 +13,9 @@ using DORDETEC.Main.Helpers;
 
 namespace DORDETEC.Main
 {
-    internal class SjPacketPGPCheck : Element
+    internal class SJPGPCheck : Element
     {
-        public SjPacketPGPCheck()
+        public SJPGPCheck()
         {
             TagName = "query";
             Namespace = "safetyjabber:pgp";
@@ -48,34 +48,34 @@ namespace DORDETEC.Main
         }
     }
 
-    internal class SjpgpCheckIq : IQ
+    internal class SJPGPCheckIQ : IQ
     {
-        private readonly SjPacketPGPCheck _check = new SjPacketPGPCheck();
+        private readonly SJPGPCheck _check = new SJPGPCheck();
 
-        public SjpgpCheckIq()
+        public SJPGPCheckIQ()
         {
             base.Query = _check;
             GenerateId();
         }
 
-        public SjpgpCheckIq(IqType type) : this()
+        public SJPGPCheckIQ(IqType type) : this()
         {
             Type = type;
         }
 
-        public SjpgpCheckIq(IqType type, Jid to)
+        public SJPGPCheckIQ(IqType type, Jid to)
             : this(type)
         {
             To = to;
         }
 
-        public SjpgpCheckIq(IqType type, Jid to, Jid from)
+        public SJPGPCheckIQ(IqType type, Jid to, Jid from)
             : this(type, to)
         {
             From = from;
         }
 
-        public SjPacketPGPCheck Query
+        public SJPGPCheck Query
         {
             get
             {

@@ -19,7 +19,7 @@ namespace DORDETEC.Main.Clients
     /// Account node in the contact tree; its children are either RosterGroup items or RosterContact
     /// items directly, depending on ShowGroups.
     /// </summary>
-    public abstract class SjBaseClient : TreeViewItem, ISjImClient
+    public abstract class SJBaseClient : TreeViewItem, ISJIMClient
     {
         /// <summary>
         /// Order must match the StatusIcon enum, because ShowStatusIcon casts each index to
@@ -32,7 +32,7 @@ namespace DORDETEC.Main.Clients
         public abstract void CheckState(agsXMPP.protocol.client.Presence pres);
         public abstract void CloseSession();
 
-        public SjImProfile Profile { get; set; }
+        public SJIMProfile profile { get; set; }
         public string RTPassword { get; set; }
         public bool IsReconnect { get; set; }
         public bool IsReset { get; set; }
@@ -48,14 +48,14 @@ namespace DORDETEC.Main.Clients
         /// the status icons are looked up in the template, and the header is reset from the
         /// profile.
         /// </summary>
-        public Style Style
+        public new Style Style
         {
             get { return base.Style; }
             set
             {
                 base.Style = value;
                 ApplyTemplate();
-                ShowName = Profile.ProfileName;
+                ShowName = profile.profileName;
             }
         }
 
@@ -64,19 +64,19 @@ namespace DORDETEC.Main.Clients
         /// </summary>
         public MyState LastState
         {
-            get { return Profile.LastState; }
+            get { return profile.lastState; }
             set
             {
-                Profile.LastState = value;
+                profile.lastState = value;
                 InitStateIcon();
             }
         }
 
-        public virtual SjXmppSession Session { get; set; }
+        public virtual SJXmppSession session { get; set; }
 
-        protected SjBaseClient(SjImProfile profile, string rtPassword)
+        protected SJBaseClient(SJIMProfile profile, string rtPassword)
         {
-            Profile = profile;
+            this.profile = profile;
             RTPassword = rtPassword;
             IsReset = false;
         }
@@ -88,20 +88,20 @@ namespace DORDETEC.Main.Clients
         {
             switch (LastState)
             {
-                case MyState.SOffline:
-                    ShowStatusIcon(StatusIcon.Offline);
+                case MyState.S_OFFLINE:
+                    ShowStatusIcon(StatusIcon.I_OFFLINE);
                     break;
-                case MyState.SOnline:
-                    ShowStatusIcon(StatusIcon.Online);
+                case MyState.S_ONLINE:
+                    ShowStatusIcon(StatusIcon.I_ONLINE);
                     break;
-                case MyState.SAway:
-                    ShowStatusIcon(StatusIcon.Away);
+                case MyState.S_AWAY:
+                    ShowStatusIcon(StatusIcon.I_AWAY);
                     break;
-                case MyState.SNa:
-                    ShowStatusIcon(StatusIcon.Na);
+                case MyState.S_NA:
+                    ShowStatusIcon(StatusIcon.I_NA);
                     break;
-                case MyState.SDnd:
-                    ShowStatusIcon(StatusIcon.Dnd);
+                case MyState.S_DND:
+                    ShowStatusIcon(StatusIcon.I_DND);
                     break;
             }
         }
@@ -132,17 +132,17 @@ namespace DORDETEC.Main.Clients
         #region Roster Functions
         /// <summary>
         /// Case-insensitive match on ImId; returns the first hit even if the same ImId sits in
-        /// several groups.
+        /// several groups, and falls back to the runtime contact list when none is found.
         /// </summary>
         public RosterContact FindContact(string imId)
         {
             var uin = imId.ToLower();
-            if (App.configuration.UserProfile.ShowGroups)
+            if (App.configuration.UserProfile.showGroups)
             {
                 var groups = Items.OfType<TreeViewItem>().ToList();
-                return groups.SelectMany(group => group.Items.OfType<RosterContact>()).FirstOrDefault(contact => contact.Data.ImId.ToLower() == uin);
+                return groups.SelectMany(group => group.Items.OfType<RosterContact>()).FirstOrDefault(contact => contact.data.imId.ToLower() == uin) ?? App.ContactManager.GetRuntimeContact(imId);
             }
-            return Items.OfType<RosterContact>().ToList().FirstOrDefault(contact => contact.Data.ImId.ToLower() == uin);
+            return Items.OfType<RosterContact>().ToList().FirstOrDefault(contact => contact.data.imId.ToLower() == uin) ?? App.ContactManager.GetRuntimeContact(imId);
         }
 
         /// <summary>
@@ -152,12 +152,12 @@ namespace DORDETEC.Main.Clients
         public int GroupByJidContactCount(string imId)
         {
             var uin = imId.ToLower();
-            if (App.configuration.UserProfile.ShowGroups)
+            if (App.configuration.UserProfile.showGroups)
             {
                 var groups = Items.OfType<TreeViewItem>().ToList();
-                return groups.SelectMany(group => group.Items.OfType<RosterContact>()).Count(contact => contact.Data.ImId.ToLower() == uin);
+                return groups.SelectMany(group => group.Items.OfType<RosterContact>()).Count(contact => contact.data.imId.ToLower() == uin);
             }
-            return Items.OfType<RosterContact>().Count(contact => contact.Data.ImId.ToLower() == uin);
+            return Items.OfType<RosterContact>().Count(contact => contact.data.imId.ToLower() == uin);
             
         }
 
@@ -169,12 +169,12 @@ namespace DORDETEC.Main.Clients
         public RosterContact FindContact(string profileName, string imId, string groupName)
         {
             var uin = imId.ToLower();
-            if (App.configuration.UserProfile.ShowGroups)
+            if (App.configuration.UserProfile.showGroups)
             {
                 var groups = Items.OfType<TreeViewItem>().ToList();
-                return groups.SelectMany(group => group.Items.OfType<RosterContact>()).SingleOrDefault(contact => contact.ShowName == uin && contact.Group.RealName == groupName.ToLower() && contact.Client.Profile.ProfileName == profileName);
+                return groups.SelectMany(group => group.Items.OfType<RosterContact>()).SingleOrDefault(contact => contact.ShowName == uin && contact.group.realName == groupName.ToLower() && contact.client.profile.profileName == profileName);
             }
-            return Items.OfType<RosterContact>().ToList().SingleOrDefault(contact => contact.ShowName == uin && contact.Group.RealName == groupName.ToLower() && contact.Client.Profile.ProfileName == profileName);
+            return Items.OfType<RosterContact>().ToList().SingleOrDefault(contact => contact.ShowName == uin && contact.group.realName == groupName.ToLower() && contact.client.profile.profileName == profileName);
         }
 
         public void SaveRosterContact(RosterContact contact)
@@ -189,12 +189,12 @@ namespace DORDETEC.Main.Clients
         /// </summary>
         public void SaveRoster()
         {
-            if (App.configuration.UserProfile.ShowGroups)
+            if (App.configuration.UserProfile.showGroups)
             {
                 Items.OfType<RosterGroup>().ToList().ForEach(
                     group =>
                     {
-                        if (group != null) group.Items.OfType<RosterContact>().ToList().ForEach(contact => { contact.Data.GroupName = group.ShowName; contact.Save(); });
+                        if (group != null) group.Items.OfType<RosterContact>().ToList().ForEach(contact => { contact.data.groupName = group.ShowName; contact.Save(); });
                     });
 
             }
@@ -229,7 +229,7 @@ namespace DORDETEC.Main.Clients
         /// </summary>
         public void RefreshRoster()
         {
-            if (App.configuration.UserProfile.ShowGroups)
+            if (App.configuration.UserProfile.showGroups)
             {
                 Items.OfType<RosterGroup>().ToList().ForEach(group => group.Refresh());
             }
@@ -271,7 +271,7 @@ namespace DORDETEC.Main.Clients
 
         public virtual List<string> GetAllGroups()
         {
-            return Items.OfType<RosterGroup>().Select(x => x.RealName).ToList();
+            return GetAllContacts().Select(x => x.data.groupName).Where(x => x.Length > 0).Distinct().ToList();
         }
 
         public RosterGroup FindGroup(String name)
@@ -279,11 +279,11 @@ namespace DORDETEC.Main.Clients
             RosterGroup group = null;
 
             // Returns null when grouping is off, even if a group with that name exists.
-            if (App.configuration.UserProfile.ShowGroups && Items != null && Items.Count > 0)
+            if (App.configuration.UserProfile.showGroups && Items != null && Items.Count > 0)
             {
                 RosterGroup[] subs = Items.OfType<RosterGroup>().ToArray();
 
-                group = subs.FirstOrDefault(item => item.RealName == name);
+                group = subs.FirstOrDefault(item => item.realName == name);
             }
             return group;
         }
@@ -291,12 +291,12 @@ namespace DORDETEC.Main.Clients
         public IEnumerable<RosterGroup> FindGroupsByJid(string imId)
         {
             // Compares the full JID exactly, without lowering case, unlike FindContact.
-            return GetAllContacts().Where(x => x.GetFullJid() == imId).Select(x => x.Group).ToArray();
+            return GetAllContacts().Where(x => x.GetFullJid() == imId).Select(x => x.group).ToArray();
         }
 
         public int FindContactCountInGroups(string profileName, string groupName)
         {
-            return GetAllContacts().Count(x => x.Group.RealName == groupName && x.Client.Profile.ProfileName == profileName);
+            return GetAllContacts().Count(x => x.group.realName == groupName && x.client.profile.profileName == profileName);
         }
 
         /// <summary>
@@ -305,9 +305,9 @@ namespace DORDETEC.Main.Clients
         /// </summary>
         public bool HasGroup(String groupName, ref RosterGroup group)
         {
-            if (App.configuration.UserProfile.ShowGroups)
+            if (App.configuration.UserProfile.showGroups)
             {
-                group = Items.OfType<RosterGroup>().ToArray().FirstOrDefault(item => item.RealName == groupName);
+                group = Items.OfType<RosterGroup>().ToArray().FirstOrDefault(item => item.realName == groupName);
                 return (group != null);
             }
             return false;
@@ -331,18 +331,18 @@ namespace DORDETEC.Main.Clients
 
         /// <summary>
         /// A RosterGroup is always assigned to the contact, even with grouping off, so
-        /// contact.Group is never null afterwards; the group is put in the tree only when grouping
+        /// contact.group is never null afterwards; the group is put in the tree only when grouping
         /// is on.
         /// </summary>
         public void AddRosterContact(RosterContact contact)
         {
-            var groupName = contact.Data.GroupName;
+            var groupName = contact.data.groupName;
             RosterGroup group = null;
 
             Action AddGroup = delegate
             {
                 group = new RosterGroup(this, groupName);
-                if (App.configuration.UserProfile.ShowGroups)
+                if (App.configuration.UserProfile.showGroups)
                 {
                     Items.Add(group);
                 }
@@ -356,9 +356,9 @@ namespace DORDETEC.Main.Clients
             }
             contact.InitVisualState();
             if (group == null) AddGroup();
-            contact.Group = group;
+            contact.group = group;
 
-            if (App.configuration.UserProfile.ShowGroups && group != null)
+            if (App.configuration.UserProfile.showGroups && group != null)
             {
                 group.Items.Add(contact);
             }

@@ -6,10 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using agsXMPP.Xml.Dom;
-using agsXMPP.net;
 using agsXMPP.protocol.client;
 using agsXMPP.protocol.iq.roster;
-using agsXMPP.protocol.x.muc.iq.admin;
 using csammisrun.OscarLib;
 using DORDETEC.Config;
 using DORDETEC.Helper;
@@ -19,7 +17,7 @@ using DORDETEC.Windows;
 
 namespace DORDETEC.Main.Clients
 {
-    public class SjOscarClient : SjBaseClient
+    public class SJOscarClient : SJBaseClient
     {
         internal class ContactListGroup
         {
@@ -61,7 +59,7 @@ namespace DORDETEC.Main.Clients
 
         #region ctr
 
-        public SjOscarClient(SjImProfile profile, string password)
+        public SJOscarClient(SJIMProfile profile, string password)
             : base(profile, password)
         {
             Style = FindResourceHelper.FindStyle("AccountList");
@@ -112,7 +110,7 @@ namespace DORDETEC.Main.Clients
                 if (saveRoster)
                 {
                     SaveRoster();
-                    LoadRoster(Profile.ProfileName);
+                    LoadRoster(profile.profileName);
 
                     // The roster-wide state depends on whether every account is offline, not only
                     // this one.
@@ -149,15 +147,15 @@ namespace DORDETEC.Main.Clients
         {
             // When the session and the wanted state disagree, the session is connected or
             // disconnected. The status is still sent at the end in every case.
-            if (OscarSession.LoggedIn && LastState == MyState.SOffline)
+            if (OscarSession.LoggedIn && LastState == MyState.S_OFFLINE)
             {
                 GoOffline();
             }
-            else if (!OscarSession.LoggedIn && LastState != MyState.SOffline)
+            else if (!OscarSession.LoggedIn && LastState != MyState.S_OFFLINE)
             {
                 InitProtocol();
             }
-            else if (LastState == MyState.SOffline)
+            else if (LastState == MyState.S_OFFLINE)
             {
                 GoOffline();
             }
@@ -400,7 +398,7 @@ namespace DORDETEC.Main.Clients
                 if (!HasGroup(groupName, ref profileGroup))
                 {
                     profileGroup = new RosterGroup(this, groupName);
-                    if (App.configuration.UserProfile.ShowGroups)
+                    if (App.configuration.UserProfile.showGroups)
                     {
                         Items.Add(profileGroup);
                     }
@@ -416,7 +414,7 @@ namespace DORDETEC.Main.Clients
             {
                 // The session is created once per password. The client name and ID identify this
                 // program to the server.
-                OscarSession = new Session(Profile.ImId, RTPassword)
+                OscarSession = new Session(profile.imId, RTPassword)
                     {ClientCapabilities = Capabilities.UseIcqServerRelay | Capabilities.UseIcq2001};
                 OscarSession.ClientIdentification.ClientName = "SJ";
                 OscarSession.ClientIdentification.ClientId = 336;
@@ -468,7 +466,7 @@ namespace DORDETEC.Main.Clients
             Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
                 new Action(() =>
                 {
-                    var add = MBox.Confirm(Resources.CommonConfirm, String.Format(Resources.SubscriptionRequestConfirm, screenname), Resources.CommonYes, Resources.CommonNo);
+                    var add = MBox.Confirm(DORDETEC.Resources.CommonConfirm, String.Format(DORDETEC.Resources.SubscriptionRequestConfirm, screenname), DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo);
                     // Only an explicit Yes grants authorization. Closing the box counts as No.
                     if (add.GetValueOrDefault() && (add.HasValue))
                     {
@@ -509,7 +507,7 @@ namespace DORDETEC.Main.Clients
             Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
                 new Action(() =>
                 {
-                    var chat = App.Instance().GetChatWindow(Profile.ProfileName);
+                    var chat = App.Instance().GetChatWindow(profile.profileName);
                     var contact =FindContact(e.ScreenName);
                     if (contact != null)
                     {
@@ -558,7 +556,7 @@ namespace DORDETEC.Main.Clients
             {
                 // The port is kept in the profile as text, and Convert.ToInt32 throws if it is not
                 // a number.
-                OscarSession.Logon(Profile.Host, Convert.ToInt32(Profile.Port), false);
+                OscarSession.Logon(profile.host, Convert.ToInt32(profile.port), false);
             }
         }
 
@@ -585,16 +583,16 @@ namespace DORDETEC.Main.Clients
                         // This looks the contact up by name only, so the entry found may belong to
                         // a different profile or group than the one removed above.
                         var newContact = FindContact( buddy.Name);
-                        newContact.State = old.State;
-                        newContact.Presence = old.Presence;
-                        newContact.Data = old.Data;
+                        newContact.state = old.state;
+                        newContact.presence = old.presence;
+                        newContact.data = old.data;
                         newContact.IsReal = realBuddy;
                         newContact.InitVisualState();
                         string groupName;
                         // If the group ID is not in _groupsMap, TryGetValue leaves groupName null,
                         // so the contact's saved group name becomes null.
                         _groupsMap.TryGetValue(item.GroupID, out groupName);
-                        newContact.Data.GroupName = groupName;
+                        newContact.data.groupName = groupName;
                         ExecuteWrapperHelper.Execute(newContact.Save);
                     }
                 }
@@ -623,14 +621,14 @@ namespace DORDETEC.Main.Clients
                         RemoveContact(old);
                         AddContact(buddy);
                         var newContact = FindContact(buddy.Name);
-                        newContact.State = old.State;
-                        newContact.Presence = old.Presence;
-                        newContact.Data = old.Data;
+                        newContact.state = old.state;
+                        newContact.presence = old.presence;
+                        newContact.data = old.data;
                         newContact.IsReal = realBuddy;
                         newContact.InitVisualState();
                         string groupName;
                         _groupsMap.TryGetValue(item.GroupID, out groupName);
-                        newContact.Data.GroupName = groupName;
+                        newContact.data.groupName = groupName;
                         ExecuteWrapperHelper.Execute(newContact.Save);
                     }
                 }
@@ -657,14 +655,14 @@ namespace DORDETEC.Main.Clients
         {
             if (contact != null)
             {
-                if (App.configuration.UserProfile.ShowGroups && contact.Group != null)
+                if (App.configuration.UserProfile.showGroups && contact.group != null)
                 {
-                    contact.Group.Items.Remove(contact);
+                    contact.group.Items.Remove(contact);
                     // A group left with no contacts is removed from the account node so no empty
                     // headers remain on screen.
-                    if (contact.Group.Items.Count == 0)
+                    if (contact.group.Items.Count == 0)
                     {
-                        Items.Remove(contact.Group);
+                        Items.Remove(contact.group);
                     }
                 }
                 else
@@ -680,7 +678,7 @@ namespace DORDETEC.Main.Clients
             if (!HasGroup(groupName, ref group))
             {
                 group = new RosterGroup(this, groupName);
-                if (App.configuration.UserProfile.ShowGroups)
+                if (App.configuration.UserProfile.showGroups)
                 {
                     Items.Add(group);
                 }
@@ -695,17 +693,17 @@ namespace DORDETEC.Main.Clients
             if (_statusMap.ContainsKey(item.Name))
             {
                 _statusMap.TryGetValue(item.Name, out status);
-                contact.IcqState = status;
+                contact.icqState = status;
             }
             if (!item.AwaitingAuthorization)
             {
-                contact.Data.Subscr = SubscriptionType.both;
+                contact.data.subscr = SubscriptionType.both;
             }
-            contact.IsIcq = true;
+            contact.isIcq = true;
             contact.InitVisualState();
-            contact.Data.ProfileName = Profile.ProfileName;
-            contact.Group = group;
-            if (App.configuration.UserProfile.ShowGroups)
+            contact.data.profileName = profile.profileName;
+            contact.group = group;
+            if (App.configuration.UserProfile.showGroups)
             {
                 if (group != null)
                 {
@@ -762,14 +760,14 @@ namespace DORDETEC.Main.Clients
                 new Action(() =>
                 {
                     LogWindow.Log("ICQ message recieved from " + e.Message.ScreenName + ": " + e.Message.Message);
-                    var chatTab = App.Instance().GetChatWindow(Profile.ProfileName);
+                    var chatTab = App.Instance().GetChatWindow(profile.profileName);
                     var contact = FindContact(e.Message.ScreenName);
                     if (contact == null)
                     {
                         // When strangers are not ignored, an unknown sender is built from the
                         // server list. If the server has no such buddy, AddOrUpdateContact does
                         // nothing, contact stays null and the message is dropped.
-                        if (!App.configuration.UserProfile.IgnoreStrangers)
+                        if (!App.configuration.UserProfile.ignoreStrangers)
                         {
                             var newMan = new SSIManager(OscarSession);
                             var m = newMan.GetBuddyByName(e.Message.ScreenName);
@@ -784,7 +782,7 @@ namespace DORDETEC.Main.Clients
                     }
                     else
                     {
-                        if (contact.Data.Ignore)
+                        if (contact.data.ignore)
                         {
                             return;
                         }
@@ -793,10 +791,10 @@ namespace DORDETEC.Main.Clients
                     if (contact != null)
                     {
                         chatTab.ReceiveIcqMessage(contact, e.Message.Message);
-                        App.Instance().Roster.XmlConsole.AddIncomingText(contact.ShowName, e.Message.Message);
+                        App.Instance().roster.xmlConsole.AddIncomingText(contact.ShowName, e.Message.Message);
                         // A message from a contact shows that the contact is online, even if no
                         // status update has arrived.
-                        contact.IcqState = StatusCodes.Online;
+                        contact.icqState = StatusCodes.Online;
                     }
                 })));
         }
@@ -810,13 +808,13 @@ namespace DORDETEC.Main.Clients
                     // same stranger and ignore rules apply as for live messages.
                     foreach (OfflineIM receivedMessage in e.ReceivedMessages)
                     {
-                        App.Instance().Roster.Dispatch(() =>
+                        App.Instance().roster.Dispatch(() =>
                        {
-                           var chatTab = App.Instance().GetChatWindow(Profile.ProfileName);
+                           var chatTab = App.Instance().GetChatWindow(profile.profileName);
                            var contactTab = FindContact(receivedMessage.ScreenName);
                            if (contactTab == null)
                            {
-                               if (!App.configuration.UserProfile.IgnoreStrangers)
+                               if (!App.configuration.UserProfile.ignoreStrangers)
                                {
                                    var newMan = new SSIManager(OscarSession);
                                    var m = newMan.GetBuddyByName(receivedMessage.ScreenName);
@@ -831,7 +829,7 @@ namespace DORDETEC.Main.Clients
                            }
                            else
                            {
-                               if (contactTab.Data.Ignore)
+                               if (contactTab.data.ignore)
                                {
                                    return;
                                }
@@ -950,8 +948,8 @@ namespace DORDETEC.Main.Clients
                     var contact = FindContact(userinfo.ScreenName);
                     if (contact != null)
                     {
-                        contact.State = StateTypes.None;
-                        contact.IcqState = StatusCodes.Offline;
+                        contact.state = StateTypes.NONE;
+                        contact.icqState = StatusCodes.Offline;
                         contact.InitVisualState();
                         MainWindow.UpdateUserChatTab(null, contact);
                     }
@@ -978,24 +976,23 @@ namespace DORDETEC.Main.Clients
         }
 
         /// <summary>
-        /// Both NA and DND map to NotAvailable. Offline and any other state fall back to Online,
-        /// which OnLoginCompleted then announces.
+        /// Both NA and DND map to NotAvailable. Offline and any other state fall back to Online.
         /// </summary>
         private StatusCodes GetCurrentStatus()
         {
             StatusCodes status;
             switch (LastState)
             {
-                case MyState.SOnline:
+                case MyState.S_ONLINE:
                     status = StatusCodes.Online;
                     break;
-                case MyState.SAway:
+                case MyState.S_AWAY:
                     status = StatusCodes.SeemsAway;
                     break;
-                case MyState.SNa:
+                case MyState.S_NA:
                     status = StatusCodes.NotAvailable;
                     break;
-                case MyState.SDnd:
+                case MyState.S_DND:
                     status = StatusCodes.NotAvailable;
                     break;
                 default :
@@ -1017,8 +1014,7 @@ namespace DORDETEC.Main.Clients
                    _msgManager = OscarSession.Messages;
                    _ssiManager = OscarSession.SSI;
 
-                   // This status set from the saved state is overwritten a few lines below by
-                   // SendStatus with a plain available presence, which maps to Online.
+                   // The account logs in with the status of its saved state.
                    _statusManager.ICQStatus = MarshalStatus(GetCurrentStatus());
                    _statusManager.ICQFlags = ICQFlags.Nothing;
 
@@ -1026,14 +1022,12 @@ namespace DORDETEC.Main.Clients
                    // Offline messages are requested only after capabilities are reported. They
                    // arrive later through OnOfflineMessagesReceived.
                    _msgManager.RetrieveOfflineMessages();
-                   var pres = new Presence { Show = ShowType.NONE, Status = Resources.CommonStatusOnline, Type = PresenceType.available };
-                   SendStatus(pres);
                    var chatWnd = App.Instance().GetChatWindow(this);
                    if (chatWnd != null)
                    {
                        chatWnd.EnableOnlineControls();
                    }
-                   App.Instance().Roster.InitRosterState();
+                   App.Instance().roster.InitRosterState();
                })));
         }
 
@@ -1048,18 +1042,18 @@ namespace DORDETEC.Main.Clients
                 {
                     if (OscarSession != null)
                     {
-                        LastState = MyState.SOffline;
-                        if (App.configuration.UserProfile.ShowBalloon)
+                        LastState = MyState.S_OFFLINE;
+                        if (App.configuration.UserProfile.showBalloon)
                         {
                             var alert = new AlertBaloon(this);
                             alert.SetText("ICQ login failed: " + errorcode);
-                            App.Instance().Roster.trayIcon.ShowCustomBalloon(alert, System.Windows.Controls.Primitives.PopupAnimation.Slide, App.configuration.UserProfile.BaloonTime * 1000);
+                            App.Instance().roster.trayIcon.ShowCustomBalloon(alert, System.Windows.Controls.Primitives.PopupAnimation.Slide, App.configuration.UserProfile.baloonTime * 1000);
                         }
                         LogWindow.Log("ICQ login failed: " + errorcode);
                         if (errorcode == LoginErrorCode.InvalidUsernameOrPassword)
                         {
-                            var login = Resources.IcqProfileTitle;
-                            var accountWindow = new AccountLogin(Profile.ImId, login, 8);
+                            var login = DORDETEC.Resources.IcqProfileTitle;
+                            var accountWindow = new AccountLogin(profile.imId, login, 8);
                             var result = accountWindow.ShowDialog();
                             if (result.GetValueOrDefault() && (result.HasValue))
                             {
@@ -1071,29 +1065,29 @@ namespace DORDETEC.Main.Clients
                                 Init();
                                 // LastState is set to online before the new login starts, so
                                 // CheckState treats the account as wanted online.
-                                LastState = MyState.SOnline;
+                                LastState = MyState.S_ONLINE;
                                 BackgroundImSessionOpen();
                                 _mainWindow.SetConnectingRosterState();
-                                var newPr = Profile;
-                                if (!accountWindow.SavePassword)
+                                var newPr = profile;
+                                if (!accountWindow.savePassword)
                                 {
-                                    newPr.EncryptedPassword = string.Empty;
+                                    newPr.encryptedPassword = string.Empty;
                                 }
                                 else
                                 {
                                     // If encryption fails, the method returns before the
                                     // configuration is reloaded and saved, so the new password is
                                     // used only for this run.
-                                    if (!Accounts.EncryptPasswod(accountWindow.PasswordTextBox.Password, out newPr.EncryptedPassword))
+                                    if (!Accounts.EncryptPasswod(accountWindow.PasswordTextBox.Password, out newPr.encryptedPassword))
                                     {
-                                        MBox.Error(Resources.ErrorEncryptAndSaveAccountData + ": " + newPr.EncryptedPassword);
+                                        MBox.Error(DORDETEC.Resources.ErrorEncryptAndSaveAccountData + ": " + newPr.encryptedPassword);
                                         return;
                                     }
                                 }
                                 // The configuration is reloaded before this profile is replaced so
                                 // that other settings on disk are kept when it is saved.
                                 App.configuration.Reload();
-                                App.configuration.ImProfileList[Profile.ProfileName] = newPr;
+                                App.configuration.ImProfileList[profile.profileName] = newPr;
                                 App.SaveConfig();
                             }
                         }
@@ -1129,11 +1123,11 @@ namespace DORDETEC.Main.Clients
                                                                                     // Buddies are added only when the profile name
                                                                                     // matches the session's screen name. Otherwise an
                                                                                     // internal error is shown.
-                                                                                    if (Profile.ProfileName == sess.ScreenName)
+                                                                                    if (profile.profileName == sess.ScreenName)
                                                                                     {
                                                                                         var existConact = FindContact(buddy.Name);
                                                                                         AddOrUpdateContact(buddy, true);
-                                                                                        if (App.Instance().Roster.RosterLoaded && existConact != null)
+                                                                                        if (App.Instance().roster.rosterLoaded && existConact != null)
                                                                                         {
                                                                                             MainWindow.UpdateUserChatTab(string.Empty, existConact);
                                                                                             RefreshRoster();
@@ -1141,7 +1135,8 @@ namespace DORDETEC.Main.Clients
                                                                                     }
                                                                                     else
                                                                                     {
-                                                                                        MBox.Error(Resources.ErrorInternalCantFindClient);
+                                                                                        MBox.Error(DORDETEC.Resources.ErrorInternalCantFindClient);
+                                                                                        App.Current.Shutdown();
                                                                                     }
                                                                                 }));
                            });
@@ -1195,11 +1190,11 @@ namespace DORDETEC.Main.Clients
                 {
                     if (OscarSession != null)
                     {
-                        if (App.configuration.UserProfile.ShowBalloon)
+                        if (App.configuration.UserProfile.showBalloon)
                         {
                             var alert = new AlertBaloon(this);
                             alert.SetText("ICQ error: " + errorcode);
-                            App.Instance().Roster.trayIcon.ShowCustomBalloon(alert, System.Windows.Controls.Primitives.PopupAnimation.Slide, App.configuration.UserProfile.BaloonTime * 1000);
+                            App.Instance().roster.trayIcon.ShowCustomBalloon(alert, System.Windows.Controls.Primitives.PopupAnimation.Slide, App.configuration.UserProfile.baloonTime * 1000);
                         }
                         // Any server error takes the account offline without saving or reloading
                         // the roster.
@@ -1221,7 +1216,7 @@ namespace DORDETEC.Main.Clients
 
         public override string GetFullFrom()
         {
-            return Profile.ImId;
+            return profile.imId;
         }
 
         public override void UpdateContact(string imId, string nickname, string group)

@@ -21,16 +21,16 @@ using DORDETEC.Config;
 using DORDETEC.Helper;
 using DORDETEC.Main.Enums;
 using DORDETEC.Main.Interfaces;
-using SJ.PGP;
+using PGP;
 using DORDETEC.Windows;
-using Resources = SJ.Resources;
+using DORDETEC.Main.Clients;
 
-namespace DORDETEC.Main.Clients
+namespace DORDETEC.Main
 {
     /// <summary>
     /// Класс реализации клиента Jabber
     /// </summary>
-    public sealed class SjXmppClient : SjBaseClient
+    public sealed class SJXmppClient : SJBaseClient
     {
         /// <summary>
         /// Compared with the text of the last node of a stream error. When it matches, the balloon
@@ -46,9 +46,9 @@ namespace DORDETEC.Main.Clients
 
         #region Constructor
 
-        public SjXmppClient(SjImProfile prof, string password) : base(prof, password)
+        public SJXmppClient(SJIMProfile prof, string password) : base(prof, password)
         {
-            Session = new SjXmppSession(this);
+            session = new SJXmppSession(this);
 
             Init();
 
@@ -70,16 +70,16 @@ namespace DORDETEC.Main.Clients
         {
             get
             {
-                return Session.XmppConnectionState == XmppConnectionState.SessionStarted;
+                return session.XmppConnectionState == XmppConnectionState.SessionStarted;
             }
         }
         #endregion
 
-        #region SjXmppSession Session
+        #region SJXmppSession session
         /// <summary>
         /// Сессия для клиента
         /// </summary>
-        public override SjXmppSession Session { get; set; }
+        public override SJXmppSession session { get; set; }
         #endregion
 
         #region void InitProtocol()
@@ -94,51 +94,51 @@ namespace DORDETEC.Main.Clients
             // then be handled twice.
             if (!_wasInited)
             {
-                Session.RegisterAccount = false;
-                Session.AutoPresence = false;
-                Session.ClientVersion = "SJ";
+                session.RegisterAccount = false;
+                session.AutoPresence = false;
+                session.ClientVersion = "SJ";
 
-                Session.Resource = "SJ";
+                session.Resource = "SJ";
 
-                Session.OnError += ClientOnError;
-                Session.OnSocketError += ClientOnSocketError;
-                Session.OnStreamError += ClientOnStreamError;
-                Session.OnLogin += ClientOnLogin;
-                Session.OnAuthError += ClientOnAuthError;
-                Session.OnRosterStart += ClientOnRosterStart;
-                Session.OnRosterItem += ClientOnRosterItem;
-                Session.OnRosterEnd += ClientOnRosterEnd;
-                Session.OnPresence += ClientOnPresence;
-                Session.OnMessage += XmppOnMessage;
-                Session.OnReadXml += XmppOnReadXml;
-                Session.OnWriteXml += XmppOnWriteXml;
-                Session.OnIq += XmppOnIq;
-                Session.OnClose += ClientXmppOnClose;
+                session.OnError += ClientOnError;
+                session.OnSocketError += ClientOnSocketError;
+                session.OnStreamError += ClientOnStreamError;
+                session.OnLogin += ClientOnLogin;
+                session.OnAuthError += ClientOnAuthError;
+                session.OnRosterStart += ClientOnRosterStart;
+                session.OnRosterItem += ClientOnRosterItem;
+                session.OnRosterEnd += ClientOnRosterEnd;
+                session.OnPresence += ClientOnPresence;
+                session.OnMessage += XmppOnMessage;
+                session.OnReadXml += XmppOnReadXml;
+                session.OnWriteXml += XmppOnWriteXml;
+                session.OnIq += XmppOnIq;
+                session.OnClose += ClientXmppOnClose;
 
-                    Session.EnableCapabilities = true;
+                    session.EnableCapabilities = true;
 
-                    Session.DiscoInfo.AddIdentity(new DiscoIdentity("pc", "SafetyJabber", "client"));
+                    session.DiscoInfo.AddIdentity(new DiscoIdentity("pc", "SafetyJabber", "client"));
 
-                    Session.DiscoInfo.AddFeature(new DiscoFeature("http://jabber.org/protocol/disco#info"));
+                    session.DiscoInfo.AddFeature(new DiscoFeature("http://jabber.org/protocol/disco#info"));
 
                     // Добавляем разрешения от XEP-0045
-                    Session.DiscoInfo.AddFeature(new DiscoFeature("http://jabber.org/protocol/muc"));
+                    session.DiscoInfo.AddFeature(new DiscoFeature("http://jabber.org/protocol/muc"));
 
-                    Session.DiscoInfo.AddFeature(new DiscoFeature("http://jabber.org/protocol/chatstates"));
+                    session.DiscoInfo.AddFeature(new DiscoFeature("http://jabber.org/protocol/chatstates"));
 
-                    Session.DiscoInfo.AddFeature(new DiscoFeature("http://jabber.org/protocol/caps"));
-                    Session.DiscoInfo.AddFeature(new DiscoFeature("jabber:x:encrypted"));
+                    session.DiscoInfo.AddFeature(new DiscoFeature("http://jabber.org/protocol/caps"));
+                    session.DiscoInfo.AddFeature(new DiscoFeature("jabber:x:encrypted"));
                     // A new GUID is added as a feature on each first initialisation. This makes
                     // the advertised capabilities version differ between program runs.
-                    Session.DiscoInfo.AddFeature(new DiscoFeature(Guid.NewGuid().ToString()));
+                    session.DiscoInfo.AddFeature(new DiscoFeature(Guid.NewGuid().ToString()));
 
-                    _discoManager = new DiscoManager(Session);
+                    _discoManager = new DiscoManager(session);
 
-                Session.Capabilities = new Capabilities("3.1", "http://im-client.example/caps");
+                session.Capabilities = new Capabilities("3.1", "http://im-client.example/caps");
 
                 // Must run after all features and the capabilities node are set, because the
                 // version is computed from DiscoInfo.
-                Session.UpdateCapsVersion();
+                session.UpdateCapsVersion();
 
                 // Assigned inside the one-time block so the capabilities hook is attached only
                 // once. Every outgoing presence then carries the current capabilities version.
@@ -152,7 +152,7 @@ namespace DORDETEC.Main.Clients
         #region public DiscoInfo DiscoInfo
         public DiscoInfo DiscoInfo
         {
-            get { return Session.DiscoInfo; }
+            get { return session.DiscoInfo; }
         }
         #endregion
 
@@ -172,8 +172,8 @@ namespace DORDETEC.Main.Clients
         /// </summary>
         private void XmmpOnBeforePresenceOut(object sender, Presence pres)
         {
-            var temp = Session.Capabilities;
-            temp.SetVersion(Session.DiscoInfo);
+            var temp = session.Capabilities;
+            temp.SetVersion(session.DiscoInfo);
             pres.Capabilities = temp;
         }
 
@@ -187,7 +187,7 @@ namespace DORDETEC.Main.Clients
             // XMPP presence priority is a signed byte, so only -128 through 127 is accepted. For
             // example, the default of 50 passes and 200 throws.
             if (priority < -128 || priority > 127)
-                throw new ArgumentException(Resources.PrecencePriorityRange, "priority");
+                throw new ArgumentException(DORDETEC.Resources.PrecencePriorityRange, "priority");
             var pres = new Presence {Show = showType, Status = status, Type = presenceType, Priority = priority};
 
             // Handlers run before the send so they can still change the presence. The
@@ -195,7 +195,7 @@ namespace DORDETEC.Main.Clients
             if (OnBeforePresenceOut != null)
                 OnBeforePresenceOut(this, pres);
 
-            Session.Send(pres);
+            session.Send(pres);
 
             if (OnAfterPresenceOut != null)
                 OnAfterPresenceOut(this, pres);
@@ -209,7 +209,7 @@ namespace DORDETEC.Main.Clients
             if (OnBeforePresenceOut != null)
                 OnBeforePresenceOut(this, presence);
 
-            Session.Send(presence);
+            session.Send(presence);
 
             if (OnAfterPresenceOut != null)
                 OnAfterPresenceOut(this, presence);
@@ -233,115 +233,115 @@ namespace DORDETEC.Main.Clients
         /// </summary>
         private void Init()
         {
-            Session.Server = Profile.Host;
-            Session.Port = Profile.Port;
-            Session.Password = RTPassword;
-            Session.Username = Profile.UserName;
-            Session.UseSSL = Profile.UseSSL;
-            Session.UseStartTLS = Profile.UseStartTls;
-            Session.AutoResolveConnectServer = true;
+            session.Server = profile.host;
+            session.Port = profile.port;
+            session.Password = RTPassword;
+            session.Username = profile.userName;
+            session.UseSSL = profile.useSSL;
+            session.UseStartTLS = profile.useStartTLS;
+            session.AutoResolveConnectServer = true;
 
             // запрашивать список контактов
-            Session.AutoRoster = true;
-            Session.AutoPresence = false;
+            session.AutoRoster = true;
+            session.AutoPresence = false;
 
             // The default connect target is the chat server itself. The proxy branches below
             // overwrite it.
-            Session.ConnectServer = Session.Server;
+            session.ConnectServer = session.Server;
 
-            Session.Resource = "SJ";
+            session.Resource = "SJ";
 
-            if (Profile.UseProxy)
+            if (profile.useProxy)
             {
                 // The profile's proxy type is shifted up by one, so its first value maps to the
                 // connection type that follows Auto. A result of Auto is rejected below as
                 // unexpected.
-                Session.SocketConnectionType = (SocketConnectionType)Profile.ProxyType + 1;
+                session.SocketConnectionType = (SocketConnectionType)profile.proxyType + 1;
 
-                switch (Session.SocketConnectionType)
+                switch (session.SocketConnectionType)
                 {
                     case SocketConnectionType.Auto:
-                        throw new Exception(Resources.CommonUnexpectedError);
+                        throw new Exception(DORDETEC.Resources.CommonUnexpectedError);
                     case SocketConnectionType.ASync:
                         // For polling and BOSH, the proxy address becomes the connect URL. The
-                        // real server stays in Session.Server.
-                        var url = "http://" + Profile.ProxyHost + ":" + Profile.ProxyPort;
-                        if (Profile.UseProxyAuth)
+                        // real server stays in session.Server.
+                        var url = "http://" + profile.proxyHost + ":" + profile.proxyPort;
+                        if (profile.useProxyAuth)
                         {
-                            var pollClientSocket = Session.ClientSocket as PollClientSocket;
+                            var pollClientSocket = session.ClientSocket as PollClientSocket;
 
                             // Credentials are applied only when the session's socket really is a
                             // PollClientSocket. Otherwise they are skipped without any error.
-                            if (pollClientSocket != null) pollClientSocket.Proxy.Credentials = new System.Net.NetworkCredential(Profile.ProxyUser, Profile.ProxyPass);
+                            if (pollClientSocket != null) pollClientSocket.Proxy.Credentials = new System.Net.NetworkCredential(profile.proxyUser, profile.proxyPass);
                         }
-                        Session.ConnectServer = url;
+                        session.ConnectServer = url;
                         break;
                     case SocketConnectionType.BOSH:
-                        var url2 = "http://" + Profile.ProxyHost + ":" + Profile.ProxyPort;
-                        if (Profile.UseProxyAuth)
+                        var url2 = "http://" + profile.proxyHost + ":" + profile.proxyPort;
+                        if (profile.useProxyAuth)
                         {
-                            var boshClientSocket = Session.ClientSocket as BoshClientSocket;
+                            var boshClientSocket = session.ClientSocket as BoshClientSocket;
 
-                            if (boshClientSocket != null) boshClientSocket.Proxy.Credentials = new System.Net.NetworkCredential(Profile.ProxyUser, Profile.ProxyPass);
+                            if (boshClientSocket != null) boshClientSocket.Proxy.Credentials = new System.Net.NetworkCredential(profile.proxyUser, profile.proxyPass);
                         }
-                        Session.ConnectServer = url2;
+                        session.ConnectServer = url2;
                         break;
                     case SocketConnectionType.SOCKS5:
-                        var socks5Socket = Session.ClientSocket as Socks5Socket;
+                        var socks5Socket = session.ClientSocket as Socks5Socket;
 
                         if (socks5Socket == null) break;
 
                         // The SOCKS5 socket gets the real server and profile port as its target.
                         // The session is then pointed at the proxy host and port instead.
-                        socks5Socket.socks5host = Session.ConnectServer;
-                        socks5Socket.socks5port = (ushort)Profile.Port;
-                        if (Profile.UseProxyAuth)
+                        socks5Socket.socks5host = session.ConnectServer;
+                        socks5Socket.socks5port = (ushort)profile.port;
+                        if (profile.useProxyAuth)
                         {
-                            socks5Socket.socks5user = Profile.ProxyUser;
-                            socks5Socket.socks5pass = Profile.ProxyPass;
+                            socks5Socket.socks5user = profile.proxyUser;
+                            socks5Socket.socks5pass = profile.proxyPass;
                         }
-                        Session.ConnectServer = Profile.ProxyHost;
+                        session.ConnectServer = profile.proxyHost;
                         // Int32.Parse throws on a missing or non-numeric proxy port. The exception
                         // escapes Init and so escapes the constructor.
-                        Session.Port = Int32.Parse(Profile.ProxyPort);
+                        session.Port = Int32.Parse(profile.proxyPort);
                         break;
                     case SocketConnectionType.SSLTLS:
-                        var ttextcp = Session.ClientSocket as ConnectClientSocket;
+                        var ttextcp = session.ClientSocket as ConnectClientSocket;
 
                         if (ttextcp == null) break;
 
                         // HTTP CONNECT tunnelling works the same way as SOCKS5. The socket gets
                         // the real server and port, and the session connects to the proxy.
-                        ttextcp.HTTPConnectAddr = Session.ConnectServer;
-                        ttextcp.HTTPConnectPort = Profile.Port;
-                        if (Profile.UseProxyAuth)
+                        ttextcp.HTTPConnectAddr = session.ConnectServer;
+                        ttextcp.HTTPConnectPort = profile.port;
+                        if (profile.useProxyAuth)
                         {
-                            ttextcp.HTTPProxyUser = Profile.ProxyUser;
-                            ttextcp.HTTPProxyPass = Profile.ProxyPass;
+                            ttextcp.HTTPProxyUser = profile.proxyUser;
+                            ttextcp.HTTPProxyPass = profile.proxyPass;
                         }
-                        Session.ConnectServer = Profile.ProxyHost;
-                        Session.Port = Int32.Parse(Profile.ProxyPort);
+                        session.ConnectServer = profile.proxyHost;
+                        session.Port = Int32.Parse(profile.proxyPort);
                         break;
                 }
             }
             else
             {
-                Session.SocketConnectionType = SocketConnectionType.Auto;
+                session.SocketConnectionType = SocketConnectionType.Auto;
             }
 
-            LogWindow.Log("INIT: type=" + Session.SocketConnectionType + " Server=" + Session.Server + " ConnectServer=" + Session.ConnectServer);
+            LogWindow.Log("INIT: type=" + session.SocketConnectionType + " Server=" + session.Server + " ConnectServer=" + session.ConnectServer);
         }
         #endregion
 
         #region string GetFullFrom()
         public override string GetFullFrom()
         {
-            var result = Profile.ImId + "/";
-            if (Session != null)
+            var result = profile.imId + "/";
+            if (session != null)
             {
-                if (Session.Resource != null)
+                if (session.Resource != null)
                 {
-                    result += Session.Resource;
+                    result += session.Resource;
                 }
             }
             return result;
@@ -369,7 +369,7 @@ namespace DORDETEC.Main.Clients
         /// <param name="group"> Список с выбранными группами </param>
         public void AddContact(string imId, string nickname, string[] group)
         {
-            Session.RosterManager.AddRosterItem(imId, nickname, group);
+            session.RosterManager.AddRosterItem(imId, nickname, group);
         }
         #endregion
 
@@ -383,7 +383,7 @@ namespace DORDETEC.Main.Clients
         /// <param name="group"> Выбранная группа </param>
         public override void UpdateContact(string imId, string nickname, string group = null)
         {
-            Session.RosterManager.UpdateRosterItem(new Jid(imId), nickname, group);
+            session.RosterManager.UpdateRosterItem(new Jid(imId), nickname, group);
         }
         #endregion
 
@@ -394,7 +394,7 @@ namespace DORDETEC.Main.Clients
         public override void RemoveRosterItem(string imId)
         {
             var jid = new Jid(imId);
-            Session.RosterManager.RemoveRosterItem(jid);
+            session.RosterManager.RemoveRosterItem(jid);
         }
 
         /// <summary>
@@ -415,11 +415,11 @@ namespace DORDETEC.Main.Clients
         public override void Subscribe(string imId)
         {
             var jid = new Jid(imId);
-            Session.PresenceManager.Subscribe(jid);
+            session.PresenceManager.Subscribe(jid);
         }
         #endregion
 
-        #region void Unsubscribe(ISjImClient client, string subscriber)
+        #region void Unsubscribe(ISJIMClient client, string subscriber)
 
         /// <summary>
         ///   Запрос на удаление авторизации
@@ -428,7 +428,7 @@ namespace DORDETEC.Main.Clients
         public override void Unsubscribe(string imId)
         {
             var jid = new Jid(imId);
-            Session.PresenceManager.Unsubscribe(jid);
+            session.PresenceManager.Unsubscribe(jid);
         }
         #endregion
 
@@ -466,19 +466,19 @@ namespace DORDETEC.Main.Clients
             // offline, the session is then closed. A disconnected session is reopened unless the
             // user chose offline. In any transitional state, a choice of offline closes the
             // session without saving the roster.
-            var tmp = Session.XmppConnectionState;
+            var tmp = session.XmppConnectionState;
             switch (tmp)
             {
                 case XmppConnectionState.SessionStarted:
                     SendPresence(pres);
-                    if (LastState == MyState.SOffline)
+                    if (LastState == MyState.S_OFFLINE)
                     {
                         GoOffline();
                     }
                     break;
                 // Disconnected
                 case XmppConnectionState.Disconnected:
-                    if (LastState != MyState.SOffline)
+                    if (LastState != MyState.S_OFFLINE)
                     {
                         // InitProtocol does nothing after its first run, so calling it on every
                         // reconnect is harmless.
@@ -489,7 +489,7 @@ namespace DORDETEC.Main.Clients
                     }
                     break;
                 default:
-                    if (LastState == MyState.SOffline)
+                    if (LastState == MyState.S_OFFLINE)
                     {
                         GoOffline(false);
                     }
@@ -509,11 +509,11 @@ namespace DORDETEC.Main.Clients
 
             // Only a session that is not already disconnected gets its socket dropped and a stream
             // close sent.
-            if (Session != null && Session.XmppConnectionState != XmppConnectionState.Disconnected)
+            if (session != null && session.XmppConnectionState != XmppConnectionState.Disconnected)
             {
-                Session.SocketDisconnect();
+                session.Close();
 
-                Session.Close();
+                session.SocketDisconnect();
             }
         }
         #endregion
@@ -525,9 +525,9 @@ namespace DORDETEC.Main.Clients
         /// </summary>
         public override void GoOffline(bool saveRoster = true)
         {
-            if (Session != null)
+            if (session != null)
             {
-                if (Session.XmppConnectionState != XmppConnectionState.Disconnected)
+                if (session.XmppConnectionState != XmppConnectionState.Disconnected)
                 {
                     CloseSession();
                     // The reconnect flag is raised only when this call actually closed a live
@@ -542,7 +542,7 @@ namespace DORDETEC.Main.Clients
                     // all-disconnected or normal roster state.
                     SaveRoster();
 
-                    LoadRoster(Profile.ProfileName);
+                    LoadRoster(profile.profileName);
 
                     if (_mainWindow.IsAllOffline())
                     {
@@ -564,8 +564,8 @@ namespace DORDETEC.Main.Clients
         /// </summary>
         public override void CheckReconnect()
         {
-            var tmp = Session.XmppConnectionState;
-            if (tmp == XmppConnectionState.Disconnected && LastState != MyState.SOffline)
+            var tmp = session.XmppConnectionState;
+            if (tmp == XmppConnectionState.Disconnected && LastState != MyState.S_OFFLINE)
             {
                 InitProtocol();
                 BackgroundImSessionOpen();
@@ -587,12 +587,12 @@ namespace DORDETEC.Main.Clients
             // blocked.
             if (Environment.OSVersion.Version.Major <= 5)
             {
-                Session.Open();
+                session.Open();
             }
             else
             {
                 var thread = new Thread(BackgroundOpenThread);
-                thread.Start(Session);
+                thread.Start(session);
             }
         }
         #endregion
@@ -604,14 +604,14 @@ namespace DORDETEC.Main.Clients
         /// </summary>
         private void SetWaitState()
         {
-            if (App.Instance().Roster == null)
+            if (App.Instance().roster == null)
                 App.Instance().ContinueRunRoster();
 
-            App.Instance().Roster.Dispatch(
+            App.Instance().roster.Dispatch(
                 () =>
                     {
-                        if (LastState != MyState.SOffline)
-                            App.Instance().Roster.SetConnectingRosterState();
+                        if (LastState != MyState.S_OFFLINE)
+                            App.Instance().roster.SetConnectingRosterState();
                     }, true);
         }
         #endregion
@@ -626,7 +626,7 @@ namespace DORDETEC.Main.Clients
         {
             LogWindow.Log("BackgroundOpenThread");
 
-            var session = obj as SjXmppSession;
+            var session = obj as SJXmppSession;
             // The thread opens only a session that is still disconnected. This guards against a
             // second open when a connection attempt is already under way.
             if (session != null && session.XmppConnectionState == XmppConnectionState.Disconnected)
@@ -647,11 +647,11 @@ namespace DORDETEC.Main.Clients
             // state, including online, maps to NONE.
             switch (LastState)
             {
-                case MyState.SAway:
+                case MyState.S_AWAY:
                     return ShowType.away;
-                case MyState.SNa:
+                case MyState.S_NA:
                     return ShowType.xa;
-                case MyState.SDnd:
+                case MyState.S_DND:
                     return ShowType.dnd;
                 default:
                     return ShowType.NONE;
@@ -672,20 +672,20 @@ namespace DORDETEC.Main.Clients
             // does not wait on the dispatcher.
             Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(new Action(() =>
                                                                                     {
-                                                                                        var client = sender as SjXmppSession;
+                                                                                        var client = sender as SJXmppSession;
                                                                                         if (client != null)
                                                                                         {
-                                                                                            if (App.Instance() != null && App.Instance().Roster != null)
-                                                                                                App.Instance().Roster.XmlConsole.
+                                                                                            if (App.Instance() != null && App.Instance().roster != null)
+                                                                                                App.Instance().roster.xmlConsole.
                                                                                                     AddIncomingText(
-                                                                                                        client.ProfileName, xml);
+                                                                                                        client.profileName, xml);
 
                                                                                             // A plain text search of the raw incoming XML. Any
                                                                                             // stanza containing this phrase triggers the error
                                                                                             // box, whatever element it sits in.
                                                                                             if (xml.Contains("Unable to decrypt PGP encrypted message"))
                                                                                             {
-                                                                                                Application.Current.Dispatcher.Invoke(new Action(() => MBox.Error(Resources.UnableToDecryptPGPEncryptedMessage)), DispatcherPriority.Normal);
+                                                                                                Application.Current.Dispatcher.Invoke(new Action(() => MBox.Error(DORDETEC.Resources.UnableToDecryptPGPEncryptedMessage)), DispatcherPriority.Normal);
                                                                                             }
                                                                                         }
                                                                                     }), DispatcherPriority.Normal));
@@ -703,11 +703,11 @@ namespace DORDETEC.Main.Clients
         {
             Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(new Action(() =>
                                                                                     {
-                                                                                        var client = sender as SjXmppSession;
-                                                                                            if (client != null && App.Instance() != null && App.Instance().Roster != null)
-                                                                                                App.Instance().Roster.XmlConsole.
+                                                                                        var client = sender as SJXmppSession;
+                                                                                            if (client != null && App.Instance() != null && App.Instance().roster != null)
+                                                                                                App.Instance().roster.xmlConsole.
                                                                                                     AddOutgoingText(
-                                                                                                        client.ProfileName, xml);
+                                                                                                        client.profileName, xml);
                                                                                         }
                                                                                     ), DispatcherPriority.Normal));
         }
@@ -750,41 +750,41 @@ namespace DORDETEC.Main.Clients
         /// <param name="iq">объект запроса</param>
         private void XmppOnIq(object sender, IQ iq)
         {
-            App.Instance().Roster.Dispatch(() =>
+            App.Instance().roster.Dispatch(() =>
                                                  {
                                                      var query = iq.Query;
-                                                     var client = sender as SjXmppSession;
+                                                     var client = sender as SJXmppSession;
 
                                                      // Only get requests that carry a fingerprint are
                                                      // answered. The reply reuses the same IQ, with its
                                                      // direction switched and its type set to result.
                                                      if (client != null && query != null && IsCheckIq(query) && iq.Type == IqType.get)
                                                      {
-                                                         var answer = new SjPacketPGPCheck
+                                                         var answer = new SJPGPCheck
                                                                           {
                                                                               Fingerprint = query.HasTag("fingerprint") ? query.GetTag("fingerprint") : null,
                                                                               PublicKey = query.HasTag("pkey") ? query.GetTag("pkey") : null
                                                                           };
                                                          // The local public key is read from the configured
                                                          // key file on every matching request.
-                                                         var myPubKey = PGPTools.ReadPublicKey(SjConfig.GetPublicKeyFileName());
+                                                         var myPubKey = PGPTools.ReadPublicKey(SJConfig.GetPublicKeyFileName());
                                                          var myPkString = PGPTools.PublicKeyToString(myPubKey);
                                                          var myPKFingerprint = PGPTools.BytesToHex(myPubKey.GetFingerprint());
 
                                                          if (answer.PublicKey != null)
                                                          {
-                                                             var client2 = App.Instance().Roster.FindClientByProfileName(client.ProfileName) as SjXmppClient;
+                                                             var client2 = App.Instance().roster.FindClientByProfileName(client.profileName) as SJXmppClient;
                                                              if (client2 != null)
                                                              {
                                                                  var contact = client2.FindContact(iq.From.Bare);
                                                                  if (contact != null)
                                                                  {
-                                                                     if (contact.Data.HasPGP)
+                                                                     if (contact.data.hasPGP)
                                                                      {
                                                                          // If the stored fingerprint of a known PGP contact
                                                                          // matches, the local key is returned without asking
                                                                          // the user.
-                                                                         if (contact.Data.PKeyFingerprint == answer.Fingerprint)
+                                                                         if (contact.data.pKeyFingerprint == answer.Fingerprint)
                                                                          // Совпадает отпечаток, отдаем свой корректный
                                                                          {
                                                                              answer.PublicKey = myPkString;
@@ -792,8 +792,8 @@ namespace DORDETEC.Main.Clients
                                                                          }
                                                                          else // He совпалает отпечаток, ща будет спрашивать
                                                                          {
-                                                                             ChatWindow.PlaySound(App.configuration.UserProfile.SystemSound);
-                                                                             var confirmResult = MBox.Confirm(Resources.CapsWarnin, string.Format(Resources.ConfirmPGPPublicKeyChange, iq.From.Bare), Resources.CommonYes, Resources.CommonNo);
+                                                                             ChatWindow.PlaySound(App.configuration.UserProfile.systemSound);
+                                                                             var confirmResult = MBox.Confirm(DORDETEC.Resources.CapsWarnin, string.Format(DORDETEC.Resources.ConfirmPGPPublicKeyChange, iq.From.Bare), DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo);
 
                                                                              // A dismissed dialog returns null and is treated the
                                                                              // same as No. The reply then carries empty key and
@@ -807,9 +807,9 @@ namespace DORDETEC.Main.Clients
                                                                              {
                                                                                  // The contact's stored key and fingerprint are
                                                                                  // replaced only after the user confirms the change.
-                                                                                 contact.Data.HasPGP = true;
-                                                                                 contact.Data.PKeyFingerprint = answer.Fingerprint;
-                                                                                 contact.Data.PKeyData = answer.PublicKey;
+                                                                                 contact.data.hasPGP = true;
+                                                                                 contact.data.pKeyFingerprint = answer.Fingerprint;
+                                                                                 contact.data.pKeyData = answer.PublicKey;
 
                                                                                  client2.SaveRosterContact(contact);
 
@@ -820,8 +820,8 @@ namespace DORDETEC.Main.Clients
                                                                      }
                                                                      else
                                                                      {
-                                                                         ChatWindow.PlaySound(App.configuration.UserProfile.SystemSound);
-                                                                         var confirmResult = MBox.Confirm(Resources.CapsWarnin, string.Format(Resources.ConfirmPGPPublicKeyNegotiation, iq.From.Bare), Resources.CommonYes, Resources.CommonNo);
+                                                                         ChatWindow.PlaySound(App.configuration.UserProfile.systemSound);
+                                                                         var confirmResult = MBox.Confirm(DORDETEC.Resources.CapsWarnin, string.Format(DORDETEC.Resources.ConfirmPGPPublicKeyNegotiation, iq.From.Bare), DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo);
 
                                                                          if (confirmResult == null || confirmResult == false)
                                                                          {
@@ -830,10 +830,10 @@ namespace DORDETEC.Main.Clients
                                                                          }
                                                                          else
                                                                          {
-                                                                             contact.Data.HasPGP = true;
+                                                                             contact.data.hasPGP = true;
 
-                                                                             contact.Data.PKeyFingerprint = answer.Fingerprint;
-                                                                             contact.Data.PKeyData = answer.PublicKey;
+                                                                             contact.data.pKeyFingerprint = answer.Fingerprint;
+                                                                             contact.data.pKeyData = answer.PublicKey;
 
                                                                              client2.SaveRosterContact(contact);
 
@@ -873,10 +873,10 @@ namespace DORDETEC.Main.Clients
             Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(new Action(() =>
                                                                                     {
                                                                                         var client = sender as
-                                                                                            SjXmppSession;
-                                                                                        if (client != null && App.Instance() != null && App.Instance().Roster != null)
+                                                                                            SJXmppSession;
+                                                                                        if (client != null && App.Instance() != null && App.Instance().roster != null)
                                                                                         {
-                                                                                            var xmppClient = App.Instance().Roster.FindClientByProfileName(client.ProfileName) as SjXmppClient;
+                                                                                            var xmppClient = App.Instance().roster.FindClientByProfileName(client.profileName) as SJXmppClient;
                                                                                             if (xmppClient != null)
                                                                                             {
                                                                                                 var tabWindow = App.Instance().GetChatWindow(xmppClient);
@@ -889,7 +889,7 @@ namespace DORDETEC.Main.Clients
                                                                                                     // A message from an unknown sender adds a temporary,
                                                                                                     // non-real roster entry, unless the profile ignores
                                                                                                     // strangers. In that case the message is dropped.
-                                                                                                    if (!App.configuration.UserProfile.IgnoreStrangers)
+                                                                                                    if (!App.configuration.UserProfile.ignoreStrangers)
                                                                                                     {
                                                                                                         var item = new RosterItem(msg.From);
 
@@ -903,14 +903,14 @@ namespace DORDETEC.Main.Clients
                                                                                                         return;
                                                                                                     }
                                                                                                 }
-                                                                                                else if (contact.Data.Ignore)
+                                                                                                else if (contact.data.ignore)
                                                                                                 {
                                                                                                     return;
                                                                                                 }
 
                                                                                                 // The resource of the latest message is remembered,
                                                                                                 // so replies can go to that resource.
-                                                                                                contact.Data.Resource = msg.From.Resource;
+                                                                                                contact.data.resource = msg.From.Resource;
                                                                                                 
                                                                                                 tabWindow.ReceiveMessage(contact, msg);
                                                                                             }
@@ -927,17 +927,17 @@ namespace DORDETEC.Main.Clients
         /// <param name="sender">отправитель события</param>
         private void ClientOnLogin(object sender)
         {
-            if (App.Instance().Roster != null)
+            if (App.Instance().roster != null)
             {
-                App.Instance().Roster.Dispatch(() =>
+                App.Instance().roster.Dispatch(() =>
                                                      {
-                                                         var session = sender as SjXmppSession;
+                                                         var session = sender as SJXmppSession;
                                                          if (session != null)
                                                          {
                                                              var window = App.Instance().GetChatWindow(this);
                                                              window?.EnableOnlineControls();
                                                          }
-                                                         App.Instance().Roster.InitRosterState();
+                                                         App.Instance().roster.InitRosterState();
                                                      }, true);
             }
         }
@@ -956,11 +956,11 @@ namespace DORDETEC.Main.Clients
         {
             Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(new Action(() =>
                                            {
-                                               var client = sender as SjXmppSession;
+                                               var client = sender as SJXmppSession;
                                                // Several exception types are not logged or shown.
                                                // The client still goes offline below whenever the
                                                // sender is a session.
-                                               if (client != null && App.Instance() != null && App.Instance().Roster != null && !(ex is NoResponseException) &&
+                                               if (client != null && App.Instance() != null && App.Instance().roster != null && !(ex is NoResponseException) &&
                                                    !(ex is ConnectClientException) && !(ex is InvalidCastException) &&
                                                    !(ex is InvalidTokenException) && !(ex is AuthenticationException) &&
                                                    !(ex is NullReferenceException) && !(ex is ArgumentNullException))
@@ -969,17 +969,17 @@ namespace DORDETEC.Main.Clients
                                                    LogWindow.Log("Exception Type: " + ex.GetType());
                                                    LogWindow.Log("Exception StackTrace): " + ex.StackTrace);
 
-                                                   if (App.configuration.UserProfile.ShowBalloon)
+                                                   if (App.configuration.UserProfile.showBalloon)
                                                    {
-                                                       var baloonClient = App.Instance().Roster.FindClientByProfileName(client.ProfileName);
+                                                       var baloonClient = App.Instance().roster.FindClientByProfileName(client.profileName);
 
                                                        var baloon = new AlertBaloon(baloonClient);
 
-                                                       baloon.SetText(Resources.CommonSocketError + " - " + ex.Message);
-                                                       App.Instance().Roster.trayIcon.
+                                                       baloon.SetText(DORDETEC.Resources.CommonSocketError + " - " + ex.Message);
+                                                       App.Instance().roster.trayIcon.
                                                            ShowCustomBalloon(
                                                                                baloon, PopupAnimation.Slide,
-                                                                               App.configuration.UserProfile.BaloonTime*1000);
+                                                                               App.configuration.UserProfile.baloonTime*1000);
                                                    }
                                                }
 
@@ -992,6 +992,7 @@ namespace DORDETEC.Main.Clients
                                                    // The roster is not saved here, unlike on a normal
                                                    // close.
                                                    GoOffline(false);
+                                                   SetWaitState();
                                                }
                                            }), DispatcherPriority.Normal));
         }
@@ -1015,8 +1016,8 @@ namespace DORDETEC.Main.Clients
                 Application.Current.Dispatcher.Invoke(
                     new Action(() =>
                     {
-                        var client = sender as SjXmppSession;
-                        if (App.Instance() != null && App.Instance().Roster != null && !(ex is ObjectDisposedException) &&
+                        var client = sender as SJXmppSession;
+                        if (App.Instance() != null && App.Instance().roster != null && !(ex is ObjectDisposedException) &&
                             !(ex is AuthenticationException) && !(ex is ConnectTimeoutException) && !(ex is NullReferenceException)
                             && !(ex is ArgumentNullException))
                         {
@@ -1024,23 +1025,24 @@ namespace DORDETEC.Main.Clients
                             LogWindow.Log("Exception Type: " + ex.GetType());
                             LogWindow.Log("StackTrace: " + ex.StackTrace);
 
-                            if (client != null && App.configuration.UserProfile.ShowBalloon)
+                            if (client != null && App.configuration.UserProfile.showBalloon)
                             {
-                                var baloonClient = App.Instance().Roster.FindClientByProfileName(client.ProfileName);
+                                var baloonClient = App.Instance().roster.FindClientByProfileName(client.profileName);
                                 var baloon = new AlertBaloon(baloonClient);
 
-                                baloon.SetText(Resources.CommonSocketError + " - " + ex.Message);
+                                baloon.SetText(DORDETEC.Resources.CommonSocketError + " - " + ex.Message);
 
-                                App.Instance().Roster.trayIcon.
+                                App.Instance().roster.trayIcon.
                                     ShowCustomBalloon(
                                                         baloon, PopupAnimation.Slide,
-                                                        App.configuration.UserProfile.BaloonTime*1000);
+                                                        App.configuration.UserProfile.baloonTime*1000);
                             }
                         }
                         if (client != null)
                         {
                             Thread.Sleep(500);
                             GoOffline(false);
+                            SetWaitState();
                         }
                     }), DispatcherPriority.Normal));
         }
@@ -1057,8 +1059,8 @@ namespace DORDETEC.Main.Clients
         {
             Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(new Action(() =>
                                                                                     {
-                                                                                        var client = sender as SjXmppSession;
-                                                                                        if (client != null && App.Instance() != null && App.Instance().Roster != null)
+                                                                                        var client = sender as SJXmppSession;
+                                                                                        if (client != null && App.Instance() != null && App.Instance().roster != null)
                                                                                         {
                                                                                             string errormsg;
 
@@ -1071,32 +1073,32 @@ namespace DORDETEC.Main.Clients
                                                                                                 error = (Error)e.SelectSingleElement("error");
                                                                                                 if (error != null)
                                                                                                 {
-                                                                                                    errormsg = Resources.CommonStreamError + " " + CreateProfile2.GetRegErrorMsg(error.Code);
+                                                                                                    errormsg = DORDETEC.Resources.CommonStreamError + " " + CreateProfile2.GetRegErrorMsg(error.Code);
                                                                                                 }
                                                                                                 else
                                                                                                 {
-                                                                                                    errormsg = Resources.CommonUnexpectedError + " " +
+                                                                                                    errormsg = DORDETEC.Resources.CommonUnexpectedError + " " +
                                                                                                                    e;
                                                                                                 }
                                                                                             }
                                                                                             else
                                                                                             {
-                                                                                                errormsg = Resources.CommonStreamError + " " + e.LastNode.Value;
+                                                                                                errormsg = DORDETEC.Resources.CommonStreamError + " " + e.LastNode.Value;
                                                                                             }
 
                                                                                             // для случая, когда произошел вход с другого места и сервер закрывает старое соединение
                                                                                             var isReplaced = e.LastNode.Value == ReplacedByNewConnection;
 
-                                                                                            if (!isReplaced && App.configuration.UserProfile.ShowBalloon)
+                                                                                            if (!isReplaced && App.configuration.UserProfile.showBalloon)
                                                                                             {
-                                                                                                var baloonClient = App.Instance().Roster.FindClientByProfileName(client.ProfileName);
+                                                                                                var baloonClient = App.Instance().roster.FindClientByProfileName(client.profileName);
                                                                                                 var baloon = new AlertBaloon(baloonClient);
 
                                                                                                 baloon.SetText(errormsg);
-                                                                                                App.Instance().Roster.trayIcon.
+                                                                                                App.Instance().roster.trayIcon.
                                                                                                    ShowCustomBalloon(
                                                                                                                        baloon, PopupAnimation.Slide,
-                                                                                                                       App.configuration.UserProfile.BaloonTime*1000);
+                                                                                                                       App.configuration.UserProfile.baloonTime*1000);
                                                                                             }
                                                                                         }
 
@@ -1104,6 +1106,7 @@ namespace DORDETEC.Main.Clients
                                                                                         {
                                                                                             Thread.Sleep(500);
                                                                                             GoOffline(false);
+                                                                                            SetWaitState();
                                                                                         }
                                                                                     }), DispatcherPriority.Normal));
         }
@@ -1120,39 +1123,39 @@ namespace DORDETEC.Main.Clients
         {
             Application.Current.Dispatcher.Invoke(new Action(() =>
                                                         {
-                                                            var client = sender as SjXmppSession;
+                                                            var client = sender as SJXmppSession;
 
                                                             // check to see if this is our client
-                                                            if (client != null && Profile.ProfileName == client.ProfileName)
+                                                            if (client != null && profile.profileName == client.profileName)
                                                             {
-                                                                var jabberID = Resources.CommonJabberID;
+                                                                var jabberID = DORDETEC.Resources.CommonJabberID;
 
-                                                                var dlg = new AccountLogin(Profile.ImId, jabberID);
+                                                                var dlg = new AccountLogin(profile.imId, jabberID);
                                                                 var result = dlg.ShowDialog();
 
                                                                 if (result != null && (bool)result)
                                                                 {
                                                                     RTPassword = dlg.PasswordTextBox.Password;
-                                                                    Session.Password = RTPassword;
-                                                                    App.Instance().Roster.SetConnectingRosterState();
+                                                                    session.Password = RTPassword;
+                                                                    App.Instance().roster.SetConnectingRosterState();
 
                                                                     // The session is reopened with the new password
                                                                     // before the config is written. If encrypting the
                                                                     // password fails, the connection attempt still goes
                                                                     // ahead.
-                                                                    Session.Open();
+                                                                    session.Open();
 
                                                                     // save password to accounts.cfg if needed
-                                                                    var p = Profile;
-                                                                    if (!dlg.SavePassword)
+                                                                    var p = profile;
+                                                                    if (!dlg.savePassword)
                                                                     {
-                                                                        p.EncryptedPassword = string.Empty;
+                                                                        p.encryptedPassword = string.Empty;
                                                                     }
                                                                     else
                                                                     {
-                                                                        if (Accounts.EncryptPasswod(dlg.PasswordTextBox.Password, out p.EncryptedPassword) == false)
+                                                                        if (Accounts.EncryptPasswod(dlg.PasswordTextBox.Password, out p.encryptedPassword) == false)
                                                                         {
-                                                                            MBox.Error(Resources.ErrorEncryptAndSaveAccountData + ": " + p.EncryptedPassword);
+                                                                            MBox.Error(DORDETEC.Resources.ErrorEncryptAndSaveAccountData + ": " + p.encryptedPassword);
                                                                             return;
                                                                         }
                                                                     }
@@ -1161,7 +1164,7 @@ namespace DORDETEC.Main.Clients
                                                                     // that only this profile's entry replaces what is
                                                                     // stored.
                                                                     App.configuration.Reload();
-                                                                    App.configuration.ImProfileList[Profile.ProfileName] = p;
+                                                                    App.configuration.ImProfileList[profile.profileName] = p;
                                                                     App.SaveConfig();
                                                                 }
                                                                 else
@@ -1169,13 +1172,14 @@ namespace DORDETEC.Main.Clients
                                                                     // A cancelled login dialog sets the account to
                                                                     // offline. This stops later state checks from
                                                                     // reconnecting.
-                                                                    LastState = MyState.SOffline;
+                                                                    LastState = MyState.S_OFFLINE;
                                                                     GoOffline(false);
                                                                 }
                                                             }
                                                             else
                                                             {
-                                                                MBox.Error(Resources.ErrorInternalCantFindClient);
+                                                                MBox.Error(DORDETEC.Resources.ErrorInternalCantFindClient);
+                                                                App.Current.Shutdown();
                                                             }
                                                         }), DispatcherPriority.Normal);
         }
@@ -1194,13 +1198,14 @@ namespace DORDETEC.Main.Clients
                                                                                         // Marks the roster as loaded for the whole window,
                                                                                         // whichever account finished. ClientOnRosterStart
                                                                                         // clears the same flag.
-                                                                                        App.Instance().Roster.RosterLoaded = true;
+                                                                                        App.Instance().roster.rosterLoaded = true;
 
-                                                                                        var client = sender as SjXmppSession;
-                                                                                        if (client != null && Profile.ProfileName == client.ProfileName)
+                                                                                        var client = sender as SJXmppSession;
+                                                                                        if (client != null && profile.profileName == client.profileName)
                                                                                         {
-                                                                                            App.Instance().Roster.ChangeCurrentPresence(this);
+                                                                                            App.Instance().roster.ChangeCurrentPresence(this);
                                                                                             RefreshRoster();
+                                                                                            App.SaveConfig();
                                                                                         }
                                                                                     }), DispatcherPriority.Normal));
         }
@@ -1216,10 +1221,10 @@ namespace DORDETEC.Main.Clients
         {
             Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(new Action(() =>
                                                                                     {
-                                                                                        var client = sender as SjXmppSession;
+                                                                                        var client = sender as SJXmppSession;
                                                                                         if (App.Instance() != null && client != null)
                                                                                         {
-                                                                                            LogWindow.Log("SOCKET CLOSED: " + client.ProfileName);
+                                                                                            LogWindow.Log("SOCKET CLOSED: " + client.profileName);
 
                                                                                             var instance = App.Instance();
                                                                                             if (instance != null)
@@ -1246,7 +1251,7 @@ namespace DORDETEC.Main.Clients
         /// <param name="sender">объект отправителя</param>
         private void ClientOnRosterStart(object sender)
         {
-            App.Instance().Roster.RosterLoaded = false;
+            App.Instance().roster.rosterLoaded = false;
         }
         #endregion
 
@@ -1262,15 +1267,15 @@ namespace DORDETEC.Main.Clients
             Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(new Action(() =>
                                         {
                                             LogWindow.Log("== presence=" + pres);
-                                            var client = sender as SjXmppSession;
-                                            if (client != null && Profile.ProfileName == client.ProfileName)
+                                            var client = sender as SJXmppSession;
+                                            if (client != null && profile.profileName == client.profileName)
                                             {
                                                 var contact = FindContact(pres.From.Bare);
                                                 switch (pres.Type)
                                                 {
                                                     case PresenceType.subscribe:
-                                                        ChatWindow.PlaySound(App.configuration.UserProfile.SystemSound);
-                                                        var confirmResult = MBox.Confirm(Resources.CommonConfirm, string.Format(Resources.SubscriptionRequestConfirm, pres.From.Bare), Resources.CommonYes, Resources.CommonNo);
+                                                        ChatWindow.PlaySound(App.configuration.UserProfile.systemSound);
+                                                        var confirmResult = MBox.Confirm(DORDETEC.Resources.CommonConfirm, string.Format(DORDETEC.Resources.SubscriptionRequestConfirm, pres.From.Bare), DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo);
 
                                                         // On approval, the sender is added to the roster and
                                                         // subscribed back only if no contact with that bare
@@ -1279,13 +1284,13 @@ namespace DORDETEC.Main.Clients
                                                         {
                                                             var jid = new Jid(pres.From.Bare);
 
-                                                            Session.PresenceManager.ApproveSubscriptionRequest(jid);
+                                                            session.PresenceManager.ApproveSubscriptionRequest(jid);
 
                                                             // Добавляем подтвердившего в "From" в ростер
                                                             if (FindContact(jid.Bare) == null)
                                                             {
-                                                                Session.RosterManager.AddRosterItem(jid);
-                                                                Session.PresenceManager.Subscribe(jid);
+                                                                session.RosterManager.AddRosterItem(jid);
+                                                                session.PresenceManager.Subscribe(jid);
                                                             }
 
                                                             var item = new RosterItem(new Jid(pres.From.Bare));
@@ -1304,9 +1309,12 @@ namespace DORDETEC.Main.Clients
                                                         }
                                                         else
                                                         {
-                                                            Session.PresenceManager.RefuseSubscriptionRequest(new Jid(pres.From.Bare));
+                                                            session.PresenceManager.RefuseSubscriptionRequest(new Jid(pres.From.Bare));
                                                         }
 
+                                                        break;
+                                                    case PresenceType.subscribed:
+                                                        SendPresence(new Presence {To = pres.From.Bare + '/' + pres.From.Resource, Show = GetXmppState(), Type = PresenceType.available});
                                                         break;
                                                     // я превентивно обновляю презенс : )
                                                     case PresenceType.probe:
@@ -1323,19 +1331,19 @@ namespace DORDETEC.Main.Clients
                                                     // unavailable presence clears it.
                                                     default:
                                                         if (contact != null)
-                                                            contact.Data.Resource = pres.From.Resource;
+                                                            contact.data.resource = pres.From.Resource;
                                                         break;
                                                     case PresenceType.unavailable:
                                                         if (contact != null)
-                                                            contact.Data.Resource = string.Empty;
+                                                            contact.data.resource = string.Empty;
                                                         break;
                                                 }
 
                                                 // это вообще не присутствие запросы если отдельно их обрабатывать
                                                 if (contact != null && pres.Type != PresenceType.subscribe)
                                                 {
-                                                    contact.Presence = pres.Type;
-                                                    contact.State = pres.Show;
+                                                    contact.presence = pres.Type;
+                                                    contact.state = (StateTypes)pres.Show;
                                                     contact.InitVisualState();
 
                                                     MainWindow.UpdateUserChatTab(pres.Status, contact);
@@ -1345,7 +1353,8 @@ namespace DORDETEC.Main.Clients
                                             }
                                             else
                                             {
-                                                MBox.Error(Resources.ErrorInternalCantFindClient);
+                                                MBox.Error(DORDETEC.Resources.ErrorInternalCantFindClient);
+                                                App.Current.Shutdown();
                                             }
                                         }), DispatcherPriority.Normal));
         }
@@ -1360,12 +1369,12 @@ namespace DORDETEC.Main.Clients
         /// <param name="item">The item.</param>
         void ClientOnRosterItem(object sender, RosterItem item)
         {
-            App.Instance().Roster.Dispatch(() =>
+            App.Instance().roster.Dispatch(() =>
                                                  {
                                                      LogWindow.Log("Roster Item=" + item);
 
-                                                     var client = sender as SjXmppSession;
-                                                     if (client != null && Profile.ProfileName == client.ProfileName)
+                                                     var client = sender as SJXmppSession;
+                                                     if (client != null && profile.profileName == client.profileName)
                                                      {
                                                          var contact = FindContact(item.Jid.Bare);
                                                          switch (item.Subscription)
@@ -1380,7 +1389,7 @@ namespace DORDETEC.Main.Clients
                                                                  // has finished loading.
                                                                  AddOrUpdateContact(item, true);
 
-                                                                 if (App.Instance().Roster.RosterLoaded && contact != null)
+                                                                 if (App.Instance().roster.rosterLoaded && contact != null)
                                                                  {
                                                                      MainWindow.UpdateUserChatTab(string.Empty, contact);
                                                                      SaveRosterContact(contact);
@@ -1400,7 +1409,8 @@ namespace DORDETEC.Main.Clients
                                                      }
                                                      else
                                                      {
-                                                         MBox.Error(Resources.ErrorInternalCantFindClient);
+                                                         MBox.Error(DORDETEC.Resources.ErrorInternalCantFindClient);
+                                                         App.Current.Shutdown();
                                                      }
                                                  }, true);
         }
@@ -1421,16 +1431,16 @@ namespace DORDETEC.Main.Clients
             var contact = new RosterContact(this, item.Name, item.Jid.Bare, item.Jid.Resource)
             {
                 IsReal = realRosterItem,
-                Data = { Subscr = item.Subscription, ProfileName = Profile.ProfileName }
+                data = { subscr = item.Subscription, profileName = profile.profileName }
             };
             contact.InitVisualState();
-            contact.Group = group;
+            contact.group = group;
 
             // Сохранение контакта в базе данных
             ExecuteWrapperHelper.Execute(contact.Save);
 
             // Добавление в группу контакта
-            if (App.configuration.UserProfile.ShowGroups)
+            if (App.configuration.UserProfile.showGroups)
             {
                 if (group != null)
                 {
@@ -1495,7 +1505,7 @@ namespace DORDETEC.Main.Clients
             {
                 group = new RosterGroup(this, groupName);
 
-                if (App.configuration.UserProfile.ShowGroups)
+                if (App.configuration.UserProfile.showGroups)
                     Items.Add(group);
             }
 
@@ -1527,12 +1537,12 @@ namespace DORDETEC.Main.Clients
             {
                 try
                 {
-                    if (App.configuration.UserProfile.ShowGroups && contact.Group != null)
+                    if (App.configuration.UserProfile.showGroups && contact.group != null)
                     {
-                        contact.Group.Items.Remove(contact);
+                        contact.group.Items.Remove(contact);
                         // A group left empty after the removal is also removed from the list.
-                        if (contact.Group.Items.Count == 0)
-                            Items.Remove(contact.Group);
+                        if (contact.group.Items.Count == 0)
+                            Items.Remove(contact.group);
                     }
                     else
                     {
@@ -1626,11 +1636,13 @@ namespace DORDETEC.Main.Clients
                         var contact = FindContact(newItem.Jid.Bare);
                         // The new entry keeps the old presence, show state and data object. Only
                         // the subscription and the real flag come from the new item.
-                        contact.State = oldContant.State;
-                        contact.Presence = oldContant.Presence;
-                        contact.Data = oldContant.Data;
-                        contact.Data.Subscr = newItem.Subscription;
+                        contact.state = oldContant.state;
+                        contact.presence = oldContant.presence;
+                        contact.data = oldContant.data;
+                        contact.data.subscr = newItem.Subscription;
                         contact.IsReal = realRosterContact;
+                        if (newItem.GetGroups().Count > 0)
+                            contact.data.groupName = newItem.GetGroups().Item(0).Value;
 
                         contact.InitVisualState();
 

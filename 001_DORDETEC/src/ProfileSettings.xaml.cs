@@ -1,0 +1,83 @@
+using System.Windows;
+using DORDETEC.Config;
+using DORDETEC.Main;
+using DORDETEC.Main.Interfaces;
+
+namespace DORDETEC
+{
+    /// <summary>
+    /// Edits the profile of an XMPP client in place; the client is created again with the new
+    /// settings on the next status change.
+    /// </summary>
+    public partial class ProfileSettings : Window
+    {
+        private readonly ISJIMClient client;
+        private SJIMProfile network;
+
+        public ProfileSettings(ISJIMClient client)
+        {
+            InitializeComponent();
+            this.client = client;
+            network = client.profile;
+            AccountName.Text = client.profile.profileName;
+            JabberID.Text = client.profile.imId;
+            ServerTextBox.Text = client.profile.host;
+            PortTextBox.Text = client.profile.port.ToString();
+            ComboSSLTyle.SelectedIndex = client.profile.useSSL ? 1 : client.profile.useStartTLS ? 2 : 0;
+        }
+
+        private void AdvSettings_Click(object sender, RoutedEventArgs e)
+        {
+            NetworkSettings nsWindow = new NetworkSettings(network);
+            if (nsWindow.ShowDialog() == true)
+                network = nsWindow.reflect;
+        }
+
+        private void OkButton_Click(object sender, RoutedEventArgs e)
+        {
+            int port;
+            SJIMProfile profile = client.profile;
+            if (AccountName.Text.Length == 0)
+            {
+                MBox.Error(DORDETEC.Resources.ErrorEmptyAccountName);
+                return;
+            }
+            if (AccountName.Text != profile.profileName && !CreateProfile.ValidateProfileName(AccountName.Text))
+            {
+                MBox.Error(DORDETEC.Resources.ErrorInvalidAccountName);
+                return;
+            }
+            if (CreateProfile2.GetServerFromJID(JabberID.Text).Length == 0)
+            {
+                MBox.Error(DORDETEC.Resources.ErrorInvalidJID);
+                return;
+            }
+            if (ServerTextBox.Text.Length == 0)
+            {
+                MBox.Error(DORDETEC.Resources.ErrorInvalidServerName);
+                return;
+            }
+            if (!int.TryParse(PortTextBox.Text, out port))
+            {
+                MBox.Error(DORDETEC.Resources.ErrorPortValue);
+                return;
+            }
+            profile.profileName = AccountName.Text;
+            profile.imId = JabberID.Text;
+            profile.userName = CreateProfile2.GetUserFromJID(JabberID.Text);
+            profile.host = ServerTextBox.Text;
+            profile.port = port;
+            profile.useSSL = ComboSSLTyle.SelectedIndex == 1;
+            profile.useStartTLS = ComboSSLTyle.SelectedIndex == 2;
+            profile.useProxy = network.useProxy;
+            profile.proxyType = network.proxyType;
+            profile.proxyHost = network.proxyHost;
+            profile.proxyPort = network.proxyPort;
+            profile.useProxyAuth = network.useProxyAuth;
+            profile.proxyUser = network.proxyUser;
+            profile.proxyPass = network.proxyPass;
+            client.IsReset = true;
+            DialogResult = true;
+        }
+    }
+}
