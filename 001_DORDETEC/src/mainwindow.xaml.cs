@@ -2042,7 +2042,7 @@ namespace DORDETEC
             RosterContact contact = GetSelectedActiveContact();
             if (contact != null && contact.IsClientOnline == true)
             {
-                SendFile send = new SendFile(SendFile.Service.ZALNOMEX, contact);
+                SendFile send = new SendFile(SendFile.Service.SAFETY_JABBER, contact);
                 send.Run();
             }
         }
