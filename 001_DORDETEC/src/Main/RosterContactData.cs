@@ -5,12 +5,10 @@
  * false or the enum's zero value) until set.
  */
 using agsXMPP;
-using agsXMPP.Exceptions;
 using agsXMPP.protocol.client;
 using agsXMPP.protocol.iq.disco;
 using agsXMPP.protocol.iq.roster;
 using agsXMPP.protocol.iq.vcard;
-using agsXMPP.protocol.x.muc;
 using agsXMPP.Xml.Dom;
 using DORDETEC.Main;
 

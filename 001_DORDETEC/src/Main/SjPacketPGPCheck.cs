@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 
 using agsXMPP.Xml.Dom;
 using agsXMPP.protocol.client;
-using agsXMPP.Util;
 using agsXMPP;
 using DORDETEC.Main.Helpers;
 

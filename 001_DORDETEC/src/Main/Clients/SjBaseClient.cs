@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using DORDETEC.Config;
 using DORDETEC.Main.Enums;
 using DORDETEC.Main.Interfaces;
-using Hardcodet.Wpf.TaskbarNotification;
 using System.Collections;
 using System.Resources;
 
