@@ -270,7 +270,9 @@ namespace DORDETEC.Main.Clients
 
         public virtual List<string> GetAllGroups()
         {
-            return GetAllContacts().Select(x => x.data.groupName).Where(x => x.Length > 0).Distinct().ToList();
+            // Groups named in the contacts' data come first, so they are listed even when groups
+            // are hidden; groups created in the tree that hold no contact yet follow.
+            return GetAllContacts().Select(x => x.data.groupName).Concat(Items.OfType<RosterGroup>().Select(x => x.realName)).Where(x => x.Length > 0).Distinct().ToList();
         }
 
         public RosterGroup FindGroup(String name)

@@ -218,11 +218,17 @@ namespace DORDETEC.Main
 
         #region void CreateGroup(string groupName)
         /// <summary>
-        /// Создание нового группа в списке контактов
+        /// Создание нового группа в списке контактов. XMPP keeps groups on roster items, so the
+        /// group is only added to the tree; it reaches the server when a contact is moved into it.
         /// </summary>
         /// <param name="groupName">имя новой группы</param>
         public override void CreateGroup(string groupName)
         {
+            RosterGroup group = null;
+            if (!HasGroup(groupName, ref group) && App.configuration.UserProfile.showGroups)
+            {
+                Items.Add(new RosterGroup(this, groupName));
+            }
         }
         #endregion
         
@@ -441,6 +447,7 @@ namespace DORDETEC.Main
         public override void ApproveSubscriptionRequest(string imId)
         {
             var jid = new Jid(imId);
+            session.PresenceManager.ApproveSubscriptionRequest(jid);
         }
         #endregion
 
