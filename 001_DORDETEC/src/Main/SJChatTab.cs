@@ -20,7 +20,6 @@ using DORDETEC.Main.Interfaces;
 using DORDETEC.Main.Enums;
 using DORDETEC.Config;
 using PGP;
-using Oscar;
 namespace DORDETEC.Main
 {
     public class SJChatTab : TabItem
@@ -53,12 +52,12 @@ namespace DORDETEC.Main
 
         private string[] StatusMessageText = new string[]
         {
-            Properties.Resources.StatusOfflineMessage,
-            Properties.Resources.StatusOnlineMessage,
-            Properties.Resources.StatusAwayMessage,
-            Properties.Resources.StatusNAMessage,
-            Properties.Resources.StatusDNDMessage,
-            Properties.Resources.StatusNotSignedMessage
+            DORDETEC.Resources.StatusOfflineMessage,
+            DORDETEC.Resources.StatusOnlineMessage,
+            DORDETEC.Resources.StatusAwayMessage,
+            DORDETEC.Resources.StatusNAMessage,
+            DORDETEC.Resources.StatusDNDMessage,
+            DORDETEC.Resources.StatusNotSignedMessage
         };
 
         private StatusCodes prevContactStatus;
@@ -210,7 +209,7 @@ namespace DORDETEC.Main
         ~SJChatTab()
         {
             // remove PGP check packet
-            if (client.profile.proto == Protocols.JABBER)
+            if (client.profile.proto == Protocols.XMPP)
             {
                 if (client.session.IqGrabber != null)
                 {
@@ -444,9 +443,9 @@ namespace DORDETEC.Main
                 firstMessage = false;
                 if (tabContent != null)
                 {
-                    String notice = Properties.Resources.ChatSessionEncrypted;
+                    String notice = DORDETEC.Resources.ChatSessionEncrypted;
                     if (!tabContent.EncryptionState)
-                        notice = Properties.Resources.ChatSessionNotEncrypted;
+                        notice = DORDETEC.Resources.ChatSessionNotEncrypted;
 
                     HistoryMessage msg = new HistoryMessage(contact.ShowName,
                         notice, HistoryMessage.MessageType.M_NOTE);
@@ -545,7 +544,7 @@ namespace DORDETEC.Main
             }
             catch (Exception e)
             {
-                App.HandleError(String.Format(Properties.Resources.ErrorDecryptingMessage, contact.data.imId) + ": " + e.Message, e);
+                App.HandleError(String.Format(DORDETEC.Resources.ErrorDecryptingMessage, contact.data.imId) + ": " + e.Message, e);
                 return;
             }
 
@@ -698,18 +697,18 @@ namespace DORDETEC.Main
                                             remoteContact.data.pKeyData = pKeyData;
                                             remoteContact.data.pKeyFingerprint = result.Fingerprint;
                                             remoteContact.data.awaitingPgpExchange = false;
-                                            MBox.Show(Properties.Resources.CommonPGPEncryption,
-                                                String.Format(Properties.Resources.PGPNegotiationComplete, iq.From.Bare) + "\n" +
-                                                Properties.Resources.PGPWillBeEncrypted);
+                                            MBox.Show(DORDETEC.Resources.CommonPGPEncryption,
+                                                String.Format(DORDETEC.Resources.PGPNegotiationComplete, iq.From.Bare) + "\n" +
+                                                DORDETEC.Resources.PGPWillBeEncrypted);
 
                                             SendPGPExchange();
                                         }
                                         else if (fingerprint != remoteContact.data.pKeyFingerprint)
                                         {
                                             // key was changed by someone! very bad... 
-                                            bool? accept = MBox.Confirm(Properties.Resources.PGPPublicKey,
-                                                string.Format(Properties.Resources.PGPPublicKeyChanged, remoteContact.data.imId) + "\n" +
-                                                Properties.Resources.PGPKeyExchangeRequest, Properties.Resources.CommonYes, Properties.Resources.CommonNo);
+                                            bool? accept = MBox.Confirm(DORDETEC.Resources.PGPPublicKey,
+                                                string.Format(DORDETEC.Resources.PGPPublicKeyChanged, remoteContact.data.imId) + "\n" +
+                                                DORDETEC.Resources.PGPKeyExchangeRequest, DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo);
 
                                             if (accept == true)
                                             {
@@ -717,9 +716,9 @@ namespace DORDETEC.Main
                                                 remoteContact.data.pKeyData = pKeyData;
                                                 remoteContact.data.pKeyFingerprint = fingerprint;
 
-                                                MBox.Show(Properties.Resources.CommonPGPEncryption,
-                                                    String.Format(Properties.Resources.PGPNegotiationComplete, remoteContact.data.imId) + "\n" +
-                                                    Properties.Resources.PGPWillBeEncrypted);
+                                                MBox.Show(DORDETEC.Resources.CommonPGPEncryption,
+                                                    String.Format(DORDETEC.Resources.PGPNegotiationComplete, remoteContact.data.imId) + "\n" +
+                                                    DORDETEC.Resources.PGPWillBeEncrypted);
                                             }
 
                                         }
@@ -733,7 +732,7 @@ namespace DORDETEC.Main
                                         remoteContact.data.awaitingPgpExchange = false;
                                         remoteContact.data.pKeyData = "";
                                         tabContent.EncryptionState = false;
-                                        MBox.Error(Properties.Resources.PGPNegotiationFail + " " + remoteContact.data.imId);
+                                        MBox.Error(DORDETEC.Resources.PGPNegotiationFail + " " + remoteContact.data.imId);
                                     }
 
                                     client.SaveRosterContact(remoteContact);
@@ -741,19 +740,19 @@ namespace DORDETEC.Main
                                 }
                                 catch (Exception e)
                                 {
-                                    MBox.Error(e, Properties.Resources.PGPNegotiationFail + " '" +
+                                    MBox.Error(e, DORDETEC.Resources.PGPNegotiationFail + " '" +
                                         e.Message + "'");
                                 }
                             }
                             else
                             {
-                                MBox.Error(Properties.Resources.ErrorUnknownIQ + " '" + iq.From.Bare + "'");
+                                MBox.Error(DORDETEC.Resources.ErrorUnknownIQ + " '" + iq.From.Bare + "'");
                             }
                             break;
                         case IqType.error:
                             // remote client is not compatible with this program
-                            MBox.Error(Properties.Resources.PGPNegotiationFail + " '" + iq.From.Bare + "'.\n" +
-                                Properties.Resources.PGPWillBeEncrypted);
+                            MBox.Error(DORDETEC.Resources.PGPNegotiationFail + " '" + iq.From.Bare + "'.\n" +
+                                DORDETEC.Resources.PGPWillBeEncrypted);
                             break;
                         default:
                             break;
@@ -787,9 +786,9 @@ namespace DORDETEC.Main
                                     // we already have key. ask user about fingerprint
                                     if (remoteContact.data.pKeyFingerprint != result.Fingerprint)
                                     {
-                                        bool? res = MBox.Confirm(Properties.Resources.PGPPublicKey,
-                                            string.Format(Properties.Resources.PGPPublicKeyChanged, iq.From.Bare) + "\n" +
-                                            Properties.Resources.PGPKeyExchangeRequest, Properties.Resources.CommonYes, Properties.Resources.CommonNo);
+                                        bool? res = MBox.Confirm(DORDETEC.Resources.PGPPublicKey,
+                                            string.Format(DORDETEC.Resources.PGPPublicKeyChanged, iq.From.Bare) + "\n" +
+                                            DORDETEC.Resources.PGPKeyExchangeRequest, DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo);
 
                                         if (res == true)
                                         {
@@ -812,7 +811,7 @@ namespace DORDETEC.Main
                             }
                             else
                             {
-                                MBox.Error(Properties.Resources.ErrorUnknownIQ + " '" + iq.From.Bare + "'");
+                                MBox.Error(DORDETEC.Resources.ErrorUnknownIQ + " '" + iq.From.Bare + "'");
                             }
                             break;
                     }
@@ -860,9 +859,9 @@ namespace DORDETEC.Main
                     // we already have key. ask user about fingerprint
                     if (contact.data.pKeyFingerprint != fingerprint)
                     {
-                        bool? res = MBox.Confirm(Properties.Resources.PGPPublicKey,
-                            string.Format(Properties.Resources.PGPPublicKeyChanged, contact.data.imId) + "\n" +
-                            Properties.Resources.PGPKeyExchangeRequest, Properties.Resources.CommonYes, Properties.Resources.CommonNo);
+                        bool? res = MBox.Confirm(DORDETEC.Resources.PGPPublicKey,
+                            string.Format(DORDETEC.Resources.PGPPublicKeyChanged, contact.data.imId) + "\n" +
+                            DORDETEC.Resources.PGPKeyExchangeRequest, DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo);
 
                         if (res == true)
                         {
@@ -886,7 +885,7 @@ namespace DORDETEC.Main
             }
             else
             {
-                MBox.Error(Properties.Resources.ErrorUnknownIQ);
+                MBox.Error(DORDETEC.Resources.ErrorUnknownIQ);
             }
         }
 
@@ -925,17 +924,17 @@ namespace DORDETEC.Main
                         contact.data.hasPGP = true;
                         contact.data.pKeyData = keyData;
                         contact.data.pKeyFingerprint = fingerprint;
-                        MBox.Show(Properties.Resources.CommonPGPEncryption,
-                            String.Format(Properties.Resources.PGPNegotiationComplete, contact.data.imId) + "\n" +
-                            Properties.Resources.PGPWillBeEncrypted);
+                        MBox.Show(DORDETEC.Resources.CommonPGPEncryption,
+                            String.Format(DORDETEC.Resources.PGPNegotiationComplete, contact.data.imId) + "\n" +
+                            DORDETEC.Resources.PGPWillBeEncrypted);
                         SendIcqPkey();
                     }
                     else if (fingerprint != contact.data.pKeyFingerprint)
                     {
                         // key was changed by someone! very bad... 
-                        bool? accept = MBox.Confirm(Properties.Resources.PGPPublicKey,
-                            string.Format(Properties.Resources.PGPPublicKeyChanged, contact.data.imId) + "\n" +
-                            Properties.Resources.PGPKeyExchangeRequest, Properties.Resources.CommonYes, Properties.Resources.CommonNo);
+                        bool? accept = MBox.Confirm(DORDETEC.Resources.PGPPublicKey,
+                            string.Format(DORDETEC.Resources.PGPPublicKeyChanged, contact.data.imId) + "\n" +
+                            DORDETEC.Resources.PGPKeyExchangeRequest, DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo);
 
                         if (accept == true)
                         {
@@ -958,7 +957,7 @@ namespace DORDETEC.Main
             }
             catch (Exception e)
             {
-                MBox.Error(e, Properties.Resources.PGPNegotiationFail + " '" +
+                MBox.Error(e, DORDETEC.Resources.PGPNegotiationFail + " '" +
                     e.Message + "'");
             }
         }
@@ -1007,7 +1006,7 @@ namespace DORDETEC.Main
                         }
                         catch (Exception e)
                         {
-                            App.HandleError(Properties.Resources.ErrorEncryptingMessage + ": " + e.Message, e);
+                            App.HandleError(DORDETEC.Resources.ErrorEncryptingMessage + ": " + e.Message, e);
                             return;
                         }
 
@@ -1045,7 +1044,7 @@ namespace DORDETEC.Main
                         contact.data.name, currentMsg, HistoryMessage.MessageType.M_FROM_ME);
                 }
             }
-            else if (contact.client.profile.proto == Protocols.JABBER)
+            else if (contact.client.profile.proto == Protocols.XMPP)
             {
                 if (currentMsg.Length > 0)
                 {
@@ -1072,7 +1071,7 @@ namespace DORDETEC.Main
                         }
                         catch (Exception e)
                         {
-                            App.HandleError(Properties.Resources.ErrorEncryptingMessage + ": " + e.Message, e);
+                            App.HandleError(DORDETEC.Resources.ErrorEncryptingMessage + ": " + e.Message, e);
                             return;
                         }
                     }
