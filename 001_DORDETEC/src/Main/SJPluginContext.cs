@@ -53,7 +53,7 @@ namespace DORDETEC.Main
                 m = new agsXMPP.protocol.client.Message(new agsXMPP.Jid(to.FullJID), new agsXMPP.Jid(context.Contact.FullJID), agsXMPP.protocol.client.MessageType.chat, message);                
             }
 
-            _Client.xmpp.Send(m);
+            _Client.session.Send(m);
         }
     }
 }
