@@ -30,33 +30,31 @@ namespace DORDETEC
             SavePasswordCheckbox.IsEnabled = client == null;
         }
 
+        /// <summary>
+        /// Shows the error of the first account field that is not valid; a new name must be free
+        /// to become a profile folder.
+        /// </summary>
+        internal static bool CheckFields(SJIMProfile profile, string name, string server, string portText, out int port)
+        {
+            port = 0;
+            string error = name.Length == 0 ? DORDETEC.Resources.ErrorEmptyAccountName
+                : name != profile.profileName && !CreateProfile.ValidateProfileName(name) ? DORDETEC.Resources.ErrorInvalidAccountName
+                : server.Length == 0 ? DORDETEC.Resources.ErrorInvalidServerName
+                : !int.TryParse(portText, out port) ? DORDETEC.Resources.ErrorPortValue : null;
+            if (error != null)
+                MBox.Error(error);
+            return error == null;
+        }
+
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             int port;
             long uin;
-            if (AccountName.Text.Length == 0)
-            {
-                MBox.Error(DORDETEC.Resources.ErrorEmptyAccountName);
+            if (!CheckFields(profile, AccountName.Text, ServerTextBox.Text, PortTextBox.Text, out port))
                 return;
-            }
-            if (AccountName.Text != profile.profileName && !CreateProfile.ValidateProfileName(AccountName.Text))
-            {
-                MBox.Error(DORDETEC.Resources.ErrorInvalidAccountName);
-                return;
-            }
             if (!long.TryParse(UinTextBox.Text, out uin))
             {
                 MBox.Error(DORDETEC.Resources.ErrorInvalidUIN);
-                return;
-            }
-            if (ServerTextBox.Text.Length == 0)
-            {
-                MBox.Error(DORDETEC.Resources.ErrorInvalidServerName);
-                return;
-            }
-            if (!int.TryParse(PortTextBox.Text, out port))
-            {
-                MBox.Error(DORDETEC.Resources.ErrorPortValue);
                 return;
             }
             profile.profileName = AccountName.Text;

@@ -37,29 +37,11 @@ namespace DORDETEC
         {
             int port;
             SJIMProfile profile = client.profile;
-            if (AccountName.Text.Length == 0)
-            {
-                MBox.Error(DORDETEC.Resources.ErrorEmptyAccountName);
+            if (!CreateIcqProfile.CheckFields(profile, AccountName.Text, ServerTextBox.Text, PortTextBox.Text, out port))
                 return;
-            }
-            if (AccountName.Text != profile.profileName && !CreateProfile.ValidateProfileName(AccountName.Text))
-            {
-                MBox.Error(DORDETEC.Resources.ErrorInvalidAccountName);
-                return;
-            }
             if (CreateProfile2.GetServerFromJID(JabberID.Text).Length == 0)
             {
                 MBox.Error(DORDETEC.Resources.ErrorInvalidJID);
-                return;
-            }
-            if (ServerTextBox.Text.Length == 0)
-            {
-                MBox.Error(DORDETEC.Resources.ErrorInvalidServerName);
-                return;
-            }
-            if (!int.TryParse(PortTextBox.Text, out port))
-            {
-                MBox.Error(DORDETEC.Resources.ErrorPortValue);
                 return;
             }
             profile.profileName = AccountName.Text;
