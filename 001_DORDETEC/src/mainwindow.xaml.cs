@@ -382,7 +382,7 @@ namespace DORDETEC
                 {
                     Uri okIcon = new Uri("pack://application:,,,/SJ;component/Icons/icon_trayonline.ico", UriKind.RelativeOrAbsolute);
 
-                    if (hasMessage == true)
+                    if (hasMessage == true && App.configuration.UserProfile.blinkTrayIcon)
                     {
                         Uri offIcon = new Uri("pack://application:,,,/SJ;component/Icons/icon_traymsg.ico", UriKind.RelativeOrAbsolute);
                         // The message icon and the online icon alternate in step with the roster
