@@ -532,6 +532,7 @@ namespace DORDETEC.Main
             }
 
             ChatWindow.PlaySound(App.configuration.UserProfile.messageSound, false);
+            text = App.PluginMessage(client.profile.profileName, contact, false, text);
             ShowTextMessage(contact.ShowName, text);
         }
 
@@ -560,6 +561,7 @@ namespace DORDETEC.Main
             ChatWindow.PlaySound(App.configuration.UserProfile.encryptedSound, false);
 
             ShowEncryptionState();
+            text = App.PluginMessage(client.profile.profileName, contact, true, text);
             ShowTextMessage(contact.ShowName, text);
         }
 
