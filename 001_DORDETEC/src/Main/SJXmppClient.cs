@@ -10,7 +10,7 @@ using agsXMPP.protocol.iq.disco;
 using agsXMPP.protocol.iq.roster;
 using agsXMPP.protocol.client;
 using agsXMPP.Xml.Dom;
-using SJ.PGP;
+using PGP;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using DORDETEC.Windows;
 using DORDETEC.Main.Clients;

@@ -21,7 +21,7 @@ using DORDETEC.Config;
 using DORDETEC.Helper;
 using DORDETEC.Main.Enums;
 using DORDETEC.Main.Interfaces;
-using SJ.PGP;
+using PGP;
 using DORDETEC.Windows;
 using Resources = SJ.Resources;
 
