@@ -84,7 +84,7 @@ namespace SJ.Tests
             string oneLine = PGPTools.RemoveLineFeeds(fileKey);
             Assert.DoesNotContain("\n", oneLine);
             string keyData;
-            Assert.True(PGPTools.IsPublicKey(oneLine, out keyData));
+            Assert.True(PGPTools.IsPublicKey("My public key:\n\n" + oneLine, out keyData));
             PgpPublicKey parsed = PGPTools.PublicKeyFromString(keyData);
             Assert.Equal(fingerprint, PGPTools.BytesToHex(parsed.GetFingerprint()));
             Assert.Equal(PGPTools.PublicKeyToString(own), PGPTools.PublicKeyToString(parsed));

@@ -175,17 +175,21 @@ namespace PGP
             return text.Replace("\r", "").Replace("\n", "");
         }
 
-        // Undoes RemoveLineFeeds on a public key block: header line, blank line, base64, checksum line, footer.
+        // The public key block found in the text (as pasted or as sent by "Send my public key"),
+        // with the line feeds RemoveLineFeeds took out put back: header, blank line, base64,
+        // checksum line, footer.
         static string RestoreLineFeeds(string text)
         {
             if (text == null)
                 return "";
-            text = text.Trim();
-            int begin = text.IndexOf(PublicKeyBegin);
-            int end = text.IndexOf(PublicKeyEnd);
-            if (text.IndexOf('\n') >= 0 || begin != 0 || end < 0)
-                return text;
-            string body = text.Substring(PublicKeyBegin.Length, end - PublicKeyBegin.Length).Trim();
+            int begin = text.IndexOf(PublicKeyBegin, StringComparison.Ordinal);
+            int end = text.IndexOf(PublicKeyEnd, StringComparison.Ordinal);
+            if (begin < 0 || end < begin)
+                return text.Trim();
+            string block = text.Substring(begin, end + PublicKeyEnd.Length - begin);
+            if (block.IndexOf('\n') >= 0)
+                return block + "\n";
+            string body = block.Substring(PublicKeyBegin.Length, end - begin - PublicKeyBegin.Length).Trim();
             if (body.Length > 5 && body[body.Length - 5] == '=')
                 body = body.Substring(0, body.Length - 5) + "\n" + body.Substring(body.Length - 5);
             return PublicKeyBegin + "\n\n" + body + "\n" + PublicKeyEnd + "\n";
@@ -238,7 +242,7 @@ namespace PGP
         /// <summary>Takes a whole armored message or its body alone, as RemoveHeaderAndFooter leaves it.</summary>
         public static string Decrypt(string data, string privateKeyFile, string password)
         {
-            if (data.IndexOf(MessageBegin) < 0)
+            if (data.IndexOf(MessageBegin, StringComparison.Ordinal) < 0)
                 data = MessageBegin + "\n\n" + data.Trim() + "\n" + MessageEnd + "\n";
 
             PgpObjectFactory factory = new PgpObjectFactory(PgpUtilities.GetDecoderStream(new MemoryStream(Encoding.ASCII.GetBytes(data))));
