@@ -1995,6 +1995,12 @@ namespace DORDETEC {
             }
         }
         
+        public static string PrecencePriorityRange {
+            get {
+                return ResourceManager.GetString("PrecencePriorityRange", resourceCulture);
+            }
+        }
+        
         public static string ProfileProxyEmpty {
             get {
                 return ResourceManager.GetString("ProfileProxyEmpty", resourceCulture);
@@ -2136,6 +2142,12 @@ namespace DORDETEC {
         public static string TrialWindowTitle {
             get {
                 return ResourceManager.GetString("TrialWindowTitle", resourceCulture);
+            }
+        }
+        
+        public static string UnableToDecryptPGPEncryptedMessage {
+            get {
+                return ResourceManager.GetString("UnableToDecryptPGPEncryptedMessage", resourceCulture);
             }
         }
         
