@@ -43,7 +43,8 @@ namespace WebService
 
         public static int Main(string[] args)
         {
-            if (args.Length < 1)
+            int number;
+            if (args.Length < 1 || !int.TryParse(args[0], out number))
             {
                 Console.Error.WriteLine("Usage: WebService.exe <version number> [data folder]");
                 return 1;

@@ -9,12 +9,7 @@ namespace DORDETEC.Main.Helpers
     /// </summary>
     public class RequestManager
     {
-        public CookieContainer CookieContainer { get; set; }
-
-        public RequestManager()
-        {
-            CookieContainer = new CookieContainer();
-        }
+        public CookieContainer CookieContainer { get; set; } = new CookieContainer();
 
         public HttpWebResponse SendPOSTRequest(string uri, bool allowAutoRedirect)
         {
