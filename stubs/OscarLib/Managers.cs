@@ -65,7 +65,7 @@ namespace csammisrun.OscarLib
             return b;
         }
 
-        /// <summary>Stores a new group (or gives the one of that name); GroupItemReceived follows when the server confirms it.</summary>
+        /// <summary>Stores a new group, or gives the one of that name.</summary>
         public SSIGroup AddGroup(string name)
         {
             var g = GetGroupByName(name);
@@ -73,7 +73,6 @@ namespace csammisrun.OscarLib
             {
                 return g;
             }
-            var reqId = parent.NextRequestId();
             lock (parent.Buddies)
             {
                 g = new SSIGroup { Name = name, ID = 1 };
@@ -82,9 +81,8 @@ namespace csammisrun.OscarLib
                     g.ID++;
                 }
                 parent.Groups.Add(g);
-                parent.PendingGroups[reqId] = g;
             }
-            Send(0x08, GroupItem(g.ID), reqId);
+            Send(0x08, GroupItem(g.ID));
             Send(0x09, GroupItem(0));
             return g;
         }
@@ -140,9 +138,9 @@ namespace csammisrun.OscarLib
             Send(0x09, GroupItem(groupId));
         }
 
-        private void Send(int subtype, SsiItem item, uint reqId = 0)
+        private void Send(int subtype, SsiItem item)
         {
-            var w = Writer.Snac(0x13, subtype, reqId == 0 ? parent.NextRequestId() : reqId);
+            var w = Writer.Snac(0x13, subtype, parent.NextRequestId());
             item.Write(w);
             parent.SendSnac(w);
         }
@@ -283,20 +281,10 @@ namespace csammisrun.OscarLib
             {
                 return;
             }
-            var frags = new Reader(data);
-            while (frags.More)
+            var text = Flap.MessageText(data);
+            if (text != null)
             {
-                var id = frags.U16();
-                var body = new Reader(frags.Bytes(frags.U16()));
-                if (id == 0x0101)
-                {
-                    var charset = body.U16();
-                    body.U16();
-                    var bytes = body.Rest();
-                    var text = charset == 2 ? Encoding.BigEndianUnicode.GetString(bytes)
-                        : charset == 3 ? Encoding.GetEncoding("ISO-8859-1").GetString(bytes) : Encoding.UTF8.GetString(bytes);
-                    MessageReceived?.Invoke(this, new MessageReceivedEventArgs { Message = new IM { ScreenName = sender, Message = text } });
-                }
+                MessageReceived?.Invoke(this, new MessageReceivedEventArgs { Message = new IM { ScreenName = sender, Message = text } });
             }
         }
 

@@ -20,12 +20,9 @@ namespace csammisrun.OscarLib
         private NetworkStream stream;
         private ushort flapSeq;
         private int requestId;
-        private volatile bool loggingOff;
         // the server-stored contact list; SSIManager instances made for this session share it (lock on Buddies)
         internal readonly List<SSIGroup> Groups = new List<SSIGroup>();
         internal readonly List<SSIBuddy> Buddies = new List<SSIBuddy>();
-        // group additions waiting for the server's acknowledgement, by request ID
-        internal readonly Dictionary<uint, SSIGroup> PendingGroups = new Dictionary<uint, SSIGroup>();
 
         public Session(string screenname, string password)
         {
@@ -69,15 +66,17 @@ namespace csammisrun.OscarLib
         /// <summary>Connects on a background thread; LoginCompleted or LoginFailed tells the outcome.</summary>
         public void Logon(string host, int port, bool useSsl)
         {
-            loggingOff = false;
             new Thread(() => Run(host, port)) { IsBackground = true }.Start();
         }
 
         public void Logoff()
         {
-            loggingOff = true;
-            SendFlap(Flap.Close, new byte[0]);
-            Disconnect();
+            // under the send lock, so the reading thread sees the connection gone before the server's close
+            lock (sendLock)
+            {
+                SendFlap(Flap.Close, new byte[0]);
+                Disconnect();
+            }
         }
 
         /// <summary>Asks the server for the presence of everyone on the contact list.</summary>
@@ -149,13 +148,13 @@ namespace csammisrun.OscarLib
             {
                 Buddies.Clear();
                 Groups.Clear();
-                PendingGroups.Clear();
             }
         }
 
         private void Run(string host, int port)
         {
             Dictionary<int, byte[]> reply;
+            TcpClient client = null;
             int channel;
             try
             {
@@ -180,14 +179,16 @@ namespace csammisrun.OscarLib
             }
             if (reply.ContainsKey(8) || !reply.ContainsKey(5))
             {
-                LoginFailed?.Invoke(this, LoginErrorCode.InvalidUsernameOrPassword);
+                // server code 0x01: no such screen name; otherwise the password does not match
+                var unknown = reply.ContainsKey(8) && new Reader(reply[8]).U16() == 0x01;
+                LoginFailed?.Invoke(this, unknown ? LoginErrorCode.InvalidScreenname : LoginErrorCode.InvalidUsernameOrPassword);
                 return;
             }
             try
             {
                 Raise(StatusUpdate, "Connecting to the BOS server");
                 var bos = Encoding.ASCII.GetString(reply[5]).Split(':');
-                var client = new TcpClient(bos[0], int.Parse(bos[1]));
+                client = new TcpClient(bos[0], int.Parse(bos[1]));
                 lock (sendLock)
                 {
                     connection = client;
@@ -220,18 +221,22 @@ namespace csammisrun.OscarLib
             catch (ObjectDisposedException)
             {
             }
+            lock (sendLock)
+            {
+                if (connection != client)
+                {
+                    return; // logged off, or a new logon took over
+                }
+            }
             var wasLoggedIn = LoggedIn;
             Disconnect();
-            if (!loggingOff)
+            if (wasLoggedIn)
             {
-                if (wasLoggedIn)
-                {
-                    ErrorMessage?.Invoke(this, ServerErrorCode.LostBOSConnection);
-                }
-                else
-                {
-                    LoginFailed?.Invoke(this, LoginErrorCode.CantReachBOSServer);
-                }
+                ErrorMessage?.Invoke(this, ServerErrorCode.LostBOSConnection);
+            }
+            else
+            {
+                LoginFailed?.Invoke(this, LoginErrorCode.CantReachBOSServer);
             }
         }
 
@@ -245,7 +250,7 @@ namespace csammisrun.OscarLib
             var family = r.U16();
             var subtype = r.U16();
             r.U16();
-            var reqId = r.U32();
+            r.U32();
             switch ((family << 16) | subtype)
             {
                 case 0x00010003: // server ready: fetch the contact list
@@ -278,21 +283,9 @@ namespace csammisrun.OscarLib
                     break;
                 case 0x0013000E:
                     var code = r.U16();
-                    SSIGroup added;
-                    lock (Buddies)
-                    {
-                        if (PendingGroups.TryGetValue(reqId, out added))
-                        {
-                            PendingGroups.Remove(reqId);
-                        }
-                    }
                     if (code != 0)
                     {
                         WarningMessage?.Invoke(this, (ServerErrorCode)code);
-                    }
-                    else if (added != null)
-                    {
-                        GroupItemReceived?.Invoke(this, added);
                     }
                     break;
                 case 0x00130015:

@@ -41,8 +41,8 @@ namespace csammisrun.OscarLib
 
     public enum LoginErrorCode
     {
+        InvalidScreenname,
         InvalidUsernameOrPassword,
-        InvalidScreenname = InvalidUsernameOrPassword,
         CantReachAuthServer,
         CantReachBOSServer
     }

@@ -103,6 +103,26 @@ namespace csammisrun.OscarLib
             return b;
         }
 
+        /// <summary>The text of a channel-1 message block (ICBM TLV 2): fragment 0x0101 with its character set.</summary>
+        public static string MessageText(byte[] data)
+        {
+            var frags = new Reader(data);
+            while (frags.More)
+            {
+                var id = frags.U16();
+                var body = new Reader(frags.Bytes(frags.U16()));
+                if (id == 0x0101)
+                {
+                    var charset = body.U16();
+                    body.U16();
+                    var bytes = body.Rest();
+                    return charset == 2 ? Encoding.BigEndianUnicode.GetString(bytes)
+                        : charset == 3 ? Encoding.GetEncoding("ISO-8859-1").GetString(bytes) : Encoding.UTF8.GetString(bytes);
+                }
+            }
+            return null;
+        }
+
         /// <summary>ICQ password roasting (XOR with the published table); applying it twice gives the password back.</summary>
         public static byte[] Roast(byte[] pw)
         {
