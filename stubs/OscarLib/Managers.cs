@@ -159,11 +159,11 @@ namespace csammisrun.OscarLib
                 {
                     parent.Buddies.Where(b => b.ServerGroupID == groupId).ToList().ForEach(b => members.U16(b.ItemID));
                 }
+                var group = parent.Groups.FirstOrDefault(g => g.ID == groupId);
+                var item = new SsiItem { Name = group == null ? "" : group.Name, Gid = groupId, Type = 1 };
+                item.Tlvs[SsiItem.Members] = members.ToArray();
+                return item;
             }
-            var group = parent.Groups.FirstOrDefault(g => g.ID == groupId);
-            var item = new SsiItem { Name = group == null ? "" : group.Name, Gid = groupId, Type = 1 };
-            item.Tlvs[SsiItem.Members] = members.ToArray();
-            return item;
         }
 
         internal static IEnumerable<ushort> Members(SsiItem group)

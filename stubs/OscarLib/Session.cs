@@ -63,7 +63,10 @@ namespace csammisrun.OscarLib
             get { uint uin; uint.TryParse(ScreenName, out uin); return uin; }
         }
 
-        /// <summary>Connects on a background thread; LoginCompleted or LoginFailed tells the outcome.</summary>
+        /// <summary>
+        /// Connects on a background thread; LoginCompleted or LoginFailed tells the outcome. The connection
+        /// is plain TCP (the program always passes useSsl false).
+        /// </summary>
         public void Logon(string host, int port, bool useSsl)
         {
             new Thread(() => Run(host, port)) { IsBackground = true }.Start();
@@ -158,7 +161,7 @@ namespace csammisrun.OscarLib
             int channel;
             try
             {
-                Raise(StatusUpdate, "Connecting to the authorization server");
+                StatusUpdate?.Invoke(this, "Connecting to the authorization server");
                 using (var auth = new TcpClient(host, port))
                 {
                     var s = auth.GetStream();
@@ -186,7 +189,7 @@ namespace csammisrun.OscarLib
             }
             try
             {
-                Raise(StatusUpdate, "Connecting to the BOS server");
+                StatusUpdate?.Invoke(this, "Connecting to the BOS server");
                 var bos = Encoding.ASCII.GetString(reply[5]).Split(':');
                 client = new TcpClient(bos[0], int.Parse(bos[1]));
                 lock (sendLock)
@@ -240,11 +243,6 @@ namespace csammisrun.OscarLib
             }
         }
 
-        private void Raise(InformationMessageHandler handler, string message)
-        {
-            handler?.Invoke(this, message);
-        }
-
         private void HandleSnac(Reader r)
         {
             var family = r.U16();
@@ -254,7 +252,7 @@ namespace csammisrun.OscarLib
             switch ((family << 16) | subtype)
             {
                 case 0x00010003: // server ready: fetch the contact list
-                    Raise(StatusUpdate, "Requesting the contact list");
+                    StatusUpdate?.Invoke(this, "Requesting the contact list");
                     SendSnac(Writer.Snac(0x13, 0x04, NextRequestId()));
                     break;
                 case 0x00130006:
@@ -374,7 +372,7 @@ namespace csammisrun.OscarLib
             Statuses.SendStatus();
             SendSnac(Writer.Snac(0x01, 0x02));
             LoggedIn = true;
-            Raise(StatusUpdate, "Logged in");
+            StatusUpdate?.Invoke(this, "Logged in");
             LoginCompleted?.Invoke(this);
         }
 
