@@ -20,12 +20,9 @@ namespace csammisrun.OscarLib
         private NetworkStream stream;
         private ushort flapSeq;
         private int requestId;
-        private volatile bool loggingOff;
         // the server-stored contact list; SSIManager instances made for this session share it (lock on Buddies)
         internal readonly List<SSIGroup> Groups = new List<SSIGroup>();
         internal readonly List<SSIBuddy> Buddies = new List<SSIBuddy>();
-        // group additions waiting for the server's acknowledgement, by request ID
-        internal readonly Dictionary<uint, SSIGroup> PendingGroups = new Dictionary<uint, SSIGroup>();
 
         public Session(string screenname, string password)
         {
@@ -66,18 +63,23 @@ namespace csammisrun.OscarLib
             get { uint uin; uint.TryParse(ScreenName, out uin); return uin; }
         }
 
-        /// <summary>Connects on a background thread; LoginCompleted or LoginFailed tells the outcome.</summary>
+        /// <summary>
+        /// Connects on a background thread; LoginCompleted or LoginFailed tells the outcome. The connection
+        /// is plain TCP (the program always passes useSsl false).
+        /// </summary>
         public void Logon(string host, int port, bool useSsl)
         {
-            loggingOff = false;
             new Thread(() => Run(host, port)) { IsBackground = true }.Start();
         }
 
         public void Logoff()
         {
-            loggingOff = true;
-            SendFlap(Flap.Close, new byte[0]);
-            Disconnect();
+            // under the send lock, so the reading thread sees the connection gone before the server's close
+            lock (sendLock)
+            {
+                SendFlap(Flap.Close, new byte[0]);
+                Disconnect();
+            }
         }
 
         /// <summary>Asks the server for the presence of everyone on the contact list.</summary>
@@ -149,17 +151,17 @@ namespace csammisrun.OscarLib
             {
                 Buddies.Clear();
                 Groups.Clear();
-                PendingGroups.Clear();
             }
         }
 
         private void Run(string host, int port)
         {
             Dictionary<int, byte[]> reply;
+            TcpClient client = null;
             int channel;
             try
             {
-                Raise(StatusUpdate, "Connecting to the authorization server");
+                StatusUpdate?.Invoke(this, "Connecting to the authorization server");
                 using (var auth = new TcpClient(host, port))
                 {
                     var s = auth.GetStream();
@@ -180,14 +182,16 @@ namespace csammisrun.OscarLib
             }
             if (reply.ContainsKey(8) || !reply.ContainsKey(5))
             {
-                LoginFailed?.Invoke(this, LoginErrorCode.InvalidUsernameOrPassword);
+                // server code 0x01: no such screen name; otherwise the password does not match
+                var unknown = reply.ContainsKey(8) && new Reader(reply[8]).U16() == 0x01;
+                LoginFailed?.Invoke(this, unknown ? LoginErrorCode.InvalidScreenname : LoginErrorCode.InvalidUsernameOrPassword);
                 return;
             }
             try
             {
-                Raise(StatusUpdate, "Connecting to the BOS server");
+                StatusUpdate?.Invoke(this, "Connecting to the BOS server");
                 var bos = Encoding.ASCII.GetString(reply[5]).Split(':');
-                var client = new TcpClient(bos[0], int.Parse(bos[1]));
+                client = new TcpClient(bos[0], int.Parse(bos[1]));
                 lock (sendLock)
                 {
                     connection = client;
@@ -220,24 +224,23 @@ namespace csammisrun.OscarLib
             catch (ObjectDisposedException)
             {
             }
-            var wasLoggedIn = LoggedIn;
-            Disconnect();
-            if (!loggingOff)
+            lock (sendLock)
             {
-                if (wasLoggedIn)
+                if (connection != client)
                 {
-                    ErrorMessage?.Invoke(this, ServerErrorCode.LostBOSConnection);
-                }
-                else
-                {
-                    LoginFailed?.Invoke(this, LoginErrorCode.CantReachBOSServer);
+                    return; // logged off, or a new logon took over
                 }
             }
-        }
-
-        private void Raise(InformationMessageHandler handler, string message)
-        {
-            handler?.Invoke(this, message);
+            var wasLoggedIn = LoggedIn;
+            Disconnect();
+            if (wasLoggedIn)
+            {
+                ErrorMessage?.Invoke(this, ServerErrorCode.LostBOSConnection);
+            }
+            else
+            {
+                LoginFailed?.Invoke(this, LoginErrorCode.CantReachBOSServer);
+            }
         }
 
         private void HandleSnac(Reader r)
@@ -245,11 +248,11 @@ namespace csammisrun.OscarLib
             var family = r.U16();
             var subtype = r.U16();
             r.U16();
-            var reqId = r.U32();
+            r.U32();
             switch ((family << 16) | subtype)
             {
                 case 0x00010003: // server ready: fetch the contact list
-                    Raise(StatusUpdate, "Requesting the contact list");
+                    StatusUpdate?.Invoke(this, "Requesting the contact list");
                     SendSnac(Writer.Snac(0x13, 0x04, NextRequestId()));
                     break;
                 case 0x00130006:
@@ -278,21 +281,9 @@ namespace csammisrun.OscarLib
                     break;
                 case 0x0013000E:
                     var code = r.U16();
-                    SSIGroup added;
-                    lock (Buddies)
-                    {
-                        if (PendingGroups.TryGetValue(reqId, out added))
-                        {
-                            PendingGroups.Remove(reqId);
-                        }
-                    }
                     if (code != 0)
                     {
                         WarningMessage?.Invoke(this, (ServerErrorCode)code);
-                    }
-                    else if (added != null)
-                    {
-                        GroupItemReceived?.Invoke(this, added);
                     }
                     break;
                 case 0x00130015:
@@ -381,7 +372,7 @@ namespace csammisrun.OscarLib
             Statuses.SendStatus();
             SendSnac(Writer.Snac(0x01, 0x02));
             LoggedIn = true;
-            Raise(StatusUpdate, "Logged in");
+            StatusUpdate?.Invoke(this, "Logged in");
             LoginCompleted?.Invoke(this);
         }
 
