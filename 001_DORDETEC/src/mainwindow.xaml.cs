@@ -1537,7 +1537,7 @@ namespace DORDETEC
             MBox.Error(DORDETEC.Resources.ErrorExceptionSent);
         }
 
-        public void ShowLicensePostError()
+        public static void ShowLicensePostError()
         {
             MBox.Error(DORDETEC.Resources.ErrorPGPLicensePost);
         }
