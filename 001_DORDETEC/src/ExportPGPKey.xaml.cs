@@ -43,7 +43,7 @@ namespace DORDETEC
            SaveFileDialog SaveDialog = new SaveFileDialog 
             { 
                 DefaultExt = ".asc",
-                Filter = Properties.Resources.CommonArmoredKeys + " (.asc)|*.asc" 
+                Filter = DORDETEC.Resources.CommonArmoredKeys + " (.asc)|*.asc" 
             };
             return SaveDialog;
         }
@@ -57,7 +57,7 @@ namespace DORDETEC
             {
                 if (File.Exists(saveDlg.FileName))
                 {
-                    if (Main.MBox.Confirm(Properties.Resources.CommonConfirm, string.Format(Properties.Resources.CommonConfirmFileOverwrite, saveDlg.FileName), Properties.Resources.CommonYes, Properties.Resources.CommonNo) == false)
+                    if (Main.MBox.Confirm(DORDETEC.Resources.CommonConfirm, string.Format(DORDETEC.Resources.CommonConfirmFileOverwrite, saveDlg.FileName), DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo) == false)
                     {
                         // Declining the overwrite reopens the save dialog instead of abandoning
                         // the export.
@@ -78,7 +78,7 @@ namespace DORDETEC
                 {
                     // A write error is reported and the loop still exits, so the user is not
                     // prompted again.
-                    App.HandleError(Properties.Resources.ErrorWritingFile + " - " + err.Message, err);
+                    App.HandleError(DORDETEC.Resources.ErrorWritingFile + " - " + err.Message, err);
                 }
                 break;
             }

@@ -50,7 +50,7 @@ namespace DORDETEC
                 DialogResult = true;
             }
             else
-                DORDETEC.Main.MBox.Error(Properties.Resources.ErrorPGPInvalidPublicKey);
+                DORDETEC.Main.MBox.Error(DORDETEC.Resources.ErrorPGPInvalidPublicKey);
         }
         
         private void CancelButton_Click(object sender, RoutedEventArgs e)

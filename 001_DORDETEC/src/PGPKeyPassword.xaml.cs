@@ -25,7 +25,7 @@ namespace DORDETEC
             {
                 if (value == true)
                 {
-                    bool? mBoxResult = MBox.Confirm(Resources.CommonConfirm, Resources.PGPSavePasswordWarning, Resources.CommonYes, Resources.CommonNo);
+                    bool? mBoxResult = MBox.Confirm(DORDETEC.Resources.CommonConfirm, DORDETEC.Resources.PGPSavePasswordWarning, DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo);
                     if (mBoxResult == true)
                         xSavePassword = true; 
                 }

@@ -27,7 +27,7 @@ namespace DORDETEC
 
     public partial class SendFile : Window, IComponentConnector
     {
-        private ConfirmWindow confirmWin = null;
+        private BRAVOVEL.Windows.ConfirmWindow confirmWin = null;
 
         FileStream fsOut;
         ZipOutputStream zipStream;
@@ -72,7 +72,7 @@ namespace DORDETEC
             // "no" rather than stacking another dialog.
             if (this.confirmWin == null)
             {
-                this.confirmWin = new ConfirmWindow();
+                this.confirmWin = new BRAVOVEL.Windows.ConfirmWindow();
                 this.confirmWin.Title = DORDETEC.Resources.CommonConfirm;
                 this.confirmWin.MessageText = DORDETEC.Resources.CommonConfirmStopUpload;
                 this.confirmWin.OKButtonText = DORDETEC.Resources.CommonYes;

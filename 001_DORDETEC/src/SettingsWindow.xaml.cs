@@ -11,11 +11,9 @@ using agsXMPP.Xml;
 using agsXMPP.protocol;
 using agsXMPP.protocol.client;
 using Microsoft.Win32;
-using History;
 using System.Windows.Threading;
 using agsXMPP.protocol.iq.vcard;
 using agsXMPP.protocol.iq.roster;
-using agsXMPP.protocol.iq.agent;
 using DORDETEC.Main;
 using DORDETEC.Config;
 using PGP;
@@ -53,7 +51,7 @@ namespace DORDETEC
             set
             {
                 reflect.appLanguage = langs[value];
-                MBox.Show(Resources.CommonMessage, Resources.CommonMustRestartApp);
+                MBox.Show(DORDETEC.Resources.CommonMessage, DORDETEC.Resources.CommonMustRestartApp);
             }
         }
 
@@ -167,7 +165,7 @@ namespace DORDETEC
         {
 			Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog();
             dlg.DefaultExt = ".wav";
-            dlg.Filter =  Resources.CommonSoundFiles + " (.wav)|*.wav";
+            dlg.Filter =  DORDETEC.Resources.CommonSoundFiles + " (.wav)|*.wav";
 			Nullable<bool> result = dlg.ShowDialog();
             if ( result == true)
             {
@@ -263,7 +261,7 @@ namespace DORDETEC
                     {
                         return true;
                     }
-                    MBox.Error(Resources.ErrorInvalidPGPPassword);
+                    MBox.Error(DORDETEC.Resources.ErrorInvalidPGPPassword);
                     dlg = new PGPKeyPassword();
                     dlg.SavePasswordCheckbox.IsEnabled = false;
                 }
@@ -284,7 +282,7 @@ namespace DORDETEC
         }
         void ErrorChangePassword()
         {
-            MBox.Error(Resources.ErrorChangePGPPassPhrase);
+            MBox.Error(DORDETEC.Resources.ErrorChangePGPPassPhrase);
         }
         void FinishChangePassword()
         {
@@ -307,7 +305,7 @@ namespace DORDETEC
             }
             catch ( Exception ex )
             {
-                App.HandleError( Resources.ErrorChangePGPPassPhrase + " - " + ex.Message, ex );
+                App.HandleError( DORDETEC.Resources.ErrorChangePGPPassPhrase + " - " + ex.Message, ex );
             }
         }
         ChangePGPKeyPassword changePassWin;
@@ -322,7 +320,7 @@ namespace DORDETEC
                 }
                 catch ( Exception ex )
                 {
-                    App.HandleError( Resources.ErrorChangePGPPassPhrase + " - " + ex.Message, ex);
+                    App.HandleError( DORDETEC.Resources.ErrorChangePGPPassPhrase + " - " + ex.Message, ex);
                 }
             }
         }
@@ -344,7 +342,7 @@ namespace DORDETEC
             if ( item != null )
             {
                 VcardIq getVcard = new agsXMPP.protocol.iq.vcard.VcardIq(IqType.get, new Jid(item.contact.data.imId));
-                WaitWindow.Wait(Resources.CommonFetchingvCardWait);
+                WaitWindow.Wait(DORDETEC.Resources.CommonFetchingvCardWait);
                 item.contact.client.session.IqGrabber.SendIq(getVcard, VcardShowResult, null);
             }
         }
@@ -368,7 +366,7 @@ namespace DORDETEC
                     }
                     else
                     {
-                        MBox.Error(Resources.ErrorNovCardFoundFor + " '" + iq.From + "'");
+                        MBox.Error(DORDETEC.Resources.ErrorNovCardFoundFor + " '" + iq.From + "'");
                     }
                 }
             });

@@ -54,7 +54,7 @@ namespace DORDETEC.Windows
             // The buy page gets the hex fingerprint of the user's own public key, which links the
             // purchase to this key pair.
             string fingerprint = PGP.PGPTools.BytesToHex(PGP.PGPTools.ReadPublicKey(Config.SJConfig.GetPublicKeyFileName()).GetFingerprint());
-            DORDETEC.Main.WebRequestTools.ShowBuyNow(appLanguage, fingerprint);
+            DORDETEC.Main.Helpers.WebRequestTools.ShowBuyNow(appLanguage, fingerprint);
             // The about box is Topmost, so this is cleared first or it would cover the License
             // dialog. It is restored if the license dialog is cancelled.
             this.Topmost = false;

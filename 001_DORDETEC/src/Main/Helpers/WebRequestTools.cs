@@ -149,7 +149,7 @@ namespace DORDETEC.Main.Helpers
             {
                 var errorMessage = new NameValueCollection
                 {
-                    {"build", SjGlobals.Build},
+                    {"build", SJGlobals.Build},
                     {"callstack", ex.StackTrace},
                     {
                         "comments", string.Format("Background message: Source=[{0}]", 
