@@ -3,7 +3,7 @@
 // plain TCP (with STARTTLS or direct TLS), TCP through a SOCKS5 (RFC 1928/1929) or HTTP CONNECT
 // proxy, BOSH (XEP-0124/0206) and HTTP polling (XEP-0025).
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Security;
@@ -171,23 +171,47 @@ namespace agsXMPP.Net
         }
     }
 
-    // Incoming bytes handed from the HTTP requests to the connection's XML reader.
+    // Incoming bytes handed from the HTTP requests to the connection's XML reader. A restarted
+    // stream's header goes in front of what the server already sent for that stream.
     internal class Pipe : Stream
     {
-        private readonly BlockingCollection<byte[]> chunks = new BlockingCollection<byte[]>();
+        private readonly LinkedList<byte[]> chunks = new LinkedList<byte[]>();
+        private bool ended;
         private byte[] current = new byte[0];
         private int pos;
 
-        public void Put(string text) { chunks.Add(Encoding.UTF8.GetBytes(text)); }
+        public void Put(string text, bool first = false)
+        {
+            lock (chunks)
+            {
+                var b = Encoding.UTF8.GetBytes(text);
+                if (first) chunks.AddFirst(b);
+                else chunks.AddLast(b);
+                Monitor.PulseAll(chunks);
+            }
+        }
 
-        public void End() { chunks.CompleteAdding(); }
+        public void End()
+        {
+            lock (chunks)
+            {
+                ended = true;
+                Monitor.PulseAll(chunks);
+            }
+        }
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            while (pos == current.Length)
+            lock (chunks)
             {
-                if (!chunks.TryTake(out current, Timeout.Infinite)) return 0;
-                pos = 0;
+                while (pos == current.Length)
+                {
+                    while (chunks.Count == 0 && !ended) Monitor.Wait(chunks);
+                    if (chunks.Count == 0) return 0;
+                    current = chunks.First.Value;
+                    chunks.RemoveFirst();
+                    pos = 0;
+                }
             }
             var n = Math.Min(count, current.Length - pos);
             Array.Copy(current, pos, buffer, offset, n);
@@ -272,7 +296,7 @@ namespace agsXMPP.Net
             if (xml.StartsWith("<?xml") || xml.StartsWith("<stream:stream"))
             {
                 // the connection's stream header opens or restarts the BOSH session
-                pipe.Put(StreamHeader);
+                pipe.Put(StreamHeader, true);
                 if (sid == null)
                 {
                     rid = new Random().Next(1, int.MaxValue);

@@ -242,11 +242,14 @@ namespace agsXMPP
                     port = srvPort;
                 }
                 socket.Connect(host, port, Server);
+                if (closing) return;
                 opened = true;
                 state = XmppConnectionState.Connected;
-                if (UseSSL) socket.StartTls(Server);
+                // TLS is for TCP; the HTTP transports leave it to the HTTP layer
+                var tcp = !(socket is HttpClientSocket);
+                if (UseSSL && tcp) socket.StartTls(Server);
                 var features = OpenStream();
-                if (UseStartTLS && !UseSSL && features.HasTag("starttls"))
+                if (UseStartTLS && !UseSSL && tcp && features.HasTag("starttls"))
                 {
                     state = XmppConnectionState.Securing;
                     Send("<starttls xmlns='urn:ietf:params:xml:ns:xmpp-tls'/>");
