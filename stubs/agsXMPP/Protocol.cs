@@ -125,7 +125,7 @@ namespace agsXMPP.protocol.client
             { "internal-server-error", 500 }, { "feature-not-implemented", 501 }, { "service-unavailable", 503 },
         };
 
-        public Error()
+        internal Error()
         {
             TagName = "error";
             Namespace = "jabber:client";
@@ -194,9 +194,9 @@ namespace agsXMPP.protocol.client
 
     public class Message : Stanza
     {
-        public const string ChatstatesNs = "http://jabber.org/protocol/chatstates";
+        internal const string ChatstatesNs = "http://jabber.org/protocol/chatstates";
 
-        public Message() : base("message") { }
+        internal Message() : base("message") { }
 
         public Message(Jid to, Jid from) : this()
         {
@@ -389,9 +389,9 @@ namespace agsXMPP.protocol.iq.disco
 
     public class DiscoInfo : Element
     {
-        public const string NS = "http://jabber.org/protocol/disco#info";
+        internal const string NS = "http://jabber.org/protocol/disco#info";
 
-        public DiscoInfo() : base("query", null, NS) { }
+        internal DiscoInfo() : base("query", null, NS) { }
 
         public void AddIdentity(DiscoIdentity id) { AddChild(id); }
 
@@ -427,7 +427,7 @@ namespace agsXMPP.protocol.iq.register
 {
     public class Register : Element
     {
-        public Register() : base("query", null, "jabber:iq:register") { }
+        internal Register() : base("query", null, "jabber:iq:register") { }
 
         public string Username
         {

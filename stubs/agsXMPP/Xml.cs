@@ -32,7 +32,7 @@ namespace agsXMPP.Xml.Dom
 
         public Element() { }
 
-        public Element(string tagName) { TagName = tagName; }
+        internal Element(string tagName) { TagName = tagName; }
 
         public Element(string tagName, string tagText, string ns)
         {
