@@ -35,9 +35,17 @@ namespace agsXMPP.Net
         internal Stream stream;
         private readonly object writeLock = new object();
 
+        internal InStream input;
+
         internal virtual Stream ReadStream
         {
-            get { return stream; }
+            get { return input = new EofStream(stream); }
+        }
+
+        // True once the server has closed its end.
+        internal bool Eof
+        {
+            get { return input != null && input.Eof; }
         }
 
         // Connects to host:port; server is the XMPP domain.
@@ -171,9 +179,39 @@ namespace agsXMPP.Net
         }
     }
 
+    // A stream the connection's XML reader reads from; Eof tells that it has ended.
+    internal abstract class InStream : Stream
+    {
+        internal bool Eof;
+
+        public override bool CanRead { get { return true; } }
+        public override bool CanSeek { get { return false; } }
+        public override bool CanWrite { get { return false; } }
+        public override long Length { get { throw new NotSupportedException(); } }
+        public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+        public override void SetLength(long value) { throw new NotSupportedException(); }
+        public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
+    }
+
+    internal class EofStream : InStream
+    {
+        private readonly Stream inner;
+
+        public EofStream(Stream inner) { this.inner = inner; }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            var n = inner.Read(buffer, offset, count);
+            if (n == 0) Eof = true;
+            return n;
+        }
+    }
+
     // Incoming bytes handed from the HTTP requests to the connection's XML reader. A restarted
     // stream's header goes in front of what the server already sent for that stream.
-    internal class Pipe : Stream
+    internal class Pipe : InStream
     {
         private readonly LinkedList<byte[]> chunks = new LinkedList<byte[]>();
         private bool ended;
@@ -207,7 +245,11 @@ namespace agsXMPP.Net
                 while (pos == current.Length)
                 {
                     while (chunks.Count == 0 && !ended) Monitor.Wait(chunks);
-                    if (chunks.Count == 0) return 0;
+                    if (chunks.Count == 0)
+                    {
+                        Eof = true;
+                        return 0;
+                    }
                     current = chunks.First.Value;
                     chunks.RemoveFirst();
                     pos = 0;
@@ -218,16 +260,6 @@ namespace agsXMPP.Net
             pos += n;
             return n;
         }
-
-        public override bool CanRead { get { return true; } }
-        public override bool CanSeek { get { return false; } }
-        public override bool CanWrite { get { return false; } }
-        public override long Length { get { throw new NotSupportedException(); } }
-        public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-        public override void SetLength(long value) { throw new NotSupportedException(); }
-        public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
     }
 
     // Base of the two HTTP transports: requests to the URL (ConnectServer) through Proxy.
@@ -246,7 +278,7 @@ namespace agsXMPP.Net
 
         internal override Stream ReadStream
         {
-            get { return pipe; }
+            get { return input = pipe; }
         }
 
         internal override void Connect(string host, int port, string server)

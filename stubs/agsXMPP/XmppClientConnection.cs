@@ -296,7 +296,8 @@ namespace agsXMPP
 
         private void Report(Exception ex)
         {
-            if (ex is XmlException) ex = new InvalidTokenException(ex.Message);
+            if (ex is XmlException)
+                ex = socket.Eof ? (Exception)new IOException("The server closed the connection") : new InvalidTokenException(ex.Message);
             if ((ex is IOException || ex is SocketException || ex is WebException || ex is ObjectDisposedException ||
                  ex is ConnectTimeoutException) && OnSocketError != null)
                 OnSocketError(this, ex);
