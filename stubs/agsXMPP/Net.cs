@@ -3,7 +3,7 @@
 // plain TCP (with STARTTLS or direct TLS), TCP through a SOCKS5 (RFC 1928/1929) or HTTP CONNECT
 // proxy, BOSH (XEP-0124/0206) and HTTP polling (XEP-0025).
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Security;
@@ -35,9 +35,17 @@ namespace agsXMPP.Net
         internal Stream stream;
         private readonly object writeLock = new object();
 
+        internal InStream input;
+
         internal virtual Stream ReadStream
         {
-            get { return stream; }
+            get { return input = new EofStream(stream); }
+        }
+
+        // True once the server has closed its end.
+        internal bool Eof
+        {
+            get { return input != null && input.Eof; }
         }
 
         // Connects to host:port; server is the XMPP domain.
@@ -171,29 +179,10 @@ namespace agsXMPP.Net
         }
     }
 
-    // Incoming bytes handed from the HTTP requests to the connection's XML reader.
-    internal class Pipe : Stream
+    // A stream the connection's XML reader reads from; Eof tells that it has ended.
+    internal abstract class InStream : Stream
     {
-        private readonly BlockingCollection<byte[]> chunks = new BlockingCollection<byte[]>();
-        private byte[] current = new byte[0];
-        private int pos;
-
-        public void Put(string text) { chunks.Add(Encoding.UTF8.GetBytes(text)); }
-
-        public void End() { chunks.CompleteAdding(); }
-
-        public override int Read(byte[] buffer, int offset, int count)
-        {
-            while (pos == current.Length)
-            {
-                if (!chunks.TryTake(out current, Timeout.Infinite)) return 0;
-                pos = 0;
-            }
-            var n = Math.Min(count, current.Length - pos);
-            Array.Copy(current, pos, buffer, offset, n);
-            pos += n;
-            return n;
-        }
+        internal bool Eof;
 
         public override bool CanRead { get { return true; } }
         public override bool CanSeek { get { return false; } }
@@ -204,6 +193,73 @@ namespace agsXMPP.Net
         public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
         public override void SetLength(long value) { throw new NotSupportedException(); }
         public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
+    }
+
+    internal class EofStream : InStream
+    {
+        private readonly Stream inner;
+
+        public EofStream(Stream inner) { this.inner = inner; }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            var n = inner.Read(buffer, offset, count);
+            if (n == 0) Eof = true;
+            return n;
+        }
+    }
+
+    // Incoming bytes handed from the HTTP requests to the connection's XML reader. A restarted
+    // stream's header goes in front of what the server already sent for that stream.
+    internal class Pipe : InStream
+    {
+        private readonly LinkedList<byte[]> chunks = new LinkedList<byte[]>();
+        private bool ended;
+        private byte[] current = new byte[0];
+        private int pos;
+
+        public void Put(string text, bool first = false)
+        {
+            lock (chunks)
+            {
+                var b = Encoding.UTF8.GetBytes(text);
+                if (first) chunks.AddFirst(b);
+                else chunks.AddLast(b);
+                Monitor.PulseAll(chunks);
+            }
+        }
+
+        public void End()
+        {
+            lock (chunks)
+            {
+                ended = true;
+                Monitor.PulseAll(chunks);
+            }
+        }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            lock (chunks)
+            {
+                while (pos == current.Length)
+                {
+                    while (chunks.Count == 0 && !ended) Monitor.Wait(chunks);
+                    if (chunks.Count == 0)
+                    {
+                        Eof = true;
+                        return 0;
+                    }
+                    current = chunks.First.Value;
+                    chunks.RemoveFirst();
+                    pos = 0;
+                }
+            }
+            var n = Math.Min(count, current.Length - pos);
+            Array.Copy(current, pos, buffer, offset, n);
+            pos += n;
+            return n;
+        }
     }
 
     // Base of the two HTTP transports: requests to the URL (ConnectServer) through Proxy.
@@ -222,7 +278,7 @@ namespace agsXMPP.Net
 
         internal override Stream ReadStream
         {
-            get { return pipe; }
+            get { return input = pipe; }
         }
 
         internal override void Connect(string host, int port, string server)
@@ -272,7 +328,7 @@ namespace agsXMPP.Net
             if (xml.StartsWith("<?xml") || xml.StartsWith("<stream:stream"))
             {
                 // the connection's stream header opens or restarts the BOSH session
-                pipe.Put(StreamHeader);
+                pipe.Put(StreamHeader, true);
                 if (sid == null)
                 {
                     rid = new Random().Next(1, int.MaxValue);

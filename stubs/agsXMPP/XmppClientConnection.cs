@@ -242,11 +242,14 @@ namespace agsXMPP
                     port = srvPort;
                 }
                 socket.Connect(host, port, Server);
+                if (closing) return;
                 opened = true;
                 state = XmppConnectionState.Connected;
-                if (UseSSL) socket.StartTls(Server);
+                // TLS is for TCP; the HTTP transports leave it to the HTTP layer
+                var tcp = !(socket is HttpClientSocket);
+                if (UseSSL && tcp) socket.StartTls(Server);
                 var features = OpenStream();
-                if (UseStartTLS && !UseSSL && features.HasTag("starttls"))
+                if (UseStartTLS && !UseSSL && tcp && features.HasTag("starttls"))
                 {
                     state = XmppConnectionState.Securing;
                     Send("<starttls xmlns='urn:ietf:params:xml:ns:xmpp-tls'/>");
@@ -293,7 +296,8 @@ namespace agsXMPP
 
         private void Report(Exception ex)
         {
-            if (ex is XmlException) ex = new InvalidTokenException(ex.Message);
+            if (ex is XmlException)
+                ex = socket.Eof ? (Exception)new IOException("The server closed the connection") : new InvalidTokenException(ex.Message);
             if ((ex is IOException || ex is SocketException || ex is WebException || ex is ObjectDisposedException ||
                  ex is ConnectTimeoutException) && OnSocketError != null)
                 OnSocketError(this, ex);
