@@ -1069,7 +1069,6 @@ namespace DORDETEC.Main
                                                   MessageType.chat, "encrypted message");
                             msg.AddChild(encrypted);
 
-                            contact.client.session.Send(msg);
                         }
                         catch (Exception e)
                         {
@@ -1084,7 +1083,6 @@ namespace DORDETEC.Main
                         msg = new Message(new Jid(contact.GetFullJid()), new Jid(client.GetFullFrom()),
                             MessageType.chat, notice);
 
-                        contact.client.session.Send(msg);
                     }
 
                     ShowEncryptionState();
@@ -1097,6 +1095,7 @@ namespace DORDETEC.Main
                     {
                         msg.Chatstate = Chatstate.inactive;
                     }
+                    contact.client.session.Send(msg);
 
                     HistoryMessage hm = new HistoryMessage(contact.client.profile.profileName, currentMsg
                         , HistoryMessage.MessageType.M_FROM_ME);
