@@ -34,6 +34,8 @@ namespace DORDETEC
         /// <summary>Plays a .wav file when sounds are on, or always when forced (the settings' preview).</summary>
         public static void PlaySound(string file, bool force)
         {
+            // the default sounds are relative to the program's folder
+            file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
             if ((force || App.configuration.UserProfile.soundsEnabled) && File.Exists(file))
             {
                 new SoundPlayer(file).Play();
