@@ -260,15 +260,15 @@ namespace DORDETEC.Main
             if (profile.useProxy)
             {
                 // The profile's proxy type is shifted up by one, so its first value maps to the
-                // connection type that follows Auto. A result of Auto is rejected below as
+                // connection type that follows Direct. A result of Direct is rejected below as
                 // unexpected.
                 session.SocketConnectionType = (SocketConnectionType)profile.proxyType + 1;
 
                 switch (session.SocketConnectionType)
                 {
-                    case SocketConnectionType.Auto:
+                    case SocketConnectionType.Direct:
                         throw new Exception(DORDETEC.Resources.CommonUnexpectedError);
-                    case SocketConnectionType.ASync:
+                    case SocketConnectionType.HTTP_POLL:
                         // For polling and BOSH, the proxy address becomes the connect URL. The
                         // real server stays in session.Server.
                         var url = "http://" + profile.proxyHost + ":" + profile.proxyPort;
@@ -282,7 +282,7 @@ namespace DORDETEC.Main
                         }
                         session.ConnectServer = url;
                         break;
-                    case SocketConnectionType.BOSH:
+                    case SocketConnectionType.HTTP_BOSH:
                         var url2 = "http://" + profile.proxyHost + ":" + profile.proxyPort;
                         if (profile.useProxyAuth)
                         {
@@ -292,7 +292,7 @@ namespace DORDETEC.Main
                         }
                         session.ConnectServer = url2;
                         break;
-                    case SocketConnectionType.SOCKS5:
+                    case SocketConnectionType.SOCKS5_PROXY:
                         var socks5Socket = session.ClientSocket as Socks5Socket;
 
                         if (socks5Socket == null) break;
@@ -311,7 +311,7 @@ namespace DORDETEC.Main
                         // escapes Init and so escapes the constructor.
                         session.Port = Int32.Parse(profile.proxyPort);
                         break;
-                    case SocketConnectionType.SSLTLS:
+                    case SocketConnectionType.HTTP_CONNECT:
                         var ttextcp = session.ClientSocket as ConnectClientSocket;
 
                         if (ttextcp == null) break;
@@ -332,7 +332,7 @@ namespace DORDETEC.Main
             }
             else
             {
-                session.SocketConnectionType = SocketConnectionType.Auto;
+                session.SocketConnectionType = SocketConnectionType.Direct;
             }
 
             LogWindow.Log("INIT: type=" + session.SocketConnectionType + " Server=" + session.Server + " ConnectServer=" + session.ConnectServer);
