@@ -26,7 +26,9 @@ namespace DORDETEC.Main
         /// </summary>
         public static void ExportContacts(SJXmppClient client, string fileName, ExportEnd onEnd)
         {
-            List<RosterContactData> contacts = client.GetAllContacts().Select(x => x.data).ToList();
+            List<RosterContactData> contacts = new List<RosterContactData>();
+            foreach (RosterContact contact in client.GetAllContacts())
+                contacts.Add(contact.data);
             new Thread(() =>
             {
                 Run(() => WriteFile(fileName, contacts));
