@@ -20,7 +20,7 @@ namespace DORDETEC
         {
             InitializeComponent();
             this.client = client;
-            profile = client != null ? client.profile : new SJIMProfile { proto = Protocols.OSCAR, host = "login.icq.com", port = 5190 };
+            profile = client != null ? client.profile : new SJIMProfile { proto = Protocols.OSCAR, port = 5190 };
             AccountName.Text = profile.profileName;
             UinTextBox.Text = profile.imId;
             ServerTextBox.Text = profile.host;
