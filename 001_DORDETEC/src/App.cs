@@ -217,10 +217,6 @@ namespace DORDETEC
         {
             if (IsInternetConnected)
             {
-                string key = File.ReadAllText(SJConfig.GetPublicKeyFileName(), Encoding.UTF8).Trim();
-                key = key.Replace("\n", "");
-                key = key.Replace("\r", "");
-
                 if (string.IsNullOrEmpty(configuration.UserProfile.RSASign))
                 {
                     days = PGP.PGPTools.CheckKeyLicense();
@@ -235,7 +231,7 @@ namespace DORDETEC
                 }
                 else
                 {
-                    if (!CipherTools.Verify(key, configuration.UserProfile.RSASign, "-----BEGIN PUBLIC KEY-----\nMIICIjANBgkqhkiG9w0BAQEFAAOCAg8AMIICCgKCAgEAxniBsKnnT8jTgJNgODfc\n138SyLjlJcb/C9L+DqfzA2n1m1p5vK+Ce2Zcesy1vsexWEfwsLB6VrYJb84n80L3\nf8snFTaJwJdfjYdzqCcE/5mKJj6dRotfUvO0bwoDBpuUCHmrpXZHvXDtFAL3Z+Os\nT7O0nyipGXNkilLdMDyJZA8ZrpJJc1AZWtuAtQ3lWlSRamKuY4oi1CjdBeOSC07A\nuFZ8uEQCSFpAv05TElK0eAJmgEoxPmOYjqeedF3G4gOAms/cFgneCADWLNOt4Xr2\ngzuYWA2iX9Rv2ynkpkKjtSwaiIuOjCA3L9oG1dlJdULlzT6UHywl/JjxpigrhwH4\nQPTSF5bLYDuVIqrgTMIGX6CfTiTVq8iWujlrV8oAQPKlfqeZVlSTybAP0Arc8Nh9\nlO0UPS+ICYWDqYnn2Bm3F74TpntZVQZPPWZEucVC8Dw4iCnuSuutnIZET5K2N0o0\n82YnNw1/bgvw4U2m7icJYgtfDXOKbI6iJUQACHAmqcgCwGbT+lH5E1f8kIhw+w/k\nLVr9ZvF7yJt9yZ0CiOXzX7EpidAv7CBzO1ziD8Ce1Ee9RH/uBW03mDOPrzxaeQaC\n8EDWDsDlJllldk+hRBY0qbZAZuAZqX6FZjTuzfWoSvOiFq4xi5LBuJgvVhW+bvAc\n0FeEUenvnUUXEZaKit4y9YsCAwEAAQ==\n-----END PUBLIC KEY-----\n"))
+                    if (!VerifyLicenseKey(configuration.UserProfile.RSASign))
                     {
                         MBox.Error(DORDETEC.Resources.ErrorInvalidKeySignature);
                         return;
@@ -244,6 +240,17 @@ namespace DORDETEC
                     isReminder = false;
                 }
             }
+        }
+
+        /// <summary>
+        /// Whether the licence key is the signer's signature of the own public key without line breaks.
+        /// </summary>
+        public static bool VerifyLicenseKey(string sign)
+        {
+            string key = File.ReadAllText(SJConfig.GetPublicKeyFileName(), Encoding.UTF8).Trim();
+            key = key.Replace("\n", "");
+            key = key.Replace("\r", "");
+            return CipherTools.Verify(key, sign, "-----BEGIN PUBLIC KEY-----\nMIICIjANBgkqhkiG9w0BAQEFAAOCAg8AMIICCgKCAgEAxniBsKnnT8jTgJNgODfc\n138SyLjlJcb/C9L+DqfzA2n1m1p5vK+Ce2Zcesy1vsexWEfwsLB6VrYJb84n80L3\nf8snFTaJwJdfjYdzqCcE/5mKJj6dRotfUvO0bwoDBpuUCHmrpXZHvXDtFAL3Z+Os\nT7O0nyipGXNkilLdMDyJZA8ZrpJJc1AZWtuAtQ3lWlSRamKuY4oi1CjdBeOSC07A\nuFZ8uEQCSFpAv05TElK0eAJmgEoxPmOYjqeedF3G4gOAms/cFgneCADWLNOt4Xr2\ngzuYWA2iX9Rv2ynkpkKjtSwaiIuOjCA3L9oG1dlJdULlzT6UHywl/JjxpigrhwH4\nQPTSF5bLYDuVIqrgTMIGX6CfTiTVq8iWujlrV8oAQPKlfqeZVlSTybAP0Arc8Nh9\nlO0UPS+ICYWDqYnn2Bm3F74TpntZVQZPPWZEucVC8Dw4iCnuSuutnIZET5K2N0o0\n82YnNw1/bgvw4U2m7icJYgtfDXOKbI6iJUQACHAmqcgCwGbT+lH5E1f8kIhw+w/k\nLVr9ZvF7yJt9yZ0CiOXzX7EpidAv7CBzO1ziD8Ce1Ee9RH/uBW03mDOPrzxaeQaC\n8EDWDsDlJllldk+hRBY0qbZAZuAZqX6FZjTuzfWoSvOiFq4xi5LBuJgvVhW+bvAc\n0FeEUenvnUUXEZaKit4y9YsCAwEAAQ==\n-----END PUBLIC KEY-----\n");
         }
 
         private bool CheckHistoryEncryption()
