@@ -11,9 +11,7 @@ namespace csammisrun.OscarLib
         Online = 0x0000,
         Away = 0x0001,
         NA = 0x0005,
-        NotAvailable = NA,
         DND = 0x0013,
-        DoNotDisturb = DND,
         Invisible = 0x0100
     }
 
@@ -35,7 +33,6 @@ namespace csammisrun.OscarLib
     public enum TypingNotification : ushort
     {
         NotTyping = 0x0000,
-        Finished = NotTyping,
         Typing = 0x0002
     }
 
