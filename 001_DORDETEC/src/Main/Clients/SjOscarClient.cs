@@ -1120,10 +1120,10 @@ namespace DORDETEC.Main.Clients
                                                                      new Action(() =>
                                                                                 {
                                                                                     LogWindow.Log(String.Format("SSIBuddy= GroupID={0}, DisplayName={1}, Name ={2} , ItemId ={3}, Email={4}, ID={5}", buddy.GroupID, buddy.DisplayName, buddy.Name, buddy.ItemID, buddy.Email, buddy.ID));
-                                                                                    // Buddies are added only when the profile name
+                                                                                    // Buddies are added only when the account's UIN
                                                                                     // matches the session's screen name. Otherwise an
                                                                                     // internal error is shown.
-                                                                                    if (profile.profileName == sess.ScreenName)
+                                                                                    if (profile.imId == sess.ScreenName)
                                                                                     {
                                                                                         var existConact = FindContact(buddy.Name);
                                                                                         AddOrUpdateContact(buddy, true);
