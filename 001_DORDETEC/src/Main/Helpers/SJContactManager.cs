@@ -190,10 +190,10 @@ namespace DORDETEC.Main.Helpers
 
 		public void RunContactTransactions()
 		{
-			// Inserts run before updates so updates queued now survive the clear done at the end
+			// Updates run before inserts so updates queued now survive the clear done at the end
 			// of the insert run.
-			RunInsertsTransaction();
 			RunUpdatesTransaction();
+			RunInsertsTransaction();
 		}
 
 		/// <summary>
