@@ -440,7 +440,7 @@ namespace DORDETEC
         {
 			ContactComments window = new ContactComments();
 			window.contactData = parent.contact.data;
-			window.client = parent.contact.client as SJXmppClient;
+			window.client = parent.contact.client;
 			window.Show ();
         }
 

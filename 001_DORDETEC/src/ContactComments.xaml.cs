@@ -11,7 +11,7 @@ namespace DORDETEC
     public partial class ContactComments : Window
     {
         RosterContactData data;
-        public SJXmppClient client;
+        public DORDETEC.Main.Interfaces.ISJIMClient client;
         /// <summary>
         /// The setter dereferences the value, so it must not be null.
         /// </summary>

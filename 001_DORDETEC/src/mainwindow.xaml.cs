@@ -1811,7 +1811,7 @@ namespace DORDETEC
             {
                 ContactComments wnd = new ContactComments();
                 wnd.contactData = contact.data;
-                wnd.client = contact.client as DORDETEC.Main.SJXmppClient;
+                wnd.client = contact.client;
                 wnd.Show();
             }
         }
