@@ -521,7 +521,11 @@ namespace DORDETEC
         {
             ISJPluginContext context = pluginManager.GetContext(profileName);
             if (context != null && context.onMessageHandler != null)
+            {
+                // The handler's context names the contact it answers (SendMessage encrypts to it).
+                ((SJPluginContext)context)._Contact = from as RosterContact;
                 context.onMessageHandler(context, from, encrypted, message, out message);
+            }
             return message;
         }
 

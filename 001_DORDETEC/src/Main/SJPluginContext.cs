@@ -7,7 +7,7 @@ namespace DORDETEC.Main
     public class SJPluginContext : ISJPluginContext
     {
         private SJXmppClient _Client = null;
-        private RosterContact _Contact = null;
+        internal RosterContact _Contact = null;
         private PGP.PGPProtectedStorage _Storage = null;
 
         public SJPluginContext(SJXmppClient client)
