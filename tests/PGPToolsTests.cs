@@ -96,6 +96,28 @@ namespace SJ.Tests
         }
 
         [Fact]
+        public void IcqInBandCheckKeyAndMessageSurviveTheirWrappers()
+        {
+            // SJChatTab.CheckIcqPGP / SendIcqPkey / SendMessage, then ReceiveIcqMessage on the other side.
+            string pub;
+            string priv = MakeKeys("pass", out pub);
+            string fingerprint = PGPTools.BytesToHex(PGPTools.ReadPublicKey(pub).GetFingerprint());
+            string check = CipherTools.BuildIcqPgpCheckMsg(fingerprint);
+            Assert.True(CipherTools.IsIcqPgpCheck(check));
+            Assert.Equal(fingerprint, CipherTools.ExtractIcqPgpFingerprint(check).TrimStart("\r\n".ToCharArray()));
+
+            string fileKey, keyData;
+            Assert.True(PGPTools.IsPublicKeyFile(pub, out fileKey));
+            string pkey = CipherTools.BuildIcqPgpExchangeMsg(PGPTools.RemoveLineFeeds(fileKey));
+            Assert.True(CipherTools.IsIcqPgpNegotiation(pkey) && !CipherTools.IsIcqPgpCheck(pkey));
+            Assert.True(PGPTools.IsPublicKey(CipherTools.ExtractIcqPgpKey(pkey), out keyData));
+
+            string msg = CipherTools.BuildIcqCryptedMsg(PGPTools.RemoveHeaderAndFooter(PGPTools.EncryptWithTextKey("ICQ текст", keyData)));
+            Assert.True(CipherTools.IsIcqEncryptedMsg(msg));
+            Assert.Equal("ICQ текст", PGPTools.Decrypt(CipherTools.ExtractIcqPgpMsg(msg).Trim(), priv, "pass"));
+        }
+
+        [Fact]
         public void VerifyRefusesAWrongSignature()
         {
             Assert.False(CipherTools.Verify("key text", Convert.ToBase64String(new byte[512]), DORDETEC.Config.SJGlobals.SJMasterPubKey));

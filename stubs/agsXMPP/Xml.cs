@@ -30,6 +30,9 @@ namespace agsXMPP.Xml.Dom
         internal readonly List<Node> nodes = new List<Node>();
         internal readonly Dictionary<string, string> attributes = new Dictionary<string, string>();
 
+        // Set by SetTag with a null text: GetTag then gives null for that tag, as agsXMPP does.
+        internal bool nullValue;
+
         public Element() { }
 
         internal Element(string tagName) { TagName = tagName; }
@@ -59,7 +62,7 @@ namespace agsXMPP.Xml.Dom
         public string GetTag(string name)
         {
             var e = Child(name);
-            return e == null ? null : e.Value;
+            return e == null || e.nullValue ? null : e.Value;
         }
 
         public bool HasTag(string name)
@@ -72,6 +75,7 @@ namespace agsXMPP.Xml.Dom
             var e = Child(name);
             if (e == null) e = (Element)AddChild(new Element(name));
             e.SetValue(value);
+            e.nullValue = value == null;
         }
 
         public Element SelectSingleElement(string name)

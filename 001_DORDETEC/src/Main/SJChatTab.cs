@@ -1154,7 +1154,7 @@ namespace DORDETEC.Main
         {
             Dispatch(() =>
                 {
-                    if (typingSent && typingActive)
+                    if (typingSent && (typingActive || contact.isIcq))
                     {
 
                         SJChatTab tab = obj as SJChatTab;
