@@ -59,17 +59,15 @@ namespace DORDETEC
                 var window = new CreatePGPKey();
                 bool? result = window.ShowDialog();
 
-                if (result == false)
+                if (result != true)
                 {
-                    // The key dialog was cancelled, so the wizard comes back with the same choice
-                    // still selected.
+                    // The key dialog was cancelled or closed, so the wizard comes back with the
+                    // same choice still selected.
                     Show();
                 }
                 else
                 {
 
-                    // A dialog result of true or null both lead here, so closing the key dialog
-                    // without setting a result still opens the roster.
                     App.Instance().RunRoster();
                     Close();
                 }
@@ -82,7 +80,7 @@ namespace DORDETEC
                
                 bool? result = window.ShowDialog();
 
-                if (result == false)
+                if (result != true)
                 {
                     Show();
                 }
