@@ -392,14 +392,17 @@ namespace agsXMPP
         }
 
         // SASL PLAIN (RFC 4616).
+        // A handler of OnAuthError may Open() again with a new password; the socket is then the
+        // new connection's, so this one sends no closing tag on it.
         private bool Authenticate(Element features)
         {
+            var gen = generation;
             state = XmppConnectionState.Authenticating;
             var mechanisms = features.Child("mechanisms");
             if (mechanisms == null || !mechanisms.Children().Any(m => m.Value == "PLAIN"))
             {
                 if (OnAuthError != null) OnAuthError(this, features);
-                Send("</stream:stream>");
+                if (gen == generation) Send("</stream:stream>");
                 return false;
             }
             var plain = Convert.ToBase64String(Encoding.UTF8.GetBytes("\0" + Username + "\0" + Password));
@@ -408,7 +411,7 @@ namespace agsXMPP
             if (result.TagName != "success")
             {
                 if (OnAuthError != null) OnAuthError(this, result);
-                Send("</stream:stream>");
+                if (gen == generation) Send("</stream:stream>");
                 return false;
             }
             state = XmppConnectionState.Authenticated;
