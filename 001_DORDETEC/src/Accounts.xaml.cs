@@ -129,8 +129,8 @@ namespace DORDETEC {
 
                             InitList();
 
-                            // start the newly created account
-                            App.Instance().roster.AddProfile(newProfile, "");
+                            // start the newly created account with the password just checked
+                            App.Instance().roster.AddProfile(newProfile, addAccWindow.PasswordTextBox.Password);
                         }
                     }
                 } else if (chooserWindow.SelectedProto == DORDETEC.Main.Protocols.OSCAR) {
