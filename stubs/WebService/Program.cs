@@ -273,7 +273,9 @@ namespace WebService
 
         // The licence server always refuses: an existence query is answered "does not exist", a
         // posted licence gets an error status (the caller reads no response as a refusal), and a
-        // trial request gets success=false.
+        // trial request gets no trial days (seed 0), signed as the caller checks it: crc is the
+        // HMAC of seed + keycrc + rand, keyed as the program's empty Integrity setting keys it
+        // (success=false or a wrong crc the caller reads as a corrupted licence and quits).
         static void LicenceCheck(HttpListenerRequest req, HttpListenerResponse resp, byte[] body)
         {
             Console.WriteLine("Licence call refused");
@@ -282,7 +284,17 @@ namespace WebService
             else if (body.Length > 0)
                 Reply(resp, 403, "application/json", "{\"success\":false,\"error\":\"licence refused\"}");
             else
-                Reply(resp, 200, "application/json", "{\"success\":false,\"error\":\"trial refused\"}");
+            {
+                string keycrc = Hmac(req.QueryString["fp"] ?? "");
+                Reply(resp, 200, "application/json", string.Format("{{\"success\":true,\"seed\":0,\"keycrc\":\"{0}\",\"crc\":\"{1}\"}}",
+                    keycrc, Hmac("0" + keycrc + req.QueryString["rand"])));
+            }
+        }
+
+        static string Hmac(string data)
+        {
+            using (HMACSHA1 mac = new HMACSHA1(new byte[0]))
+                return string.Concat(mac.ComputeHash(Encoding.UTF8.GetBytes(data)).Select(b => b.ToString("x2")));
         }
 
         // ---- SendSpace ----
