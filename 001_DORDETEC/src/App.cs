@@ -286,6 +286,8 @@ namespace DORDETEC
 
                     sc = new System.Data.SQLite.SQLiteCommand("SELECT COUNT(id) FROM history WHERE encrypted=0", cn);
                     long iNone = (long)sc.ExecuteScalar();
+                    sc.Dispose();
+                    cn.Close();
 
                     if (iNone != 0)
                     {

@@ -867,6 +867,8 @@ namespace DORDETEC
             // reconnecting is recreated.
             if ((client.profile.proto == Protocols.OSCAR) && (client.LastState != MyState.S_OFFLINE) && client.IsReconnect == true || client.IsReset)
             {
+                // The replaced client's connection is closed first (an edited account may still be online)
+                client.CloseSession();
                 // Recreate it
                 client = App.ClientManager.CreateClient(client.profile, client.RTPassword);
                 // Assign handlers

@@ -394,6 +394,8 @@ namespace DORDETEC.Main.Clients
             if (OscarSession.LoggedIn)
             {
                 OscarSession.AddGroup(groupName);
+                // The server group is known to the client as the ones received at login are
+                OnGroupItemReceived(OscarSession, OscarSession.SSI.GetGroupByName(groupName));
                 RosterGroup profileGroup = null;
                 if (!HasGroup(groupName, ref profileGroup))
                 {
