@@ -509,10 +509,6 @@ namespace agsXMPP.protocol.iq.roster
 
         public void AddRosterItem(Jid jid) { AddRosterItem(jid, null, new string[0]); }
 
-        public void AddRosterItem(Jid jid, string nickname) { AddRosterItem(jid, nickname, new string[0]); }
-
-        public void AddRosterItem(Jid jid, string nickname, string group) { AddRosterItem(jid, nickname, new[] { group }); }
-
         public void AddRosterItem(Jid jid, string nickname, string[] group)
         {
             var item = new RosterItem(jid);
@@ -522,7 +518,7 @@ namespace agsXMPP.protocol.iq.roster
             Set(item);
         }
 
-        public void UpdateRosterItem(Jid jid, string nickname, string group) { AddRosterItem(jid, nickname, group); }
+        public void UpdateRosterItem(Jid jid, string nickname, string group) { AddRosterItem(jid, nickname, new[] { group }); }
 
         public void RemoveRosterItem(Jid jid)
         {
