@@ -343,11 +343,6 @@ namespace agsXMPP.protocol.extensions.caps
             SetAttribute("ver", version);
         }
 
-        internal string Node
-        {
-            get { return GetAttribute("node") + "#" + GetAttribute("ver"); }
-        }
-
         // The XEP-0115 verification string of the identities and features, hashed with SHA-1.
         public void SetVersion(DiscoInfo info)
         {
