@@ -18,10 +18,7 @@ namespace DORDETEC.Main
 
         public static void Error(string message)
         {
-            MessageWindow wnd = new MessageWindow();
-            wnd.Title.Content = DORDETEC.Resources.CommonErrorTitle;
-            wnd.MessageText.Text = message;
-            wnd.ShowDialog();
+            Show(DORDETEC.Resources.CommonErrorTitle, message);
         }
 
         public static void Error(Exception ex, string message)
