@@ -100,6 +100,7 @@ namespace SJ.Tests
         [Fact]
         public void MessageSplitsIntoTextSmileysAndLinks()
         {
+            HistorySmiles.Compile();
             var parts = HistorySmiles.Split("see http://example.org/a:b ;) ok");
 
             Assert.Equal(new[] { "Text:see ", "Link:http://example.org/a:b", "Text: ", "Smile:003.png", "Text: ok" },

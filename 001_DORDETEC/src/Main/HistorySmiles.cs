@@ -28,6 +28,7 @@ namespace DORDETEC.Main
 
         private static Regex pattern;
 
+        /// <summary>Run once at start (App.OnStartup, through HistoryMessage.CompileRegex), before any Split.</summary>
         public static void Compile()
         {
             string smiles = String.Join("|", Codes.OrderByDescending(c => c.Length).Select(c => Regex.Escape(c)).ToArray());
@@ -47,9 +48,6 @@ namespace DORDETEC.Main
         /// <summary>Splits a message into text, smiley (value: image file name) and link parts.</summary>
         public static List<KeyValuePair<PartKind, string>> Split(string text)
         {
-            if (pattern == null)
-                Compile();
-
             List<KeyValuePair<PartKind, string>> parts = new List<KeyValuePair<PartKind, string>>();
             int pos = 0;
             foreach (Match m in pattern.Matches(text))
