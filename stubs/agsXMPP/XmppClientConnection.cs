@@ -40,8 +40,7 @@ namespace agsXMPP
 
     public enum XmppConnectionState
     {
-        Disconnected, Connecting, Connected, Securing, Registering, Authenticating, Authenticated, Binding,
-        StartingSession, SessionStarted
+        Disconnected, Connecting, SessionStarted
     }
 
     // Sends IQs and hands each reply (result or error with the same id) to its callback.
@@ -244,14 +243,12 @@ namespace agsXMPP
                 socket.Connect(host, port, Server);
                 if (closing) return;
                 opened = true;
-                state = XmppConnectionState.Connected;
                 // TLS is for TCP; the HTTP transports leave it to the HTTP layer
                 var tcp = !(socket is HttpClientSocket);
                 if (UseSSL && tcp) socket.StartTls(Server);
                 var features = OpenStream();
                 if (UseStartTLS && !UseSSL && tcp && features.HasTag("starttls"))
                 {
-                    state = XmppConnectionState.Securing;
                     Send("<starttls xmlns='urn:ietf:params:xml:ns:xmpp-tls'/>");
                     if (Need(Next()).TagName != "proceed") return;
                     socket.StartTls(Server);
@@ -369,7 +366,6 @@ namespace agsXMPP
         // In-band registration (XEP-0077): the caller fills in the server's form.
         private bool Register()
         {
-            state = XmppConnectionState.Registering;
             var form = Request(new IQ { Type = IqType.get, To = Server, Query = new Register() });
             var reg = form.Query as Register;
             if (form.Type == IqType.result && reg != null)
@@ -397,7 +393,6 @@ namespace agsXMPP
         private bool Authenticate(Element features)
         {
             var gen = generation;
-            state = XmppConnectionState.Authenticating;
             var mechanisms = features.Child("mechanisms");
             if (mechanisms == null || !mechanisms.Children().Any(m => m.Value == "PLAIN"))
             {
@@ -414,14 +409,12 @@ namespace agsXMPP
                 if (gen == generation) Send("</stream:stream>");
                 return false;
             }
-            state = XmppConnectionState.Authenticated;
             return true;
         }
 
         // Resource binding, then the session if the server still wants one (RFC 3921 3).
         private bool Bind(Element features)
         {
-            state = XmppConnectionState.Binding;
             var bind = new Element("bind", null, "urn:ietf:params:xml:ns:xmpp-bind");
             if (Resource != null) bind.AddChild(new Element("resource", Resource, null));
             var reply = Request(new IQ { Type = IqType.set, Query = bind });
@@ -435,7 +428,6 @@ namespace agsXMPP
             var session = features.Child("session");
             if (session != null && !session.HasTag("optional"))
             {
-                state = XmppConnectionState.StartingSession;
                 Request(new IQ { Type = IqType.set, Query = new Element("session", null, "urn:ietf:params:xml:ns:xmpp-session") });
             }
             return true;
