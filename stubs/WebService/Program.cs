@@ -313,12 +313,17 @@ namespace WebService
             string id = Token(8), extraInfo = Token(8);
             lock (sync)
                 apiUploads[id] = extraInfo;
-            string url = string.Format("{0}/upload?SPEED_LIMIT=0&MAX_FILE_SIZE={1}&UPLOAD_IDENTIFIER={2}&DESTINATION_DIR=1",
-                SSUploadHost, SSMaxFileSize, id);
+            string url = SSUploadUrl(id);
             Reply(resp, 200, "text/xml", string.Format(
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<result method=\"anonymous.uploadGetInfo\" status=\"ok\">\n" +
                 "<upload url=\"{0}\" progress_url=\"{1}/progress?UPLOAD_IDENTIFIER={2}\" max_file_size=\"{3}\" upload_identifier=\"{2}\" extra_info=\"{4}\" />\n</result>",
                 SecurityElement.Escape(url), SSUploadHost, id, SSMaxFileSize, extraInfo));
+        }
+
+        static string SSUploadUrl(string id)
+        {
+            return string.Format("{0}/upload?SPEED_LIMIT=0&MAX_FILE_SIZE={1}&UPLOAD_IDENTIFIER={2}&DESTINATION_DIR=1",
+                SSUploadHost, SSMaxFileSize, id);
         }
 
         static void SSForm(HttpListenerResponse resp)
@@ -327,8 +332,7 @@ namespace WebService
             lock (sync)
                 formUploads[id] = new[] { signature, session };
             resp.AddHeader("Set-Cookie", "ssui=" + session + "; domain=.sendspace.com; path=/");
-            string action = string.Format("{0}/upload?SPEED_LIMIT=0&MAX_FILE_SIZE={1}&UPLOAD_IDENTIFIER={2}&DESTINATION_DIR=1",
-                SSUploadHost, SSMaxFileSize, id);
+            string action = SSUploadUrl(id);
             Reply(resp, 200, "text/html", "<html><head><title>Upload</title></head><body>\n" +
                 "<form method=\"post\" action=\"" + action + "\" enctype=\"multipart/form-data\" id=\"upload_form\">\n" +
                 "<input type=\"hidden\" name=\"SPEED_LIMIT\" value=\"0\" />\n" +
