@@ -3,9 +3,9 @@
 // everything else lives in memory while it runs: each account's server-stored contact list, its offline
 // messages, authorization requests and replies waiting for its next login, and its presence. It speaks
 // the subset stubs/OscarLib uses: channel-1 login with a roasted password and a cookie, the contact list
-// (SNAC family 0x13) with authorization, channel-1 messages and typing (0x04), status and capabilities
-// (0x01, 0x02), buddy arrival and departure (0x03) and the ICQ meta requests for offline messages and
-// basic user info (0x15).
+// (SNAC family 0x13) with authorization, channel-1 messages and typing (0x04), status (0x01), buddy
+// arrival and departure (0x03) and the ICQ meta requests for offline messages and basic user info (0x15).
+// The client's capabilities (0x02) are ignored; a user info block carries only the status and online time.
 //
 //   mono OscarServer.exe PORT UIN:PASSWORD[:NICK] ...
 using System;
@@ -32,7 +32,6 @@ namespace OscarServer
         public Client Conn;
         public bool Ready;
         public uint Status, Modified;
-        public byte[] Caps = new byte[0];
         public DateTime SignOn;
     }
 
@@ -244,9 +243,6 @@ namespace OscarServer
                             Broadcast(a);
                         }
                     }
-                    break;
-                case 0x00020004:
-                    a.Caps = r.Tlvs()[5];
                     break;
                 case 0x00130004:
                     var list = Writer.Snac(0x13, 0x06, req).U8(0).U16(a.Items.Count);
@@ -485,9 +481,7 @@ namespace OscarServer
         private static Writer UserInfo(Writer w, Account a)
         {
             var online = (uint)(DateTime.UtcNow - a.SignOn).TotalSeconds;
-            var signOn = (uint)(a.SignOn - new DateTime(1970, 1, 1)).TotalSeconds;
-            return w.Str8(a.Uin).U16(0).U16(5).Tlv(0x01, new Writer().U16(0x0050)).Tlv(0x06, new Writer().U32(a.Status))
-                .Tlv(0x03, new Writer().U32(signOn)).Tlv(0x0F, new Writer().U32(online)).Tlv(0x0D, a.Caps);
+            return w.Str8(a.Uin).U16(0).U16(2).Tlv(0x06, new Writer().U32(a.Status)).Tlv(0x0F, new Writer().U32(online));
         }
 
         /// <summary>Sends a's arrival (or departure, when offline or invisible) to everyone whose list holds a with its authorization.</summary>
