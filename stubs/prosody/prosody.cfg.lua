@@ -6,7 +6,7 @@ pidfile = "/tmp/sj-prosody/prosody.pid"
 data_path = "/tmp/sj-prosody/data"
 log = { info = "*console" }
 
-modules_enabled = { "roster", "saslauth", "tls", "disco", "register", "vcard", "bosh", "ping", "time", "version" }
+modules_enabled = { "roster", "saslauth", "tls", "register", "vcard", "bosh" }
 modules_disabled = { "s2s" }
 
 authentication = "internal_plain"
