@@ -461,7 +461,7 @@ namespace agsXMPP
                     Send(new IQ { Type = IqType.result, Id = iq.Id });
                     return;
                 }
-                if ((discoManager ?? new DiscoManager(this)).Answer(iq)) return;
+                if (discoManager != null && discoManager.Answer(iq)) return;
                 if (OnIq != null) OnIq(this, iq);
             }
             else if (el is Message)
