@@ -1330,7 +1330,7 @@ namespace DORDETEC.Main
                                                         // A probe is answered directly to the probing full
                                                         // JID, with the current show value taken from the
                                                         // local state.
-                                                        var myState = new Presence {To = from, Show = GetXmppState(), Type = PresenceType.error };
+                                                        var myState = new Presence {To = from, Show = GetXmppState(), Type = PresenceType.available };
                                                         SendPresence(myState);
                                                         break;
                                                     // Any other presence type, including an available
