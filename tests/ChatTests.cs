@@ -51,13 +51,12 @@ namespace SJ.Tests
         [Fact]
         public void OldPlainHistoryIsEncryptedAtStart()
         {
-            // the older five-column table, with the column App.CheckHistoryEncryption adds
+            // the older five-column table, as a start without internet finds it (App.CheckHistoryEncryption has not run)
             using (SQLiteConnection cn = new SQLiteConnection("Data Source=" + db))
             {
                 cn.Open();
                 new SQLiteCommand("CREATE TABLE history (id INTEGER PRIMARY KEY AUTOINCREMENT, account TEXT, jid TEXT, type INT, message TEXT);" +
-                    "INSERT INTO history (account, jid, type, message) VALUES ('icq', '12345', 2, 'plain words');" +
-                    "ALTER TABLE history ADD encrypted INT DEFAULT 0", cn).ExecuteNonQuery();
+                    "INSERT INTO history (account, jid, type, message) VALUES ('icq', '12345', 2, 'plain words')", cn).ExecuteNonQuery();
             }
             store.Connect("Data Source=" + db);
 

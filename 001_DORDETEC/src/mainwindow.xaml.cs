@@ -878,6 +878,7 @@ namespace DORDETEC
                 // The new client takes the old one's index, so the loop in
                 // ChangeAllCurrentPresence keeps its position.
                 mainRoster.Items.Insert(pos, client);
+                client.LoadRoster(client.profile.profileName);
                 App.AddPluginContext(client);
                 // Update tab handlers if have
                 ChatWindow window = App.Instance().GetChatWindow(client.profile.profileName);
@@ -1373,7 +1374,7 @@ namespace DORDETEC
 
                     if (wnd.DeleteHistory.IsChecked == true)
                     {
-                        App.Instance().historyWindow.DeleteHistoryByJid(contact.client.profile.profileName, contact.data.imId);
+                        App.Instance().historyWindow.DeleteHistoryByJid(contact.client.profile.profileName, contact.isIcq ? contact.data.name : contact.data.imId);
                     }
                 }
             }

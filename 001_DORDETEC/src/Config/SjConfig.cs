@@ -348,6 +348,7 @@ namespace DORDETEC.Config
 
         public static void SetPortable(bool portable)
         {
+            App.ContactManager.CloseConnection();
             App.Instance().historyWindow.DisconnectDb();
             if (portable)
             {

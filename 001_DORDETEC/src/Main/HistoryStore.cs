@@ -26,6 +26,9 @@ namespace DORDETEC.Main
                 cn = new SQLiteConnection(connectionString);
                 cn.Open();
                 Execute("CREATE TABLE IF NOT EXISTS history (id INTEGER PRIMARY KEY AUTOINCREMENT, account TEXT, jid TEXT, type INT, message TEXT, encrypted INT DEFAULT 0)");
+                // An older five-column table gets the column as App.CheckHistoryEncryption adds it
+                if (Query("PRAGMA table_info(history)").Count == 5)
+                    Execute("ALTER TABLE history ADD encrypted INT DEFAULT 0");
                 Execute("CREATE INDEX IF NOT EXISTS encrypted_index ON history(encrypted)");
             }
         }

@@ -752,7 +752,9 @@ namespace DORDETEC.Main.Clients
                 }
             }
 
-            ExecuteWrapperHelper.Execute(contact.Save);
+            // Only a new contact is saved here: AddOrUpdateContact saves a stored one with its data.
+            if (App.ContactManager.GetContactRowId(contact.data.imId, contact.data.profileName) == null)
+                ExecuteWrapperHelper.Execute(contact.Save);
         }
 
 

@@ -1443,8 +1443,9 @@ namespace DORDETEC.Main
             contact.InitVisualState();
             contact.group = group;
 
-            // Сохранение контакта в базе данных
-            ExecuteWrapperHelper.Execute(contact.Save);
+            // Сохранение контакта в базе данных; only a new one: AddOrUpdateContact saves a stored one with its data.
+            if (App.ContactManager.GetContactRowId(contact.data.imId, contact.data.profileName) == null)
+                ExecuteWrapperHelper.Execute(contact.Save);
 
             // Добавление в группу контакта
             if (App.configuration.UserProfile.showGroups)
