@@ -240,6 +240,8 @@ namespace DORDETEC {
             App.SaveConfig();
 
             App.Instance().historyWindow.RenameAccount(origProfileName, client.profile.profileName);
+            App.RemovePluginContext(origProfileName);
+            App.AddPluginContext(client);
 
             App.Instance().roster.InitContextMenus();
         }

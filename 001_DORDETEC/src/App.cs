@@ -495,15 +495,19 @@ namespace DORDETEC
         }
 
         /// <summary>
-        /// Each account has one plugin context, registered under its profile name and announced to
-        /// the plugins; a context already there for that name goes first.
+        /// Each XMPP account has one plugin context (SJPluginContext works over the XMPP client),
+        /// registered under its profile name and announced to the plugins; a context already there
+        /// for that name goes first.
         /// </summary>
         public static void AddPluginContext(ISJIMClient client)
         {
             RemovePluginContext(client.profile.profileName);
-            SJPluginContext context = new SJPluginContext(client as SJXmppClient);
-            pluginManager.AddContext(client.profile.profileName, context);
-            pluginManager.OnLoadPluginContext(context);
+            if (client is SJXmppClient)
+            {
+                SJPluginContext context = new SJPluginContext((SJXmppClient)client);
+                pluginManager.AddContext(client.profile.profileName, context);
+                pluginManager.OnLoadPluginContext(context);
+            }
         }
 
         public static void RemovePluginContext(string profileName)

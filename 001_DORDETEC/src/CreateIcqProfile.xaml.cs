@@ -32,13 +32,14 @@ namespace DORDETEC
 
         /// <summary>
         /// Shows the error of the first account field that is not valid; a new name must be free
-        /// to become a profile folder.
+        /// to become a profile folder and not be another account's.
         /// </summary>
         internal static bool CheckFields(SJIMProfile profile, string name, string server, string portText, out int port)
         {
             port = 0;
             string error = name.Length == 0 ? DORDETEC.Resources.ErrorEmptyAccountName
                 : name != profile.profileName && !CreateProfile.ValidateProfileName(name) ? DORDETEC.Resources.ErrorInvalidAccountName
+                : name != profile.profileName && App.configuration.ImProfileList[name] != null ? DORDETEC.Resources.ErrorAccountAlreadyExists + " '" + name + "'"
                 : server.Length == 0 ? DORDETEC.Resources.ErrorInvalidServerName
                 : !int.TryParse(portText, out port) ? DORDETEC.Resources.ErrorPortValue : null;
             if (error != null)

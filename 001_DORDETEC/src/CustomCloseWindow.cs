@@ -16,7 +16,7 @@ namespace DORDETEC
         {
             this.Closing += new CancelEventHandler(ClosingWindow);
         }
-        private void ClosingWindow(object sender, CancelEventArgs e)
+        protected virtual void ClosingWindow(object sender, CancelEventArgs e)
         {
             e.Cancel = true;
             this.Hide();

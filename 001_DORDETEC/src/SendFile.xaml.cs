@@ -202,7 +202,9 @@ namespace DORDETEC
                     }
                     catch (Exception ex)
                     {
-                        App.HandleError(ex);
+                        // A stop aborts the worker; the abort passes on, as in the upload step.
+                        if (!(ex is ThreadAbortException))
+                            App.HandleError(ex);
                     }
                 }
                 zipStream.CloseEntry();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -116,6 +117,7 @@ namespace DORDETEC
             InitializeComponent();
             string pgpKey = System.IO.File.ReadAllText( SJConfig.GetPublicKeyFileName(), System.Text.Encoding.UTF8).Trim();
             PGPPubKeyText.Text = pgpKey;
+            PluginsList.ItemsSource = App.pluginManager.PluginNames.Select(name => new { Name = name }).ToList();
         }
         private void CloseWindowButton_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {

@@ -550,6 +550,13 @@ namespace DORDETEC
             }
         }
 
+        // Closing the window hides it only while the tray icon can show it again; otherwise it is minimised
+        protected override void ClosingWindow(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            e.Cancel = true;
+            CloseWindowButton_MouseLeftButtonDown(sender, null);
+        }
+
         private void QiutButton_Click(object sender, RoutedEventArgs e)
         {
             TryExit();

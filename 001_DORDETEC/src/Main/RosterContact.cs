@@ -201,6 +201,7 @@ namespace DORDETEC.Main
             blinker.Visibility = data.hasMessages ? Visibility.Visible : Visibility.Collapsed;
             nameText.Text = ShowText;
             Opacity = data.ignore ? 0.5 : 1.0;
+            Visibility = currentIcon == StatusIcon.I_OFFLINE && !App.configuration.UserProfile.showOffline ? Visibility.Collapsed : Visibility.Visible;
             ToolTip = GetFullJid();
         }
 

@@ -32,6 +32,11 @@ namespace BRAVOVEL.Base
             contexts.Add(name, context);
         }
 
+        public ICollection<string> PluginNames
+        {
+            get { return plugins.Keys; }
+        }
+
         public ISJPluginContext GetContext(string name)
         {
             if (contexts.ContainsKey(name))

@@ -854,6 +854,8 @@ namespace DORDETEC.Main.Clients
         {
             LogWindow.Log("Test#2");
             LogWindow.Log("FullUserInfo received");
+            // Shown read-only in the contact-info window, as the XMPP path shows a vCard
+            App.Instance().roster.Dispatch(() => new ContactInfoEdit(new agsXMPP.protocol.iq.vcard.Vcard { JabberId = new agsXMPP.Jid(ui.ScreenName), Nickname = ui.Nickname }) { Editable = false }.Show());
         }
 
         private void OnLocalStatusUpdate(Session sess, string message)
