@@ -1433,7 +1433,7 @@ namespace DORDETEC.Main
         /// <param name="realRosterItem"> флаг реального контакта</param>
         protected void AddIntoGroupObject(ref RosterGroup group, RosterItem item, bool realRosterItem = false)
         {
-            // Each call creates and saves a new contact object. The roster list avoids duplicates
+            // Each call creates a new contact object. The roster list avoids duplicates
             // by comparing display text, not JID.
             var contact = new RosterContact(this, item.Name, item.Jid.Bare, item.Jid.Resource)
             {
@@ -1443,7 +1443,7 @@ namespace DORDETEC.Main
             contact.InitVisualState();
             contact.group = group;
 
-            // Сохранение контакта в базе данных; only a new one: AddOrUpdateContact saves a stored one with its data.
+            // Сохранение контакта в базе данных: only a new one, AddOrUpdateContact saves a stored one with its data
             if (App.ContactManager.GetContactRowId(contact.data.imId, contact.data.profileName) == null)
                 ExecuteWrapperHelper.Execute(contact.Save);
 
