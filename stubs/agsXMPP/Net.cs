@@ -322,6 +322,9 @@ namespace agsXMPP.Net
             "<stream:stream xmlns='jabber:client' xmlns:stream='http://etherx.jabber.org/streams' version='1.0'>";
         private long rid;
         private string sid;
+        // Answers not yet in the stream by rid, and the rid whose answer goes in next.
+        private readonly Dictionary<long, List<string>> answers = new Dictionary<long, List<string>>();
+        private long fed;
 
         internal override void Send(string xml)
         {
@@ -331,7 +334,7 @@ namespace agsXMPP.Net
                 pipe.Put(StreamHeader, true);
                 if (sid == null)
                 {
-                    rid = new Random().Next(1, int.MaxValue);
+                    fed = rid = new Random().Next(1, int.MaxValue);
                     Request("", "to='" + server + "' xml:lang='en' wait='60' hold='1' content='text/xml; charset=utf-8' ver='1.6' xmpp:version='1.0' xmlns:xmpp='urn:xmpp:xbosh'");
                     new Thread(Poll) { IsBackground = true }.Start();
                 }
@@ -376,10 +379,18 @@ namespace agsXMPP.Net
             reader.MoveToContent();
             if (sid == null) sid = reader.GetAttribute("sid");
             var terminate = reader.GetAttribute("type") == "terminate";
+            var elements = new List<string>();
             if (!reader.IsEmptyElement)
                 while (reader.Read())
                     if (reader.NodeType == XmlNodeType.Element)
-                        pipe.Put(ElementReader.Read(reader).ToString());
+                        elements.Add(ElementReader.Read(reader).ToString());
+            // the answers go into the stream in rid order, not in the order they come back
+            lock (answers)
+            {
+                answers[r] = elements;
+                for (List<string> next; answers.TryGetValue(fed, out next); answers.Remove(fed++))
+                    foreach (var e in next) pipe.Put(e);
+            }
             if (terminate) Disconnect();
         }
     }

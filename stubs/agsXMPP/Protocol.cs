@@ -16,12 +16,13 @@ namespace agsXMPP
     {
         private readonly string jid;
 
+        // An empty resource ("user@host/") counts as none, as in agsXMPP.
         public Jid(string jid)
         {
-            this.jid = jid;
             var slash = jid.IndexOf('/');
             var bare = slash < 0 ? jid : jid.Substring(0, slash);
-            Resource = slash < 0 ? null : jid.Substring(slash + 1);
+            Resource = slash < 0 || slash == jid.Length - 1 ? null : jid.Substring(slash + 1);
+            this.jid = Resource == null ? bare : jid;
             var at = bare.IndexOf('@');
             User = at < 0 ? null : bare.Substring(0, at);
             Server = bare.Substring(at + 1);
@@ -608,9 +609,10 @@ namespace agsXMPP.protocol.iq.vcard
             set { SetTag("URL", value); }
         }
 
+        // Without JABBERID an empty Jid (Bare ""), as in agsXMPP.
         public Jid JabberId
         {
-            get { return GetTag("JABBERID"); }
+            get { return new Jid(GetTag("JABBERID") ?? ""); }
             set { SetTag("JABBERID", value); }
         }
 

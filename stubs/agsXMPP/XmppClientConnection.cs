@@ -234,11 +234,18 @@ namespace agsXMPP
                 var port = Port;
                 string srvHost;
                 int srvPort;
-                if (AutoResolveConnectServer && socketType == SocketConnectionType.Direct &&
-                    SrvResolver.Resolve((UseSSL ? "_xmpps-client._tcp." : "_xmpp-client._tcp.") + Server, out srvHost, out srvPort))
+                try
                 {
-                    host = srvHost;
-                    port = srvPort;
+                    if (AutoResolveConnectServer && socketType == SocketConnectionType.Direct &&
+                        SrvResolver.Resolve((UseSSL ? "_xmpps-client._tcp." : "_xmpp-client._tcp.") + Server, out srvHost, out srvPort))
+                    {
+                        host = srvHost;
+                        port = srvPort;
+                    }
+                }
+                catch (Exception)
+                {
+                    // the SRV lookup failed (no DNS server): go on with the host itself, as agsXMPP does
                 }
                 socket.Connect(host, port, Server);
                 if (closing) return;
