@@ -91,11 +91,24 @@ namespace BRAVOVEL.Base
                     return false;
                 }
                 // A second add-on with the same file name makes Add throw, which the catch turns
-                // into false, as it does for exceptions from OnLoad.
+                // into false, as it does for exceptions from OnLoad, after which the add-on is
+                // unloaded from every context and dropped.
                 plugins.Add(fileNameWithoutExtension, plugin);
-                foreach (ISJPluginContext context in contexts.Values)
+                try
                 {
-                    plugin.OnLoad(context);
+                    foreach (ISJPluginContext context in contexts.Values)
+                    {
+                        plugin.OnLoad(context);
+                    }
+                }
+                catch
+                {
+                    plugins.Remove(fileNameWithoutExtension);
+                    foreach (ISJPluginContext context in contexts.Values)
+                    {
+                        plugin.OnUnload(context);
+                    }
+                    throw;
                 }
                 return true;
             }
