@@ -115,6 +115,9 @@ namespace SJ.Tests
             string msg = CipherTools.BuildIcqCryptedMsg(PGPTools.RemoveHeaderAndFooter(PGPTools.EncryptWithTextKey("ICQ текст", keyData)));
             Assert.True(CipherTools.IsIcqEncryptedMsg(msg));
             Assert.Equal("ICQ текст", PGPTools.Decrypt(CipherTools.ExtractIcqPgpMsg(msg).Trim(), priv, "pass"));
+            // a body or fingerprint may end in letters of the tags
+            Assert.Equal("\r\nhQEMA/msg", CipherTools.ExtractIcqPgpMsg(CipherTools.BuildIcqCryptedMsg("hQEMA/msg")));
+            Assert.Equal("\r\n0a1c2e", CipherTools.ExtractIcqPgpFingerprint(CipherTools.BuildIcqPgpCheckMsg("0a1c2e")));
         }
 
         [Fact]

@@ -83,9 +83,9 @@ namespace DORDETEC
             {
                 if (this.IsValidUin(this.UIN.Text))
                 {
-                    // The duplicate check and AddContact use the untrimmed text, so surrounding
-                    // spaces pass validation but reach both calls as typed.
-                    if (this.client.FindContact(this.UIN.Text) == null)
+                    // The duplicate check and AddContact use the trimmed text, as validated.
+                    string uin = this.UIN.Text.Trim();
+                    if (this.client.FindContact(uin) == null)
                     {
                         string nick = "";
                         string group = "";
@@ -97,7 +97,7 @@ namespace DORDETEC
                         }
                         else
                         {
-                            nick = this.UIN.Text;
+                            nick = uin;
                         }
 
                         // Text is read instead of SelectedItem so a typed group name is accepted
@@ -105,11 +105,11 @@ namespace DORDETEC
                         group = this.GroupComboBox.Text;
                         if (group.Length != 0)
                         {
-                            this.client.AddContact(this.UIN.Text, nick, group);
+                            this.client.AddContact(uin, nick, group);
                         }
                         else
                         {
-                            this.client.AddContact(this.UIN.Text, nick, null);
+                            this.client.AddContact(uin, nick, null);
                         }
                         this.Close();
                     }

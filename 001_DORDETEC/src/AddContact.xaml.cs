@@ -220,9 +220,9 @@ namespace DORDETEC {
 
         private void Window_Loaded(object sender, RoutedEventArgs e) {
             JabberID.Focus();
-            // Reset on every load, so subscription is requested by default each time the dialog
-            // opens.
-            this.RequestSubscription = true;
+            // The check box starts from the flag, true unless the caller cleared it before
+            // showing; the flag raises no change notification for the binding.
+            this.SendAuthCheckbox.IsChecked = this.RequestSubscription;
         }
     }
 }

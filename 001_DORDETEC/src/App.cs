@@ -164,7 +164,7 @@ namespace DORDETEC
             window.Show();
         }
 
-        public static void CheckPGPPassword(bool force = false)
+        public static bool CheckPGPPassword(bool force = false)
         {
             string a = configuration.UserProfile.pgpPassword;
 
@@ -199,7 +199,7 @@ namespace DORDETEC
                     if (MBox.Confirm(DORDETEC.Resources.CommonConfirm, DORDETEC.Resources.StopAppRequest, DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo) == true)
                     {
                         Application.Current.Shutdown();
-                        return;
+                        return false;
                     }
                 }
             }
@@ -211,6 +211,7 @@ namespace DORDETEC
                 configuration.UserProfile.pgpPassword = a;
                 SaveConfig();
             }
+            return true;
         }
 
         public static void CheckRegistration()
@@ -342,7 +343,8 @@ namespace DORDETEC
                 try
                 {
 
-                    CheckPGPPassword();
+                    if (!CheckPGPPassword())
+                        return;
                     CheckRegistration();
 
                     if (CheckHistoryEncryption())
@@ -350,9 +352,12 @@ namespace DORDETEC
                         ContinueRunRoster();
                     }
                 }
-                catch
+                catch (Exception e)
                 {
-                    ShowAlert("Bad internet connection");
+                    HandleError(e);
+                    // At start there is no window yet to go on with.
+                    if (roster == null)
+                        Shutdown();
                 }
             }
         }
@@ -404,6 +409,11 @@ namespace DORDETEC
                     }
                 }, true);
             }
+            else
+            {
+                // Before the main window exists the alert is shown as a message box.
+                Dispatcher.BeginInvoke(new Action(() => MBox.Error(alert)));
+            }
         }
 
         private void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
@@ -423,11 +433,10 @@ namespace DORDETEC
             App.Current.Shutdown();
         }
 
-        public static void SafeCopyText(string text) // Нужно для систем, в буфере обмена которых используется другая кодировка
+        public static void SafeCopyText(string text)
         {
             try
             {
-                text = Encoding.GetEncoding(1251).GetString(Encoding.Convert(Encoding.UTF8, Encoding.GetEncoding(1251), Encoding.UTF8.GetBytes(text)));
                 Clipboard.SetText(text);
             }
             catch
@@ -528,7 +537,7 @@ namespace DORDETEC
             ISJPluginContext context = pluginManager.GetContext(profileName);
             if (context != null && context.onMessageHandler != null)
             {
-                // The handler's context names the contact it answers (SendMessage encrypts to it).
+                // The handler's context names the contact it answers.
                 ((SJPluginContext)context)._Contact = from as RosterContact;
                 context.onMessageHandler(context, from, encrypted, message, out message);
             }

@@ -163,7 +163,7 @@ namespace DORDETEC
                     // sent while leading indentation is kept.
                     string body = MessageText.Text.TrimEnd(trimChars);
 
-                    if (body.Length > 0)
+                    if (body.Length > 0 && this.contactList != null)
                     {
                         // Every remaining contact receives the message, including those whose
                         // encryption fails, which only show an error each.

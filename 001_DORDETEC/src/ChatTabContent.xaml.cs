@@ -108,16 +108,23 @@ namespace DORDETEC
 
         /// <summary>
         /// Runs whenever WPF asks whether Copy may execute on the history box, not only on Ctrl+C,
-        /// and it copies the selection itself. Reporting CanExecute false and Handled keeps the
-        /// RichTextBox's built-in copy from running.
+        /// so it only reports whether there is a selection. Marking it Handled keeps the
+        /// RichTextBox's built-in copy from running; CommandBinding_ExecutedCopy copies instead.
         /// </summary>
         private void CommandBinding_CanExecuteCopy(
             object sender,
             CanExecuteRoutedEventArgs e)
         {
+            e.CanExecute = !MessageHistory.Selection.IsEmpty;
+            e.Handled = true;
+        }
+
+        private void CommandBinding_ExecutedCopy(
+            object sender,
+            ExecutedRoutedEventArgs e)
+        {
             HandleHistoryClipboard();
 
-            e.CanExecute = false;
             e.Handled = true;
         }
 
@@ -181,19 +188,26 @@ namespace DORDETEC
             MessageText.Loaded += new RoutedEventHandler(MessageText_Loaded);
 
             // Registered on the RichTextBox class, so it applies to every RichTextBox in the
-            // application, not just this history box.
-            CommandManager.RegisterClassCommandBinding(
-                typeof(RichTextBox),
-                new CommandBinding(ApplicationCommands.Copy,
-                    OnCopy, OnCanExecuteCopy));
+            // application, not just this history box. A class binding is never removed, so it is
+            // registered once, with static handlers that hold no tab.
+            if (!copyClassBindingRegistered)
+            {
+                copyClassBindingRegistered = true;
+                CommandManager.RegisterClassCommandBinding(
+                    typeof(RichTextBox),
+                    new CommandBinding(ApplicationCommands.Copy,
+                        OnCopy, OnCanExecuteCopy));
+            }
         }
 
-        private void OnCanExecuteCopy(object sender, CanExecuteRoutedEventArgs e)
+        private static bool copyClassBindingRegistered = false;
+
+        private static void OnCanExecuteCopy(object sender, CanExecuteRoutedEventArgs e)
         {
             System.Console.WriteLine("OnCanExecuteCopy");
         }
 
-        private void OnCopy(object sender, ExecutedRoutedEventArgs e)
+        private static void OnCopy(object sender, ExecutedRoutedEventArgs e)
         {
             System.Console.WriteLine("OnCopy");
         }
@@ -407,7 +421,7 @@ namespace DORDETEC
             if (parent.contact.IsClientOnline)
             {
                 SendButton.IsEnabled = true;
-                CryptButton.IsEnabled = true;
+                CryptButton.IsEnabled = parent.contact.data.hasPGP;
 
                 SJSendFileButton.IsEnabled = true;
                 SSSendFileButton.IsEnabled = true;
@@ -506,29 +520,25 @@ namespace DORDETEC
         {
             try
             {
-                // The selection is encoded as UTF-8, converted to code page 1251 and decoded back.
-                // Characters that code page cannot hold are replaced by the encoder's fallback.
-                // Errors are swallowed without any message.
-                String cbt = System.Text.Encoding.GetEncoding(1251).GetString(
-                    System.Text.Encoding.Convert(
-                        System.Text.Encoding.UTF8, System.Text.Encoding.GetEncoding(1251),
-                        System.Text.Encoding.UTF8.GetBytes(MessageHistory.Selection.Text)));
-                Clipboard.SetText(cbt);
+                // The selection is copied as it is, so every Unicode character survives.
+                Clipboard.SetText(MessageHistory.Selection.Text);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MBox.Error(DORDETEC.Resources.CommonError + ": " + ex.Message);
+            }
         }
 
         private void HandleMessageClipboard()
         {
             try
             {
-                String cbt = System.Text.Encoding.GetEncoding(1251).GetString(
-                        System.Text.Encoding.Convert(
-                            System.Text.Encoding.UTF8, System.Text.Encoding.GetEncoding(1251),
-                            System.Text.Encoding.UTF8.GetBytes(MessageText.SelectedText)));
-                Clipboard.SetText(cbt);
+                Clipboard.SetText(MessageText.SelectedText);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MBox.Error(DORDETEC.Resources.CommonError + ": " + ex.Message);
+            }
         }
     }
 }

@@ -86,11 +86,11 @@ namespace DORDETEC
 		{
 			Thread worker = new Thread(CreateKeyProcess);
 			worker.Start(data);
-			// Spins until the worker thread reports alive. The worker is not joined, so the click
-			// handler returns while generation runs in the background.
+			// Spins until the worker thread reports alive, or has already ended. The worker is not
+			// joined, so the click handler returns while generation runs in the background.
 			do
 			{ }
-			while (!worker.IsAlive) ;
+			while (!worker.IsAlive && !worker.Join(0)) ;
 		}
 
 		/// <summary>

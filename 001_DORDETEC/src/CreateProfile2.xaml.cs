@@ -105,12 +105,12 @@ namespace DORDETEC
             get { return xServerUseStartTLS; }
             set
             {
-                // Writing either flag overwrites any port the user typed: true gives 5223, false
-                // gives 5222.
+                // Writing either flag overwrites any port the user typed with 5222: StartTLS
+                // upgrades the plain connection on the standard port.
                 xServerUseStartTLS = value;
                 if (value == true)
                 {
-                    PortTextBox.Text = "5223";
+                    PortTextBox.Text = "5222";
                 }
                 if (value == false)
                 {
@@ -352,15 +352,16 @@ namespace DORDETEC
             }
             catch (Exception ex)
             {
-                // Open or setup failed synchronously, so no handler will stop the wait window.
-                WaitWindow.StopWait();
+                // Open or setup failed synchronously, so no handler will stop the wait window or
+                // re-enable the buttons.
+                this.StopWait();
                 App.HandleError(DORDETEC.Resources.ErrorAccountCheck + ": " + ex.Message, ex);
             }
         }
 
         /// <summary>
-        /// Registers a new account. Unlike CheckProfile, it does not attach OnClose or the XML
-        /// console handlers, so a silent disconnect leaves the wait window open.
+        /// Registers a new account. Unlike CheckProfile, it does not attach the XML console
+        /// handlers.
         /// </summary>
         private void RegisterProfile()
         {
@@ -374,12 +375,13 @@ namespace DORDETEC
                 this.client.session.OnRegistered += new agsXMPP.ObjectHandler(this.reg_Registered);
                 this.client.session.OnRegisterError += new agsXMPP.XmppElementHandler(this.reg_OnRegisterError);
                 this.client.session.OnRegisterInformation += new RegisterEventHandler(this.reg_OnRegisterInformation);
+                this.client.session.OnClose += new agsXMPP.ObjectHandler(this.reg_OnClose);
                 Wait(DORDETEC.Resources.ConnectingWait);
                 this.client.session.Open(); 
             }
             catch (Exception ex)
             {
-                WaitWindow.StopWait();
+                this.StopWait();
                 App.HandleError(DORDETEC.Resources.ErrorRegistration + ": " + ex.Message, ex);
             }
         }
@@ -451,7 +453,7 @@ namespace DORDETEC
                 if (!expectClose)
                 {
                     this.StopWait();
-                    MBox.Error(DORDETEC.Resources.ErrorAccountCheck);
+                    MBox.Error(registerNew ? DORDETEC.Resources.ErrorRegistration : DORDETEC.Resources.ErrorAccountCheck);
                 }
             });
         }

@@ -69,10 +69,11 @@ namespace DORDETEC
                 // first.
                 try
                 {
-                    Stream fileStream = File.Create(saveDlg.FileName);
-                    byte[] data = PGPTools.StringToBytes(content);
-                    fileStream.Write(data, 0, data.Length);
-                    fileStream.Close();
+                    using (Stream fileStream = File.Create(saveDlg.FileName))
+                    {
+                        byte[] data = PGPTools.StringToBytes(content);
+                        fileStream.Write(data, 0, data.Length);
+                    }
                 }
                 catch (Exception err)
                 {

@@ -52,17 +52,17 @@ namespace DORDETEC
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
             bool flag = true;
-            if (ServerTextbox.Text != string.Empty && PortTextbox.Text == string.Empty)
+            if (profile.useProxy && ServerTextbox.Text != string.Empty && PortTextbox.Text == string.Empty)
             {
                 flag = false;
                 Main.MBox.Error(DORDETEC.Resources.ProfileProxyPortEmpty);
             }
-            else if (ServerTextbox.Text == string.Empty && PortTextbox.Text != string.Empty)
+            else if (profile.useProxy && ServerTextbox.Text == string.Empty && PortTextbox.Text != string.Empty)
             {
                 flag = false;
                 Main.MBox.Error(DORDETEC.Resources.ProfileProxyHostEmpty);
             }
-            else if (ServerTextbox.Text == string.Empty && PortTextbox.Text == string.Empty)
+            else if (profile.useProxy && ServerTextbox.Text == string.Empty && PortTextbox.Text == string.Empty)
             {
                 flag = false;
                 Main.MBox.Error(DORDETEC.Resources.ProfileProxyEmpty);

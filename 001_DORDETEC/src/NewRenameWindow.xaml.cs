@@ -15,6 +15,7 @@ namespace DORDETEC
             // swallowed to keep a click from crashing the dialog.
             MouseLeftButtonDown += delegate { try { DragMove(); } catch (Exception) {} };
             Title = title;
+            WindowLabel.Text = caption;
             WindowInput.Text = initialText;
         }
 

@@ -353,8 +353,11 @@ namespace DORDETEC
             }
             catch (Exception ex)
             {
-                // Any failure of the API path, including a size-limit InvalidDataException, falls
-                // through to the web-form upload. That path then runs its own checks.
+                // A size-limit InvalidDataException and a stop pass on to the caller. Any other
+                // failure of the API path falls through to the web-form upload, which runs its own
+                // checks.
+                if (ex is InvalidDataException || ex is ThreadAbortException)
+                    throw;
                 SendFileToSSServerViaWebForm();
             }
         }
@@ -382,8 +385,7 @@ namespace DORDETEC
                 FileInfo zipFileInfo = new FileInfo(tempFile);
                 TSChangeProgressBarLabel(string.Format(DORDETEC.Resources.CommonUploadingProgressState, zipFileInfo.Length / 1024));
 
-                // With no upload URL the method returns without sending anything or raising an
-                // error. The caller then still runs Cleanup as if it had succeeded.
+                // With no upload URL nothing is sent and the upload fails.
                 if (result.upload.url != null)
                 {
                     NameValueCollection qs = new NameValueCollection();
@@ -405,6 +407,10 @@ namespace DORDETEC
                         LogWindow.Log(udi.error.text);
                         throw new Exception(udi.error.text);
                     }
+                }
+                else
+                {
+                    throw new Exception(DORDETEC.Resources.ErrorUploadError);
                 }
             }
             else
@@ -511,7 +517,7 @@ namespace DORDETEC
                 if ((string.IsNullOrEmpty(errContent) || string.IsNullOrEmpty(errText)))
                     throw new Exception(DORDETEC.Resources.ErrorUploadError);
                 else
-                    App.HandleError(errContent.Trim() + Environment.NewLine + errText.Trim());
+                    throw new Exception(errContent.Trim() + Environment.NewLine + errText.Trim());
             }
         }
 
@@ -521,6 +527,7 @@ namespace DORDETEC
             // profile before any resource string is read.
             Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo(App.configuration.UserProfile.appLanguage);
 
+            bool uploaded = false;
             try
             {
                 // TryClose reads this flag to decide whether closing needs confirmation and must
@@ -528,6 +535,7 @@ namespace DORDETEC
                 this.uploadStarted = true;
                 SendFileToSSServer();
                 this.uploadStarted = false;
+                uploaded = true;
             }
             catch (InvalidDataException ide)
             {
@@ -555,18 +563,20 @@ namespace DORDETEC
                     });
                 }
             }
-            this.Cleanup();
+            this.Cleanup(uploaded);
         }
 
         private void StartSJUpload()
         {
             Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo(App.configuration.UserProfile.appLanguage);
 
+            bool uploaded = false;
             try
             {
                 this.uploadStarted = true;
                 SendFileToSJServer();
                 this.uploadStarted = false;
+                uploaded = true;
             }
             catch (InvalidDataException ide)
             {
@@ -587,7 +597,7 @@ namespace DORDETEC
                     });
                 }
             }
-            this.Cleanup();
+            this.Cleanup(uploaded);
         }
 
         private void CloseStreams()
@@ -810,7 +820,7 @@ namespace DORDETEC
             throw new Exception(DORDETEC.Resources.ErrorHTTPBadResponse);
         }
 
-        private void Cleanup()
+        private void Cleanup(bool uploaded)
         {
             // The UI work is queued, while the stream closing and file deletion run at once on the
             // calling thread.
@@ -823,9 +833,10 @@ namespace DORDETEC
                 else
                 {
                     // Called here on the UI thread, the helper's synchronous Invoke runs inline
-                    // instead of waiting on itself.
-                    this.TSUpdateProgressBar(100);
-                    this.TSChangeProgressBarLabel(DORDETEC.Resources.CommonUploadComplete);
+                    // instead of waiting on itself. A failed upload keeps its bar and says so.
+                    if (uploaded)
+                        this.TSUpdateProgressBar(100);
+                    this.TSChangeProgressBarLabel(uploaded ? DORDETEC.Resources.CommonUploadComplete : DORDETEC.Resources.ErrorUploadError);
                     this.CancelButton.Content = DORDETEC.Resources.CommonClose;
                 }
 
@@ -846,7 +857,13 @@ namespace DORDETEC
         private void PrepareFiles()
         {
             // The temporary name, path and password are recreated on every call. The chat message
-            // then reports the same name and password that were used to build the archive.
+            // then reports the same name and password that were used to build the archive. A call
+            // after a failed attempt first releases that attempt's file and archive.
+            CloseStreams();
+            if (File.Exists(this.tempFile))
+            {
+                File.Delete(this.tempFile);
+            }
             this.tempFileName = GetRandomString(8) + ".zip";
             // GetTempPath ends with a directory separator, so plain concatenation gives a valid
             // path.

@@ -126,14 +126,16 @@ namespace DORDETEC
         }
         private bool CheckAutoStart()
         {
-            RegistryKey regkey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-            if (regkey != null)
+            using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
             {
-                if (regkey.GetValue(RegAppName) == null)
+                if (regkey != null)
                 {
-                    return false;
+                    if (regkey.GetValue(RegAppName) == null)
+                    {
+                        return false;
+                    }
+                    return true;
                 }
-                return true;
             }
             return false;
         }
@@ -141,18 +143,20 @@ namespace DORDETEC
         {
             try
             {
-                RegistryKey regkey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-                if (regkey != null)
+                using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
                 {
-                    if ( val)
+                    if (regkey != null)
                     {
-                        regkey.SetValue(RegAppName, System.Reflection.Assembly.GetEntryAssembly().Location );
-                        return true;
-                    }
-                    else
-                    {
-                        regkey.DeleteValue(RegAppName, false);
-                        return true;
+                        if ( val)
+                        {
+                            regkey.SetValue(RegAppName, System.Reflection.Assembly.GetEntryAssembly().Location );
+                            return true;
+                        }
+                        else
+                        {
+                            regkey.DeleteValue(RegAppName, false);
+                            return true;
+                        }
                     }
                 }
                 return false;
@@ -226,7 +230,8 @@ namespace DORDETEC
             {
                 reflect.baloonTime = 1;
             }
-            App.configuration.UserProfile = reflect.instance;
+            // A copy goes live, so the still-open window keeps editing its own working copy.
+            App.configuration.UserProfile = reflect.instance.Copy();
 
             App.SaveConfig();
             MainWindow mRoster = App.Instance().roster;

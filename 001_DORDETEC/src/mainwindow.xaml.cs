@@ -232,10 +232,11 @@ namespace DORDETEC
             {
                 try
                 {
-                    // This enumerates a UI collection from a background thread. If the collection
-                    // changes or is accessed across threads, the enumeration throws, the catch
-                    // waits 1 s, and the next 5 s cycle retries.
-                    foreach (ISJIMClient c in mainRoster.Items)
+                    // The UI-owned collection is copied on the UI thread; the clients are then
+                    // checked here. An exception makes the catch wait 1 s before the next 5 s cycle.
+                    List<ISJIMClient> clients = null;
+                    Dispatch(() => { clients = mainRoster.Items.Cast<ISJIMClient>().ToList(); }, false);
+                    foreach (ISJIMClient c in clients)
                     {
                         if (!stopBackground)
                             c.CheckReconnect();
@@ -765,8 +766,9 @@ namespace DORDETEC
 
         public void ChangeCurrentPresence(ISJIMClient client)
         {
-            // Without connectivity nothing is sent and the stored state is left unchanged.
-            if (App.IsInternetConnected == false)
+            // Without connectivity nothing is sent and the stored state is left unchanged, except
+            // that a client can still go offline.
+            if (App.IsInternetConnected == false && client.LastState != MyState.S_OFFLINE)
             {
                 App.Instance().ShowAlert(DORDETEC.Resources.CommonSocketError + " - No Internet Connection");
                 return;
@@ -905,7 +907,8 @@ namespace DORDETEC
 
         private void ChangeAllCurrentPresence()
         {
-            if (App.IsInternetConnected == false)
+            // Going offline needs no connectivity.
+            if (App.IsInternetConnected == false && App.configuration.UserProfile.lastState != MyState.S_OFFLINE)
             {
                 App.Instance().ShowAlert(DORDETEC.Resources.CommonSocketError + " - No Internet Connection");
                 return;
@@ -1810,7 +1813,8 @@ namespace DORDETEC
             if (contact != null)
             {
                 App.Instance().OpenHistoryWindow();
-                App.Instance().historyWindow.SelectContact(contact.client.profile.profileName, contact.data.imId);
+                // History keys ICQ contacts by data.name and all others by data.imId.
+                App.Instance().historyWindow.SelectContact(contact.client.profile.profileName, contact.isIcq ? contact.data.name : contact.data.imId);
             }
         }
 
@@ -2261,10 +2265,10 @@ namespace DORDETEC
                 case PowerModes.Resume:
                     LogWindow.Log(String.Format("PowerMode.Resume: Set client state from {0} to {1}", App.configuration.UserProfile.lastState, connectionEventLastState));
 
-                    // Restores the presence captured on Suspend. SetClientState acts only on the
-                    // account selected in the roster, and it does nothing if no account is
-                    // selected.
-                    SetClientState(connectionEventLastState);
+                    // Restores the presence captured on Suspend on every account, as the global
+                    // status menu does.
+                    App.configuration.UserProfile.lastState = connectionEventLastState;
+                    ChangeAllCurrentPresence();
 
                     // Threads are restarted only after the presence is restored. Both start
                     // methods abort any thread that is still running first.
@@ -2276,13 +2280,14 @@ namespace DORDETEC
                 case PowerModes.Suspend:
                     LogWindow.Log(String.Format("PowerMode.Suspend: Set client state from {0} to {1}", App.configuration.UserProfile.lastState, MyState.S_OFFLINE));
                     // Stores the state from before suspend so that Resume can restore it; this
-                    // must happen before SetClientState(S_OFFLINE) changes the profile state.
+                    // must happen before the profile state is set to S_OFFLINE below.
                     connectionEventLastState = App.configuration.UserProfile.lastState;
 
                     StopBackgroundThreads();
                     StopInternetCheckBackgroundThreads();
 
-                    SetClientState(MyState.S_OFFLINE);
+                    App.configuration.UserProfile.lastState = MyState.S_OFFLINE;
+                    ChangeAllCurrentPresence();
 
 
                     break;
@@ -2327,13 +2332,14 @@ namespace DORDETEC
                                 doResume = () =>
                                 {
                                     App.Instance().RunRoster();
-                                    SetClientState(connectionEventLastState);
+                                    App.configuration.UserProfile.lastState = connectionEventLastState;
+                                    ChangeAllCurrentPresence();
                                 };
                             }
 
                             // BeginInvoke queues doResume on the UI thread and returns at once, so
                             // StartBackgroundThreads below may run before RunRoster and
-                            // SetClientState have finished.
+                            // ChangeAllCurrentPresence have finished.
                             Dispatch(doResume, true);
 
                             StartBackgroundThreads();
@@ -2367,7 +2373,8 @@ namespace DORDETEC
                                 doSuspend = () =>
                                 {
                                     App.Instance().ShowAlert(DORDETEC.Resources.CommonSocketError + " - No Internet Connection");
-                                    SetClientState(MyState.S_OFFLINE);
+                                    App.configuration.UserProfile.lastState = MyState.S_OFFLINE;
+                                    ChangeAllCurrentPresence();
                                 };
                             }
 

@@ -138,9 +138,8 @@ namespace DORDETEC.Helper
         }
 
         /// <summary>
-        /// Blocks until the file can be opened for read and write. Each failed open creates another
-        /// watcher, and the wait has no timeout, so it waits only for a Changed event on this exact
-        /// path.
+        /// Blocks until the file can be opened for read and write. After each failed open it waits
+        /// for a Changed event on this exact path, or a second at most, then tries again.
         /// </summary>
         public static void Lock(String path, Action<FileStream> action)
         {
@@ -171,14 +170,15 @@ namespace DORDETEC.Helper
                         }
                     };
 
-                    resetEvent.WaitOne();
+                    resetEvent.WaitOne(1000);
+                    fileSystemWatcher.Dispose();
                 }
             }
         }
 
         public static void TryKillProcesses(IEnumerable<Process> processes)
         {
-            processes.ToList().ForEach(x => x.Kill());
+            processes.ToList().ForEach(x => { try { x.Kill(); } catch (Exception) { } });
         }
 
         public static Process GetFileProcessName(string filePath)
@@ -190,13 +190,13 @@ namespace DORDETEC.Helper
             {
                 // Only processes with a main window are checked. Module lists that can't be read,
                 // such as access denied or the process exiting, are skipped.
-                if (proc.MainWindowHandle != new IntPtr(0) && !proc.HasExited)
+                if (proc.MainWindowHandle != new IntPtr(0))
                 {
                     try
                     {
                         var processModules = proc.Modules.Cast<ProcessModule>();
 
-                        if (processModules.Any(pm => pm.ModuleName == fileName))
+                        if (!proc.HasExited && processModules.Any(pm => pm.ModuleName == fileName))
                         {
                             return proc;
                         }
@@ -215,9 +215,20 @@ namespace DORDETEC.Helper
             string fileName = Path.GetFileName(filePath);
 
             var modules =
-                processes.Where(proc => proc.MainWindowHandle != new IntPtr(0) && !proc.HasExited)
-                    .Select(proc => new { proc, pms = new ProcessModule[proc.Modules.Count] })
-                    .SelectMany(a => a.proc.Modules.Cast<ProcessModule>(), (a, pm) => new { a, pm })
+                processes.Where(proc => proc.MainWindowHandle != new IntPtr(0))
+                    .Select(proc =>
+                    {
+                        // Processes whose modules can't be read are skipped, as in GetFileProcessName.
+                        try
+                        {
+                            return new { proc, pms = proc.HasExited ? new ProcessModule[0] : proc.Modules.Cast<ProcessModule>().ToArray() };
+                        }
+                        catch (Exception)
+                        {
+                            return new { proc, pms = new ProcessModule[0] };
+                        }
+                    })
+                    .SelectMany(a => a.pms, (a, pm) => new { a, pm })
                     .Where(a => a.pm.ModuleName == fileName)
                     .Select(a => a.a.proc);
 
@@ -457,10 +468,6 @@ namespace DORDETEC.Helper
             File.SetAccessControl(fileName, fSecurity);
         }
 
-        /// <summary>
-        /// The rule is built on the security object that was read, and it is not written back to
-        /// the directory.
-        /// </summary>
         public static void SetDirectorySecurityByFilePath(string pathToFile)
         {
             WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
@@ -475,6 +482,7 @@ namespace DORDETEC.Helper
                             InheritanceFlags.ContainerInherit,
                             PropagationFlags.None,
                             AccessControlType.Allow));
+                directoryInfo.SetAccessControl(directorySecurity);
             }
 #pragma warning restore 219
         }
@@ -499,6 +507,7 @@ namespace DORDETEC.Helper
                             InheritanceFlags.ContainerInherit,
                             PropagationFlags.None,
                             AccessControlType.Allow));
+                directoryInfo.SetAccessControl(directorySecurity);
             }
 
 #pragma warning restore 219
@@ -506,6 +515,7 @@ namespace DORDETEC.Helper
 
         public static void TryDeleteFile(string pathToFile)
         {
+            bool timedOut = false;
             Action setUserRulesAndClearAttributes = () =>
             {
                 SetDirectorySecurityByFilePath(pathToFile);
@@ -519,11 +529,11 @@ namespace DORDETEC.Helper
                     var fileInfo = new FileInfo(pathToFile);
                     if (IsFileLocked(fileInfo))
                     {
-                        // This spin only ends when the file is free, so the only thing that bounds
-                        // it is the 2000 ms timeout in Execute.
+                        // This spin ends when the file is free, or once Execute has timed out
+                        // after 2000 ms.
                         Func<bool> spinUntilFileCanBeOpened = () =>
                         {
-                            while (IsFileLocked(fileInfo))
+                            while (IsFileLocked(fileInfo) && !timedOut)
                             {
                                 Thread.Sleep(200);
                             }
@@ -545,6 +555,7 @@ namespace DORDETEC.Helper
             }
             catch (TimeoutException)
             {
+                timedOut = true;
             }
             catch (IOException e)
             {

@@ -17,13 +17,9 @@ namespace DORDETEC.Helper
             return JabberIdRegex.IsMatch(data);
         }
 
-        /// <summary>
-        /// This uses the same pattern as IsLatinLetter, so digits and dots are rejected in the
-        /// local part.
-        /// </summary>
         public static bool IsValidJabberIdWithoutServer(string data)
         {
-            return OnlyLatinRegex.IsMatch(data);
+            return JabberIdRegex.IsMatch(data) && !data.Contains("@");
         }
     }
 }

@@ -250,8 +250,8 @@ namespace DORDETEC.Main
         {
             string key = "";
 
-            key = msg.TrimStart("<pgp:check>".ToCharArray());	//remove starting sub string
-            key = key.TrimEnd("</pgp:check>".ToCharArray());	//remove ending sub string
+            key = msg.Substring("<pgp:check>".Length);	//remove starting sub string
+            key = key.Remove(key.Length - "</pgp:check>".Length);	//remove ending sub string
 
             return key;
         }
@@ -260,8 +260,8 @@ namespace DORDETEC.Main
         {
             string smgBody = "";
 
-            smgBody = msg.TrimStart("<pgp:msg>".ToCharArray());	//remove starting sub string
-            smgBody = smgBody.TrimEnd("</pgp:msg>".ToCharArray());	//remove ending sub string
+            smgBody = msg.Substring("<pgp:msg>".Length);	//remove starting sub string
+            smgBody = smgBody.Remove(smgBody.Length - "</pgp:msg>".Length);	//remove ending sub string
 
             return smgBody;
         }
@@ -270,8 +270,8 @@ namespace DORDETEC.Main
         {
             string key = "";
 
-            key = msg.TrimStart("<pgp:pkey>".ToCharArray());	//remove starting sub string
-            key = key.TrimEnd("</pgp:pkey>".ToCharArray());	//remove ending sub string
+            key = msg.Substring("<pgp:pkey>".Length);	//remove starting sub string
+            key = key.Remove(key.Length - "</pgp:pkey>".Length);	//remove ending sub string
 
             return key;
         }

@@ -212,8 +212,8 @@ namespace DORDETEC.Main
         }
 
         /// <summary>
-        /// Queues an insert of a new row or an update of the changed fields; the caller commits
-        /// them with App.ContactManager.RunContactTransactions().
+        /// Inserts a new row or queues an update of the changed fields; the caller commits the
+        /// update with App.ContactManager.RunContactTransactions().
         /// </summary>
         public void Save()
         {

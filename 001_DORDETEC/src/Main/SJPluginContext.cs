@@ -40,17 +40,19 @@ namespace DORDETEC.Main
         {
             agsXMPP.protocol.client.Message m = null;
 
-            if (encrypt && context.Contact.PGPKeyAssigned)
+            if (encrypt)
             {
-                string s = PGP.PGPTools.EncryptWithTextKey(message, context.Contact.PGPPublicKey);
+                if (!to.PGPKeyAssigned)
+                    throw new InvalidOperationException(DORDETEC.Resources.ErrorEncryptingMessage);
+                string s = PGP.PGPTools.EncryptWithTextKey(message, to.PGPPublicKey);
                 s = PGP.PGPTools.RemoveHeaderAndFooter(s);
                 agsXMPP.Xml.Dom.Element entry = new agsXMPP.Xml.Dom.Element("x", s, "jabber:x:encrypted");
-                m = new agsXMPP.protocol.client.Message(new agsXMPP.Jid(to.FullJID), new agsXMPP.Jid(context.Contact.FullJID), agsXMPP.protocol.client.MessageType.chat, "encrypted message");
+                m = new agsXMPP.protocol.client.Message(new agsXMPP.Jid(to.FullJID), new agsXMPP.Jid(_Client.GetFullFrom()), agsXMPP.protocol.client.MessageType.chat, "encrypted message");
                 m.AddChild(entry);
             }
             else
             {
-                m = new agsXMPP.protocol.client.Message(new agsXMPP.Jid(to.FullJID), new agsXMPP.Jid(context.Contact.FullJID), agsXMPP.protocol.client.MessageType.chat, message);                
+                m = new agsXMPP.protocol.client.Message(new agsXMPP.Jid(to.FullJID), new agsXMPP.Jid(_Client.GetFullFrom()), agsXMPP.protocol.client.MessageType.chat, message);                
             }
 
             _Client.session.Send(m);

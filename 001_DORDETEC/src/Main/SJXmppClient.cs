@@ -797,7 +797,7 @@ namespace DORDETEC.Main
                                     AddOrUpdateContact(newItem);
                                     contact = FindContact(pres.From.Bare);
                                     ChatWindow chat = App.Instance().GetChatWindow(this);
-                                    SJChatTab tab = chat.FindContactTab((DORDETEC.Main.Interfaces.ISJContact)contact);
+                                    SJChatTab tab = chat != null ? chat.FindContactTab((DORDETEC.Main.Interfaces.ISJContact)contact) : null;
                                     if (tab != null)
                                     {
                                         tab.InitVisualState();
@@ -1006,8 +1006,9 @@ namespace DORDETEC.Main
                 }
                 else
                 {
-                    // Change contact
+                    // Change contact: every copy goes, as each of the item's groups gets a new one
                     RemoveContact(contact);     
+                    GetAllContacts().Where(x => x.data.imId == contact.data.imId).ToList().ForEach(RemoveContact);
                     AddContact(item);
             
                     // Copy state, presence and data (PGP included) to our new contact

@@ -23,8 +23,8 @@ namespace DORDETEC.Main
 		}
 
 		/// <summary>
-		/// Keys already inserted by RunInsertsTransaction; a key listed here is skipped on later
-		/// runs, so each queued insert runs at most once per instance.
+		/// Keys whose inserts RunInsertsTransaction has committed; a key listed here is skipped on
+		/// later runs, so each queued insert runs at most once per instance.
 		/// </summary>
 		private ArrayList instertedPool = new ArrayList();
 
@@ -50,10 +50,6 @@ namespace DORDETEC.Main
 			OpenConnection();
 		}
 
-		/// <summary>
-		/// This constructor does not subscribe to QueryExecuting, so queries run only if the
-		/// connection was opened some other way.
-		/// </summary>
 		public SQLiteQueryManager(Dictionary<string, string> connectionOpts)
 		{
 			string opts = "";
@@ -66,6 +62,7 @@ namespace DORDETEC.Main
 			opts = opts.Trim().Substring(0, opts.Length - 1);
 			this.ConnectionString = opts;
 			this.connection = new SQLiteConnection(this.ConnectionString);
+			QueryExecuting += SQLiteQueryManagerQueryExecuting;
 		}
 
 		~SQLiteQueryManager()
@@ -127,7 +124,8 @@ namespace DORDETEC.Main
 
 		public DataTable ExecuteSql(string sql)
 		{
-			return ExecuteSql(new SQLiteCommand(sql));
+			using (SQLiteCommand command = new SQLiteCommand(sql))
+				return ExecuteSql(command);
 		}
 
 		public int ExecuteNonQuery(SQLiteCommand command)
@@ -162,7 +160,8 @@ namespace DORDETEC.Main
 
 		public string ExecuteScalar(string sql)
 		{
-			return ExecuteScalar(new SQLiteCommand(sql));
+			using (SQLiteCommand command = new SQLiteCommand(sql))
+				return ExecuteScalar(command);
 		}
 
 		/// <summary>
@@ -266,10 +265,11 @@ namespace DORDETEC.Main
 		{
 			try {
 				DataTable vals = ExecuteSql("SELECT NAME FROM sqlite_master WHERE type='table' ORDER BY NAME;");
+				bool cleared = true;
 				foreach (DataRow row in vals.Rows) {
-					ClearTable(row["NAME"].ToString());
+					cleared = ClearTable(row["NAME"].ToString()) && cleared;
 				}
-				return true;
+				return cleared;
 			}
 			catch {
 				return false;
@@ -317,23 +317,24 @@ namespace DORDETEC.Main
 					using (SQLiteTransaction transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted)) {
 						try {
 							string value;
+							ArrayList inserted = new ArrayList();
 							foreach (KeyValuePair<string, string> kv in insertTransactionPool) {
 								if (!instertedPool.Contains(kv.Key)) {
 									value = kv.Value.ToString();
 									int insertResult = ExecuteNonQuery(value);
-									instertedPool.Add(kv.Key);
+									inserted.Add(kv.Key);
 								}
 							}
 							transaction.Commit();
+							instertedPool.AddRange(inserted);
 						}
 						catch (Exception e) {
 							transaction.Rollback();
 							MBox.Error(e, Resources.ErrorDBMS + " - " + e.Message);
 						}
 						finally {
-							// The update queue is cleared here, so updates queued before an insert
-							// run are dropped unless RunUpdatesTransaction ran first.
-							updateTransactionPool.Clear();
+							// clear transaction pool
+							insertTransactionPool.Clear();
 						}
 					}
 				}

@@ -36,7 +36,7 @@ namespace DORDETEC.OTR
                     if (!queueMessage.IsEmpty && queueMessage.TryDequeue(out message))
                     {
                         otrSessionManager.EncryptMessage(contactName, message);
-                        LogWindow.Log(string.Format("OtrEvent.Message: SendMessage {0}", message));
+                        LogWindow.Log("OtrEvent.Message: SendMessage");
                         return true;
                     }
                     return false;
@@ -247,10 +247,10 @@ namespace DORDETEC.OTR
                     if (!String.IsNullOrEmpty(e.GetMessage().Trim()))
                     {
                         _tab.OnOtrTextMessage(e.GetMessage().Replace("\0", ""));
-                        LogWindow.Log(string.Format("OTR Receive encripted: {0}", e.GetMessage()));
+                        LogWindow.Log("OTR Receive encripted");
                     }
                     _firstMessage = false;
-                    LogWindow.Log(string.Format("OtrEvent.Message: {0} _ Task.Factory.StartNew", e.GetMessage()));
+                    LogWindow.Log("OtrEvent.Message: _ Task.Factory.StartNew");
                     if (_exchangeMode == ExchangeMode.Wim)
                     {
                         Task.Factory.StartNew(() =>

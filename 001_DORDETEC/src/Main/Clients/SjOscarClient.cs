@@ -582,9 +582,8 @@ namespace DORDETEC.Main.Clients
                         var old =  contacts;
                         RemoveContact(old);
                         AddContact(buddy);
-                        // This looks the contact up by name only, so the entry found may belong to
-                        // a different profile or group than the one removed above.
-                        var newContact = FindContact( buddy.Name);
+                        // The new entry is looked up by profile and group, as the removed one was.
+                        var newContact = FindContact(profileName, buddy.Name, group);
                         newContact.state = old.state;
                         newContact.presence = old.presence;
                         newContact.data = old.data;
@@ -599,9 +598,9 @@ namespace DORDETEC.Main.Clients
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                
+                App.HandleError(ex);
             }
         }
 
@@ -635,9 +634,9 @@ namespace DORDETEC.Main.Clients
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                
+                App.HandleError(ex);
             }
         }
 
@@ -709,10 +708,9 @@ namespace DORDETEC.Main.Clients
             {
                 if (group != null)
                 {
-                    // Contacts are de-duplicated by ShowText. A second contact whose displayed
-                    // text matches an existing one in the group is not added, although it is still
-                    // saved below.
-                    if (group.Items.OfType<RosterContact>().ToArray().All(x => x.ShowText != contact.ShowText))
+                    // Contacts are de-duplicated by UIN. A second entry for a UIN already in the
+                    // group is not added, although it is still saved below.
+                    if (group.Items.OfType<RosterContact>().ToArray().All(x => x.data.imId != contact.data.imId))
                     {
                         group.Items.Add(contact);
                     }
@@ -720,12 +718,12 @@ namespace DORDETEC.Main.Clients
                 else
                 {
                     // When no group object was found, the contact goes into the empty-named group.
-                    // If that group already holds a contact with the same text, a second
+                    // If that group already holds a contact with the same UIN, a second
                     // empty-named group is created to hold it.
                     group = FindGroup(string.Empty);
                     if (group != null)
                     {
-                        if (group.Items.OfType<RosterContact>().ToArray().All(x => x.ShowText != contact.ShowText))
+                        if (group.Items.OfType<RosterContact>().ToArray().All(x => x.data.imId != contact.data.imId))
                         {
                             group.Items.Add(contact);
                         }
@@ -746,7 +744,7 @@ namespace DORDETEC.Main.Clients
             }
             else
             {
-                if (Items.OfType<RosterContact>().ToArray().All(x => x.ShowText != contact.ShowText))
+                if (Items.OfType<RosterContact>().ToArray().All(x => x.data.imId != contact.data.imId))
                 {
                     Items.Add(contact);
                 }
@@ -839,7 +837,10 @@ namespace DORDETEC.Main.Clients
                                }
                            }
 
-                           chatTab.ReceiveIcqMessage(contactTab, receivedMessage.Message);
+                           if (contactTab != null)
+                           {
+                               chatTab.ReceiveIcqMessage(contactTab, receivedMessage.Message);
+                           }
                        }, true);
                     }
                 })));

@@ -1308,7 +1308,7 @@ namespace DORDETEC.Main
                                                             var chatWindow = App.Instance().GetChatWindow(this);
                                                             // A contact that is still not found becomes null
                                                             // here. FindContactTab is then called with null.
-                                                            var tab = chatWindow.FindContactTab(contact);
+                                                            var tab = chatWindow?.FindContactTab(contact);
                                                             if (tab != null)
                                                             {
                                                                 tab.InitVisualState();
@@ -1434,7 +1434,7 @@ namespace DORDETEC.Main
         protected void AddIntoGroupObject(ref RosterGroup group, RosterItem item, bool realRosterItem = false)
         {
             // Each call creates a new contact object. The roster list avoids duplicates
-            // by comparing display text, not JID.
+            // by comparing JID, not display text.
             var contact = new RosterContact(this, item.Name, item.Jid.Bare, item.Jid.Resource)
             {
                 IsReal = realRosterItem,
@@ -1454,7 +1454,7 @@ namespace DORDETEC.Main
                 {
                     // save to Roster GUI list
                     var items = group.Items.OfType<RosterContact>().ToArray();
-                    if (items.All(x => x.ShowText != contact.ShowText))
+                    if (items.All(x => x.data.imId != contact.data.imId))
                     {
                         group.Items.Add(contact);
                     }
@@ -1469,7 +1469,7 @@ namespace DORDETEC.Main
                     {
                         // save to Roster GUI list
                         var items = group.Items.OfType<RosterContact>().ToArray();
-                        if (items.All(x => x.ShowText != contact.ShowText))
+                        if (items.All(x => x.data.imId != contact.data.imId))
                         {
                             group.Items.Add(contact);
                             // Returns only after adding to an existing group. If an identical
@@ -1488,7 +1488,7 @@ namespace DORDETEC.Main
             {
                 // save to Roster GUI list
                 var contacts = Items.OfType<RosterContact>().ToArray();
-                if (contacts.All(x => x.ShowText != contact.ShowText))
+                if (contacts.All(x => x.data.imId != contact.data.imId))
                 {
                     Items.Add(contact);
                 }
@@ -1658,8 +1658,9 @@ namespace DORDETEC.Main
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                App.HandleError(e);
             }
         }
         #endregion

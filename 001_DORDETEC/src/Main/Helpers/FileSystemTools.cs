@@ -170,6 +170,8 @@ namespace DORDETEC.Main.Helpers
             }
             catch
             {
+                // CopyDirectory gets no list of the files copied so far, so they are removed here.
+                try { retval.ForEach(file => file.Delete()); } catch { }
                 DORDETEC.Windows.LogWindow.Log("CopyAll throws exception");
                 throw;
             }

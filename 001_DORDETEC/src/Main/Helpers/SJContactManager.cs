@@ -108,10 +108,10 @@ namespace DORDETEC.Main.Helpers
 			if (rowIds[profileName].ContainsKey(imId)) {
 				return rowIds[profileName][imId];
 			} else {
-				// Fallback lookup matches imId only, across all profiles, and the found id is
-				// cached under the requested profile.
-				SQLiteCommand idCommand = new SQLiteCommand(String.Format("SELECT id FROM {0} WHERE imId=@imId", table));
+				// Fallback lookup for a row added after the profile's rows were cached.
+				SQLiteCommand idCommand = new SQLiteCommand(String.Format("SELECT id FROM {0} WHERE imId=@imId AND profileName=@profileName", table));
 				idCommand.Parameters.AddWithValue("@imId", imId);
+				idCommand.Parameters.AddWithValue("@profileName", profileName);
 				string rowId = ExecuteScalar(idCommand);
 				if (rowId != null) {
 					rowIds[profileName][imId] = rowId;
@@ -149,8 +149,8 @@ namespace DORDETEC.Main.Helpers
 		}
 
 		/// <summary>
-		/// Inserts are only queued, so last_insert_rowid here reflects the last insert already
-		/// executed on this connection, not this contact. Data without "imId" is not queued at all.
+		/// Inserts the contact at once and gives its row id, or null when nothing was inserted. Data
+		/// without "imId" is not inserted at all.
 		/// </summary>
 		public string AddContact(Dictionary<string, string> data)
 		{
@@ -158,9 +158,10 @@ namespace DORDETEC.Main.Helpers
 			string key = String.Empty;
 			if (data.Keys.Contains<string>(imIdKeyName)) {
 				key = data[imIdKeyName];
-				Insert(table, data, key);
+				if (Insert(table, data) == true)
+					return ExecuteScalar("SELECT last_insert_rowid()");
 			}
-			return ExecuteScalar("SELECT last_insert_rowid()");
+			return null;
 		}
 
 		public void UpdateContact(Dictionary<string, string> data, ArrayList modifiedFields, string id)
@@ -182,6 +183,9 @@ namespace DORDETEC.Main.Helpers
 		{
 			try {
 				Delete(table, String.Format("id='{0}'", (id ?? "").Replace("'", "''")));
+				foreach (Dictionary<string, string> ids in rowIds.Values)
+					foreach (string imId in ids.Where(kv => kv.Value == id).Select(kv => kv.Key).ToList())
+						ids.Remove(imId);
 			}
 			catch(Exception e) {
 				App.HandleError(Resources.ErrorDBMS + " - " + e.Message, e);
@@ -190,8 +194,6 @@ namespace DORDETEC.Main.Helpers
 
 		public void RunContactTransactions()
 		{
-			// Updates run before inserts so updates queued now survive the clear done at the end
-			// of the insert run.
 			RunUpdatesTransaction();
 			RunInsertsTransaction();
 		}

@@ -330,15 +330,17 @@ namespace DORDETEC.Main.Helpers
                         try
                         {
                             var dub2 = new ArrayList(_insertTransactionPool);
+                            var inserted = new ArrayList();
                             foreach (var keyValuePair in dub2)
                             {
                                 if (_instertedPool.Contains(((KeyValuePair<string, string>)keyValuePair).Key))
                                     continue;
                                 var sql = ((KeyValuePair<string, string>)keyValuePair).Value;
                                 ExecuteNonQuery(new SQLiteCommand(sql), connection);
-                                _instertedPool.Add(((KeyValuePair<string, string>)keyValuePair).Key);
+                                inserted.Add(((KeyValuePair<string, string>)keyValuePair).Key);
                             }
                             transaction.Commit();
+                            _instertedPool.AddRange(inserted);
                         }
                         catch (SQLiteException)
                         {
@@ -351,7 +353,7 @@ namespace DORDETEC.Main.Helpers
                         }
                         finally
                         {
-                            _updateTransactionPool.Clear();
+                            _insertTransactionPool.Clear();
                         }
                     }
                 }

@@ -157,7 +157,7 @@ namespace DORDETEC.Main.Helpers
                     },
                     { "ex_msg", string.Format("[DEBUG]: {0}", ex.Message)}
                 };
-                errorMessage.Add("ex_msg", ex.Message);
+                errorMessage.Set("ex_msg", ex.Message);
                 PostError(errorMessage);
             }
         }
@@ -295,7 +295,7 @@ namespace DORDETEC.Main.Helpers
 
         public static string Decode(string str)
         {
-            return Regex.Replace(str.Replace('+', ' '), "%[0-9a-zA-Z][0-9a-zA-Z]", DecodeEvaluator);
+            return Regex.Replace(str.Replace('+', ' '), "%[0-9a-fA-F][0-9a-fA-F]", DecodeEvaluator);
         }
 
         /// <summary>
@@ -318,6 +318,7 @@ namespace DORDETEC.Main.Helpers
             using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
                 socket.Connect(ipEndPoint);
+                socket.ReceiveTimeout = 3000;
 
                 socket.Send(ntpData);
                 socket.Receive(ntpData);
