@@ -155,9 +155,7 @@ namespace DORDETEC.Main.Helpers
 		public string AddContact(Dictionary<string, string> data)
 		{
 			string imIdKeyName = "imId";
-			string key = String.Empty;
 			if (data.Keys.Contains<string>(imIdKeyName)) {
-				key = data[imIdKeyName];
 				if (Insert(table, data) == true)
 					return ExecuteScalar("SELECT last_insert_rowid()");
 			}
