@@ -60,7 +60,7 @@ namespace BRAVOVEL.Windows
 		public ConfirmWindow()
 		{
 			InitializeComponent();
-			this.MouseLeftButtonDown += (param0, param1) =>
+			this.MouseLeftButtonDown += (sender, e) =>
 			{
 				try
 				{
