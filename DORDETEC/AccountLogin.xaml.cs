@@ -12,7 +12,7 @@ namespace DORDETEC
         public AccountLogin(string jid, string protocol, int FieldPassLength = 0)
         {
             InitializeComponent();
-            this.MouseLeftButtonDown += delegate(object param0, System.Windows.Input.MouseButtonEventArgs param1)
+            this.MouseLeftButtonDown += delegate(object sender, System.Windows.Input.MouseButtonEventArgs e)
             {
                 try
                 {

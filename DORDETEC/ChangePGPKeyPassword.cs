@@ -42,7 +42,7 @@ namespace DORDETEC
 
       // DragMove throws when the left button is no longer pressed, so the exception is ignored and
       // a plain click does nothing.
-      this.MouseLeftButtonDown += (param0, param1) =>
+      this.MouseLeftButtonDown += (sender, e) =>
       {
         try { DragMove(); }
         catch (Exception) { }

@@ -13,7 +13,7 @@ namespace DORDETEC
     public ConfirmDeleteWindow(string jid="")
     {
       InitializeComponent();
-      this.MouseLeftButtonDown += (param0, param1) =>
+      this.MouseLeftButtonDown += (sender, e) =>
       {
         try { DragMove(); }
         catch (Exception) { }

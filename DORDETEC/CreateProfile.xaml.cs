@@ -16,7 +16,7 @@ namespace DORDETEC
             InitializeComponent();
             // Frameless window, so dragging anywhere moves it; DragMove throws if the button is no
             // longer pressed, which is ignored.
-            MouseLeftButtonDown += (param0, param1) => { try { DragMove(); } catch (Exception) { } };
+            MouseLeftButtonDown += (sender, e) => { try { DragMove(); } catch (Exception) { } };
         }
 
         private void CloseWindowButton_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

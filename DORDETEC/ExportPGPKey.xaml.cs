@@ -15,7 +15,7 @@ namespace DORDETEC
             InitializeComponent();
             // Frameless window, so dragging anywhere moves it; DragMove throws if the button is no
             // longer pressed, which is ignored.
-            MouseLeftButtonDown += (param0, param1) => { try { DragMove(); } catch (Exception) { } };
+            MouseLeftButtonDown += (sender, e) => { try { DragMove(); } catch (Exception) { } };
 
             /*                  START INITIALIZATION CODE                */
             PGPPrivateKeyText.Text = PGPTools.SecretKeyToString(PGPTools.ReadPrivateKey(SJConfig.GetPrivateKeyFileName()));

@@ -20,7 +20,7 @@ namespace DORDETEC
             PGPFingerprint = "";
             PGPPublicKey = "";
             InitializeComponent();
-            MouseLeftButtonDown += (param0, param1) =>
+            MouseLeftButtonDown += (sender, e) =>
             {
                 // DragMove throws unless the left button is still pressed, so the exception is
                 // swallowed.

@@ -14,7 +14,7 @@ namespace DORDETEC
         public MessageWindow()
         {
             InitializeComponent();
-            this.MouseLeftButtonDown += delegate(object param0, System.Windows.Input.MouseButtonEventArgs param1)
+            this.MouseLeftButtonDown += delegate(object sender, System.Windows.Input.MouseButtonEventArgs e)
             {
                 try
                 {

@@ -19,7 +19,7 @@ namespace DORDETEC
         {
             this.profile = profile.Copy();
             InitializeComponent();
-            MouseLeftButtonDown += (param0, param1) =>
+            MouseLeftButtonDown += (sender, e) =>
                                        {
                                            try
                                            {

@@ -60,7 +60,7 @@ namespace DORDETEC
         {
             profile = App.configuration.UserProfile;
             LoadConfig();
-            this.MouseLeftButtonDown += delegate(object param0, System.Windows.Input.MouseButtonEventArgs param1)
+            this.MouseLeftButtonDown += delegate(object sender, System.Windows.Input.MouseButtonEventArgs e)
             {
                 try
                 {

@@ -16,7 +16,7 @@ namespace DORDETEC
             createKeyPair = true;
             InitializeComponent();
 
-            MouseLeftButtonDown += (param0, param1) =>
+            MouseLeftButtonDown += (sender, e) =>
             {
                 try
                 {
