@@ -30,7 +30,7 @@ namespace DORDETEC
     {
       this.DialogResult = false;
     }
-    private void NextButton_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void OKButton_Click(object sender, System.Windows.RoutedEventArgs e)
     {
       this.DialogResult = true;
     }

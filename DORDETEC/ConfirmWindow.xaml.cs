@@ -25,7 +25,7 @@ namespace DORDETEC
             DialogResult = false;
         }
 
-        private void NextButton_Click(object sender, RoutedEventArgs e)
+        private void OKButton_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = true;
         }
