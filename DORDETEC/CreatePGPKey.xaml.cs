@@ -99,13 +99,13 @@ namespace DORDETEC
 		/// <param name="data"></param>
 		private void CreateKeyProcess(object data) 
 		{
-			KeyData keyDaya = data as KeyData;
+			KeyData keyData = data as KeyData;
 
 			try {
 				// Runs on the worker thread, so UI work must go back through Dispatch. A null pass
 				// reaches CreateKeyPair when no password protection is chosen.
-				PGP.PGPTools.CreateKeyPair(keyDaya.privKeyFile, keyDaya.pubKeyFile, keyDaya.ident, keyDaya.pass, keyDaya.keyLen);
-				Dispatch(() => FinalizeKeyCreation(keyDaya));
+				PGP.PGPTools.CreateKeyPair(keyData.privKeyFile, keyData.pubKeyFile, keyData.ident, keyData.pass, keyData.keyLen);
+				Dispatch(() => FinalizeKeyCreation(keyData));
 			}
 			catch (Exception e) {
 				// Runs on the UI thread, so the wait window is closed before the error is
