@@ -50,7 +50,7 @@ namespace DORDETEC
         private bool xServerUseSSL = false;
 
         /// <summary>
-        /// Maps to the order of the ComboSSLTyle items: 0 is None, 1 is SSL, 2 is StartTLS. SSL
+        /// Maps to the order of the ComboSSLType items: 0 is None, 1 is SSL, 2 is StartTLS. SSL
         /// wins if both flags are set, and any other value written clears both flags.
         /// </summary>
         public int EncryptChannel
@@ -200,8 +200,8 @@ namespace DORDETEC
                     {
                         this.PortTextBox.IsReadOnly = true;
                         this.ServerTextBox.IsReadOnly = true;
-                        this.ComboSSLTyle.SelectedIndex = 2;
-                        this.ComboSSLTyle.IsReadOnly = true;
+                        this.ComboSSLType.SelectedIndex = 2;
+                        this.ComboSSLType.IsReadOnly = true;
                         this.PortTextBox.Text = "5222";
                     }
                     else
@@ -210,7 +210,7 @@ namespace DORDETEC
                         // lock.
                         this.PortTextBox.IsReadOnly = false;
                         this.ServerTextBox.IsReadOnly = false;
-                        this.ComboSSLTyle.IsReadOnly = false;
+                        this.ComboSSLType.IsReadOnly = false;
                     }
                 }
             }

@@ -23,7 +23,7 @@ namespace DORDETEC
             JabberID.Text = client.profile.imId;
             ServerTextBox.Text = client.profile.host;
             PortTextBox.Text = client.profile.port.ToString();
-            ComboSSLTyle.SelectedIndex = client.profile.useSSL ? 1 : client.profile.useStartTLS ? 2 : 0;
+            ComboSSLType.SelectedIndex = client.profile.useSSL ? 1 : client.profile.useStartTLS ? 2 : 0;
         }
 
         private void AdvSettings_Click(object sender, RoutedEventArgs e)
@@ -49,8 +49,8 @@ namespace DORDETEC
             profile.userName = CreateProfile2.GetUserFromJID(JabberID.Text);
             profile.host = ServerTextBox.Text;
             profile.port = port;
-            profile.useSSL = ComboSSLTyle.SelectedIndex == 1;
-            profile.useStartTLS = ComboSSLTyle.SelectedIndex == 2;
+            profile.useSSL = ComboSSLType.SelectedIndex == 1;
+            profile.useStartTLS = ComboSSLType.SelectedIndex == 2;
             profile.useProxy = network.useProxy;
             profile.proxyType = network.proxyType;
             profile.proxyHost = network.proxyHost;
