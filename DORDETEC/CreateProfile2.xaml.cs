@@ -167,19 +167,19 @@ namespace DORDETEC
         /// Returns an empty string unless the text has exactly one "@", so "a@b@c" and "abc" both
         /// yield "". A null argument throws.
         /// </summary>
-        public static string GetServerFromJID(string JabberID)
+        public static string GetServerFromJID(string jid)
         {
-            string[] arr1 = JabberID.Split('@');
-            if (arr1.Length == 2)
-                return arr1[1];
+            string[] parts = jid.Split('@');
+            if (parts.Length == 2)
+                return parts[1];
             return "";
         }
 
-        public static string GetUserFromJID(string JabberID)
+        public static string GetUserFromJID(string jid)
         {
-            string[] arr1 = JabberID.Split('@');
-            if (arr1.Length == 2)
-                return arr1[0];
+            string[] parts = jid.Split('@');
+            if (parts.Length == 2)
+                return parts[0];
             return "";
         }
 
@@ -310,8 +310,8 @@ namespace DORDETEC
             {
                 App.Instance().roster.Dispatch(new Action(() =>
                 {
-                    SJXmppSession client = sender as SJXmppSession;
-                    App.Instance().roster.xmlConsole.AddIncomingText(client.profileName, xml);
+                    SJXmppSession session = sender as SJXmppSession;
+                    App.Instance().roster.xmlConsole.AddIncomingText(session.profileName, xml);
                 }), true);
             }
         }
@@ -322,8 +322,8 @@ namespace DORDETEC
             {
                 App.Instance().roster.Dispatch(new Action(() =>
                 {
-                    SJXmppSession client = sender as SJXmppSession;
-                    App.Instance().roster.xmlConsole.AddOutgoingText(client.profileName, xml);
+                    SJXmppSession session = sender as SJXmppSession;
+                    App.Instance().roster.xmlConsole.AddOutgoingText(session.profileName, xml);
                 }), true);
             }
         }
