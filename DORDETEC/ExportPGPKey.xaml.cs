@@ -40,12 +40,11 @@ namespace DORDETEC
         /// </summary>
         private SaveFileDialog CreateSaveFileDialog()
         {
-           SaveFileDialog SaveDialog = new SaveFileDialog 
+            return new SaveFileDialog 
             { 
                 DefaultExt = ".asc",
                 Filter = DORDETEC.Resources.CommonArmoredKeys + " (.asc)|*.asc" 
             };
-            return SaveDialog;
         }
 
         private void WriteIntoFile(string content)
