@@ -51,23 +51,23 @@ namespace DORDETEC
 
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
-            bool flag = true;
+            bool valid = true;
             if (profile.useProxy && ServerTextbox.Text != string.Empty && PortTextbox.Text == string.Empty)
             {
-                flag = false;
+                valid = false;
                 Main.MBox.Error(DORDETEC.Resources.ProfileProxyPortEmpty);
             }
             else if (profile.useProxy && ServerTextbox.Text == string.Empty && PortTextbox.Text != string.Empty)
             {
-                flag = false;
+                valid = false;
                 Main.MBox.Error(DORDETEC.Resources.ProfileProxyHostEmpty);
             }
             else if (profile.useProxy && ServerTextbox.Text == string.Empty && PortTextbox.Text == string.Empty)
             {
-                flag = false;
+                valid = false;
                 Main.MBox.Error(DORDETEC.Resources.ProfileProxyEmpty);
             }
-            if (!flag)
+            if (!valid)
                 return;
             if (profile.useProxy && profile.useProxyAuth)
                 profile.proxyPass = Password.Password;
