@@ -39,9 +39,9 @@ namespace DORDETEC
             get
             {
                 int index = 0;
-                foreach (string str in langs)
+                foreach (string lang in langs)
                 {
-                    if (str == reflect.appLanguage)
+                    if (lang == reflect.appLanguage)
                     {
                         return index;
                     }
@@ -115,8 +115,7 @@ namespace DORDETEC
             xRef = new SJProfileReflection(App.configuration.UserProfile.Copy());
             reflect.autoStart = CheckAutoStart();
             InitializeComponent();
-            string pgpKey = System.IO.File.ReadAllText( SJConfig.GetPublicKeyFileName(), System.Text.Encoding.UTF8).Trim();
-            PGPPubKeyText.Text = pgpKey;
+            PGPPubKeyText.Text = System.IO.File.ReadAllText( SJConfig.GetPublicKeyFileName(), System.Text.Encoding.UTF8).Trim();
             PluginsList.ItemsSource = App.pluginManager.PluginNames.Select(name => new { Name = name }).ToList();
         }
         private void CloseWindowButton_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -247,7 +246,7 @@ namespace DORDETEC
         {
             Close();
         }
-        private void ApplyKButton_Click(object sender, RoutedEventArgs e)
+        private void ApplyButton_Click(object sender, RoutedEventArgs e)
         {
             ApplySettings();
             
