@@ -6,7 +6,7 @@ namespace DORDETEC.Windows
 {
     public partial class LogWindow : CustomCloseWindow
     {
-        static LogWindow singletone;
+        static LogWindow instance;
 
         public LogWindow()
         {
@@ -26,7 +26,7 @@ namespace DORDETEC.Windows
         private void Window_Closed(object sender, EventArgs e)
         {
             // Clears the shared instance once this window has closed.
-            singletone = null;
+            instance = null;
         }
     }
 }
