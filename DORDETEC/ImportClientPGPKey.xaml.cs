@@ -39,12 +39,12 @@ namespace DORDETEC
         {
             // Trimmed so the stored key text matches what was parsed.
             string publicKey = PGPKeyText.Text.Trim();
-            Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKey pgp_key = PGP.PGPTools.PublicKeyFromString(publicKey);
+            Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKey key = PGP.PGPTools.PublicKeyFromString(publicKey);
             // A null key means the text did not parse; the dialog stays open so the user can
             // correct it.
-            if (pgp_key != null)
+            if (key != null)
             {
-                PGPFingerprint = PGP.PGPTools.BytesToHex(pgp_key.GetFingerprint());
+                PGPFingerprint = PGP.PGPTools.BytesToHex(key.GetFingerprint());
                 PGPPublicKey = publicKey;
                 // Setting DialogResult closes the dialog, so both fields are assigned first.
                 DialogResult = true;
