@@ -55,7 +55,7 @@ namespace DORDETEC
             this.service = service;
             // DragMove throws if the left button is no longer down when the event is handled. The
             // exception is ignored so dragging the borderless window never raises an error.
-            this.MouseLeftButtonDown += delegate(object param0, MouseButtonEventArgs param1) {
+            this.MouseLeftButtonDown += delegate(object sender, MouseButtonEventArgs e) {
                 try
                 {
                     this.DragMove();
