@@ -82,7 +82,7 @@ namespace DORDETEC
                 // Cleanup closes confirmWin if the upload finishes while the dialog is open. It is
                 // cleared here so later checks see no dialog.
                 this.confirmWin = null;
-                return new bool?(value);
+                return value;
             }
             return false;
         }
@@ -91,9 +91,9 @@ namespace DORDETEC
         {
             if (this.uploadStarted)
             {
-                bool? nullable = this.OpenConfirmWindow();
+                bool? confirmed = this.OpenConfirmWindow();
                 // This is true only when the dialog returned a value and that value is true.
-                if ((!nullable.GetValueOrDefault()) ? false : nullable.HasValue)
+                if (confirmed == true)
                 {
                     this.StopUpload();
                     return true;
@@ -669,9 +669,8 @@ namespace DORDETEC
             OpenFileDialog dialog = new OpenFileDialog();
             dialog.Multiselect = true;
 
-            bool? nullable = dialog.ShowDialog();
             // An upload starts only if the dialog was confirmed with at least one file.
-            if ((nullable.GetValueOrDefault() && nullable.HasValue) && (dialog.FileNames.Length > 0))
+            if ((dialog.ShowDialog() == true) && (dialog.FileNames.Length > 0))
             {
                 this.archiveFiles = dialog.FileNames;
                 base.Show();
