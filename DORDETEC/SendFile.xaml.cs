@@ -1,5 +1,6 @@
 namespace DORDETEC
 {
+    using DORDETEC.Config;
     using DORDETEC.Main;
     using DORDETEC.Main.Helpers;
     using DORDETEC.Main.Helpers.SendSpace;
@@ -258,9 +259,9 @@ namespace DORDETEC
             // The limit is checked against the total size of the original files, not the
             // compressed archive. It runs before PrepareFiles, so an oversized selection never
             // creates a temporary file.
-            if (FileSystemTools.GetOverallSize(this.archiveFiles) > (long)26214400)
+            if (FileSystemTools.GetOverallSize(this.archiveFiles) > SJGlobals.UploadMaxFileSize)
             {
-                throw new InvalidDataException(string.Format(DORDETEC.Resources.CommonUploadMaxFileSizeWarning, FileSystemTools.GetFileSizeInMB((long)26214400)));
+                throw new InvalidDataException(string.Format(DORDETEC.Resources.CommonUploadMaxFileSizeWarning, FileSystemTools.GetFileSizeInMB(SJGlobals.UploadMaxFileSize)));
             }
             NameValueCollection qs = new NameValueCollection();
             qs["api"] = "true";
@@ -458,11 +459,11 @@ namespace DORDETEC
             long max;
             // If no usable MAX_FILE_SIZE is found, a fixed 300 MB limit is used.
             if (!long.TryParse(maxFileSize, out max))
-                max = 300L * 1024L * 1024L; // 300Mb
+                max = SJGlobals.SSUploadMaxFileSize;
 
-            if (FileSystemTools.GetOverallSize(this.archiveFiles) > (long)max)
+            if (FileSystemTools.GetOverallSize(this.archiveFiles) > max)
             {
-                throw new InvalidDataException(string.Format(DORDETEC.Resources.SendSpaceMaxFileSizeWarning, FileSystemTools.GetFileSizeInMB((long)max)));
+                throw new InvalidDataException(string.Format(DORDETEC.Resources.SendSpaceMaxFileSizeWarning, FileSystemTools.GetFileSizeInMB(max)));
             }
             PrepareFiles();
             FileInfo zipFileInfo = new FileInfo(this.tempFile);
