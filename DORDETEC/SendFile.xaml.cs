@@ -23,10 +23,9 @@ namespace DORDETEC
     using BRAVOVEL;
     using BRAVOVEL.Windows;
     using ICSharpCode.SharpZipLib.Zip;
-    using System.Windows.Markup;
     using ICSharpCode.SharpZipLib.Core;
 
-    public partial class SendFile : Window, IComponentConnector
+    public partial class SendFile : Window
     {
         private BRAVOVEL.Windows.ConfirmWindow confirmWin = null;
 
