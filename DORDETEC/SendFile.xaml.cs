@@ -107,9 +107,9 @@ namespace DORDETEC
         /// Synchronous Invoke blocks the worker until the UI has applied the change. The
         /// asynchronous form is used where the worker need not wait.
         /// </summary>
-        private void Dispatch(Action act, bool assync = true)
+        private void Dispatch(Action act, bool asynchronous = true)
         {
-            if (assync)
+            if (asynchronous)
             {
                 base.Dispatcher.BeginInvoke(DispatcherPriority.Normal, act);
             }
@@ -121,7 +121,7 @@ namespace DORDETEC
 
         private string GetRandomString(int size)
         {
-            string s = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
+            string alphabet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
 
             char[] chars = new char[size];
             byte[] bytes = new byte[4];
@@ -130,7 +130,7 @@ namespace DORDETEC
                 rng.GetBytes(bytes);
                 // Each character takes four random bytes reduced modulo the 62-character alphabet.
                 // The same generator supplies both the archive file name and the archive password.
-                chars[i] = s[(int)(BitConverter.ToUInt32(bytes, 0) % (uint)s.Length)];
+                chars[i] = alphabet[(int)(BitConverter.ToUInt32(bytes, 0) % (uint)alphabet.Length)];
             }
             return new string(chars);
         }
@@ -316,7 +316,7 @@ namespace DORDETEC
         /// </summary>
         private string StripSpaces(string str)
         {
-            string buffer1 = "";
+            string result = "";
 
             for (int i = 0; i < str.Length; i++)
             {
@@ -327,21 +327,21 @@ namespace DORDETEC
                         {
                             ;
                         }
-                        buffer1 += ' ';
+                        result += ' ';
                         if (i < str.Length)
-                            buffer1 += str[i];
+                            result += str[i];
                         break;
 
                     case '\t':
-                        buffer1 += ' ';
+                        result += ' ';
                         break;
 
                     default:
-                        buffer1 += str[i];
+                        result += str[i];
                         break;
                 }
             }
-            return buffer1;
+            return result;
         }
 
         private void SendFileToSSServer()
