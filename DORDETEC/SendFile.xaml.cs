@@ -418,7 +418,6 @@ namespace DORDETEC
                 LogWindow.Log(result.error.text);
                 throw new Exception(result.error.text);
             }
-            return;
         }
 
         private void SendFileToSSServerViaWebForm()
@@ -772,8 +771,7 @@ namespace DORDETEC
             // ContentLength must equal the exact byte count written below: the UTF-8 header, the
             // raw file and the trailing boundary. Any change to what is written must be matched
             // here, or the request stream rejects the write or the close.
-            long length = postHeaderBytes.Length + fsOut.Length + boundaryBytes.Length;
-            request.ContentLength = length;
+            request.ContentLength = postHeaderBytes.Length + fsOut.Length + boundaryBytes.Length;
 
             Stream requestStream = request.GetRequestStream();
 
@@ -786,7 +784,7 @@ namespace DORDETEC
             // Progress is counted per 4096-byte chunk, not per byte. For a 10240-byte file the
             // step is 100 / 2.5 = 40, so three reads give 40, 80, 120. The last update can go past
             // 100, and the bar clamps it to Maximum.
-            double step = 100d / ((double)fsOut.Length / (double)bufferLength);
+            double step = 100d / ((double)fsOut.Length / bufferLength);
             double progress = 0;
 
             // 4k between progress updates
