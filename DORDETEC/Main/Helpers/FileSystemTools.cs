@@ -36,8 +36,7 @@ namespace DORDETEC.Main.Helpers
 		    {
 		        // If any path fails, for example a missing file whose Length throws, the whole
 		        // total becomes 0, not a partial sum. An empty array also gives 0.
-		        long boo = lstfiles.Select(f => new FileInfo(f)).Sum(fi => fi.Length);
-                return boo;
+		        return lstfiles.Select(f => new FileInfo(f)).Sum(fi => fi.Length);
 		    }
 		    catch (Exception)
 		    {
