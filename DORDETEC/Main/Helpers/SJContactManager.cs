@@ -95,10 +95,10 @@ namespace DORDETEC.Main.Helpers
 				rowIds.Add(profileName, new Dictionary<string, string>());
 				SQLiteCommand rowsCommand = new SQLiteCommand(String.Format("SELECT id, imId FROM {0} WHERE profileName=@profileName", table));
 				rowsCommand.Parameters.AddWithValue("@profileName", profileName);
-				DataTable row = ExecuteSql(rowsCommand);
+				DataTable rows = ExecuteSql(rowsCommand);
 				string id;
 				string _imId;
-				foreach (DataRow r in row.Rows) {
+				foreach (DataRow r in rows.Rows) {
 					id = r[0].ToString();
 					_imId = r[1].ToString();
 					rowIds[profileName][_imId] = id;
