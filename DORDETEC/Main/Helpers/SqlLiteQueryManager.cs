@@ -13,7 +13,7 @@ namespace DORDETEC.Main.Helpers
     {
         public string ConnectionString { get; protected set; }
 
-        private readonly ArrayList _instertedPool = new ArrayList();
+        private readonly ArrayList _insertedPool = new ArrayList();
         private readonly Dictionary<string, string> _insertTransactionPool = new Dictionary<string, string>();
         private readonly ArrayList _updateTransactionPool = new ArrayList();
 
@@ -333,14 +333,14 @@ namespace DORDETEC.Main.Helpers
                             var inserted = new ArrayList();
                             foreach (var keyValuePair in dub2)
                             {
-                                if (_instertedPool.Contains(((KeyValuePair<string, string>)keyValuePair).Key))
+                                if (_insertedPool.Contains(((KeyValuePair<string, string>)keyValuePair).Key))
                                     continue;
                                 var sql = ((KeyValuePair<string, string>)keyValuePair).Value;
                                 ExecuteNonQuery(new SQLiteCommand(sql), connection);
                                 inserted.Add(((KeyValuePair<string, string>)keyValuePair).Key);
                             }
                             transaction.Commit();
-                            _instertedPool.AddRange(inserted);
+                            _insertedPool.AddRange(inserted);
                         }
                         catch (SQLiteException)
                         {
