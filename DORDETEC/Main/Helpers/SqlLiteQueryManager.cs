@@ -329,9 +329,9 @@ namespace DORDETEC.Main.Helpers
                     {
                         try
                         {
-                            var dub2 = new ArrayList(_insertTransactionPool);
+                            var queuedInserts = new ArrayList(_insertTransactionPool);
                             var inserted = new ArrayList();
-                            foreach (var keyValuePair in dub2)
+                            foreach (var keyValuePair in queuedInserts)
                             {
                                 if (_insertedPool.Contains(((KeyValuePair<string, string>)keyValuePair).Key))
                                     continue;
@@ -376,8 +376,8 @@ namespace DORDETEC.Main.Helpers
                     {
                         try
                         {
-                            var dub = new ArrayList(_updateTransactionPool);
-                            foreach (string s in dub)
+                            var queuedUpdates = new ArrayList(_updateTransactionPool);
+                            foreach (string s in queuedUpdates)
                             {
                                 ExecuteNonQuery(new SQLiteCommand(s), connection);
                             }
