@@ -22,8 +22,7 @@ namespace DORDETEC.Main.Helpers.Converters
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Visible maps back to false, and both Collapsed and Hidden map to true.
-            return
-                !(((Visibility)value) == Visibility.Visible);
+            return (Visibility)value != Visibility.Visible;
         }
 
     }
