@@ -576,20 +576,20 @@ namespace DORDETEC.Helper
         public static List<Process> GetProcessesUsingFile(string fName)
         {
             //получим все процессы
-            Process[] p = Process.GetProcesses();
+            Process[] processes = Process.GetProcesses();
             var result = new List<Process>();
 
             //пробегаемся по имеющимся процессам и определяем, не использует ли кто-нибудь из них файл
-            foreach (Process proces in p)
+            foreach (Process process in processes)
             {
                 try
                 {
                     // Matching is exact string equality with the DOS paths the enumerator
                     // produces, so fName needs the same casing and full path form.
-                    if (GetOpenFilesEnumerator(proces.Id).Contains(fName))
+                    if (GetOpenFilesEnumerator(process.Id).Contains(fName))
                     {
                         //добавляем в список кодов процессов
-                        result.Add(proces);
+                        result.Add(process);
                     }
                 }
                 catch
