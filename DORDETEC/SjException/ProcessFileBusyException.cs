@@ -13,7 +13,7 @@ namespace DORDETEC.SjException
         private readonly string _privateKeyFile;
         private readonly string _publicKeyFile;
 
-        public string FileToLockedFile
+        public string PathToLockedFile
         {
             get
             {
