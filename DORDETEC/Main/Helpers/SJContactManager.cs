@@ -226,7 +226,7 @@ namespace DORDETEC.Main.Helpers
 							}
 						}
 						else if (value is SubscriptionType) {
-							if ((value).ToString() != row[name].ToString()) {
+							if (value.ToString() != row[name].ToString()) {
 								result.Add(name);
 							}
 						}
