@@ -196,24 +196,24 @@ namespace DORDETEC.Main.Clients
             Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
                 new Action(() =>
                 {
-                    ushort add = 0;
+                    ushort groupId = 0;
                     var csg = OscarSession.SSI.GetGroupByName(group);
                     if (csg != null)
                     {
-                        add = csg.ID;
+                        groupId = csg.ID;
                     }
                     else if (!_groupsMap.ContainsValue(string.Empty))
                     {
                         var newGroup = OscarSession.SSI.AddGroup(EmptyGroupName);
-                        add = newGroup.ID;
-                        _groupsMap.Add(add, string.Empty);
+                        groupId = newGroup.ID;
+                        _groupsMap.Add(groupId, string.Empty);
                     }
                     else
                     {
                         // Reached only when an empty-named entry already exists. Single throws if
                         // more than one entry maps to the empty name.
                         var map = _groupsMap.Single(x => String.IsNullOrEmpty(x.Value));
-                        add = (ushort)map.Key;
+                        groupId = (ushort)map.Key;
                     }
                     SSIBuddy newBuddy = null;
                     // Only a contact not yet in the roster is created on the server and sent an
@@ -221,7 +221,7 @@ namespace DORDETEC.Main.Clients
                     // AddOrUpdateContact returns without changes.
                     if (FindContact(imId) == null)
                     {
-                        newBuddy = OscarSession.SSI.AddBuddy(imId, add, nickname, string.Empty, string.Empty, string.Empty, string.Empty, true, string.Empty);
+                        newBuddy = OscarSession.SSI.AddBuddy(imId, groupId, nickname, string.Empty, string.Empty, string.Empty, string.Empty, true, string.Empty);
                         OscarSession.SendAuthorizationRequest(imId, string.Empty);
                     }
 
@@ -241,30 +241,30 @@ namespace DORDETEC.Main.Clients
             Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
                 new Action(() =>
                 {
-                    ushort add = 0;
+                    ushort groupId = 0;
                     var csg = OscarSession.SSI.GetGroupByName(group);
                     if (csg != null)
                     {
-                        add = csg.ID;
+                        groupId = csg.ID;
                     }
                     else
                     {
                         if (!string.IsNullOrEmpty(group))
                         {
                             var newGroup = OscarSession.SSI.AddGroup(group);
-                            add = newGroup.ID;
-                            _groupsMap.Add(add, group);
+                            groupId = newGroup.ID;
+                            _groupsMap.Add(groupId, group);
                         }
                         else if (!_groupsMap.ContainsValue(string.Empty))
                         {
                             var newGroup = OscarSession.SSI.AddGroup(EmptyGroupName);
-                            add = newGroup.ID;
-                            _groupsMap.Add(add, string.Empty);
+                            groupId = newGroup.ID;
+                            _groupsMap.Add(groupId, string.Empty);
                         }
                         else
                         {
                             var map = _groupsMap.Single(x => String.IsNullOrEmpty(x.Value));
-                            add = (ushort)map.Key;
+                            groupId = (ushort)map.Key;
                         }
                     }
                     var groupName = string.IsNullOrEmpty(group) ? string.Empty : group;
@@ -272,10 +272,10 @@ namespace DORDETEC.Main.Clients
                     // A zero ID here means the group was found by name but reported ID 0. The ID
                     // is then taken from _groupsMap by name, and Single throws if no entry or more
                     // than one entry has that name.
-                    if (add == 0)
+                    if (groupId == 0)
                     {
                         var existGroup = _groupsMap.Single(x => x.Value == groupName);
-                        add = (ushort)existGroup.Key;
+                        groupId = (ushort)existGroup.Key;
                     }
 
                     SSIBuddy newBuddy = null;
@@ -284,7 +284,7 @@ namespace DORDETEC.Main.Clients
                     // AddOrUpdateContact does nothing.
                     if (FindContact(profileName, imId, groupName) == null)
                     {
-                        newBuddy = OscarSession.SSI.AddBuddy(imId, add, nickname, string.Empty, string.Empty, string.Empty, string.Empty, true, string.Empty);
+                        newBuddy = OscarSession.SSI.AddBuddy(imId, groupId, nickname, string.Empty, string.Empty, string.Empty, string.Empty, true, string.Empty);
                         OscarSession.SendAuthorizationRequest(imId, string.Empty);
                     }
 
@@ -468,9 +468,9 @@ namespace DORDETEC.Main.Clients
             Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
                 new Action(() =>
                 {
-                    var add = MBox.Confirm(DORDETEC.Resources.CommonConfirm, String.Format(DORDETEC.Resources.SubscriptionRequestConfirm, screenname), DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo);
+                    var answer = MBox.Confirm(DORDETEC.Resources.CommonConfirm, String.Format(DORDETEC.Resources.SubscriptionRequestConfirm, screenname), DORDETEC.Resources.CommonYes, DORDETEC.Resources.CommonNo);
                     // Only an explicit Yes grants authorization. Closing the box counts as No.
-                    if (add.GetValueOrDefault() && (add.HasValue))
+                    if (answer.GetValueOrDefault() && (answer.HasValue))
                     {
                         try
                         {
@@ -562,15 +562,14 @@ namespace DORDETEC.Main.Clients
             }
         }
 
-        private void AddOrUpdateContact(SSIBuddy item, string profileName, string group, bool realBuddy = false)
+        private void AddOrUpdateContact(SSIBuddy buddy, string profileName, string group, bool realBuddy = false)
         {
             try
             {
-                if (item != null)
+                if (buddy != null)
                 {
-                    var buddy = item;
-                    var contacts = FindContact(profileName, buddy.Name, group);
-                    if (contacts == null)
+                    var old = FindContact(profileName, buddy.Name, group);
+                    if (old == null)
                     {
                         AddContact(buddy);
                     }
@@ -579,7 +578,6 @@ namespace DORDETEC.Main.Clients
                         // Rebuilding the contact replaces its UI object. State, presence and
                         // stored data are copied from the old one so status and settings survive,
                         // then the group name is refreshed from the buddy's current GroupID.
-                        var old =  contacts;
                         RemoveContact(old);
                         AddContact(buddy);
                         // The new entry is looked up by profile and group, as the removed one was.
@@ -592,7 +590,7 @@ namespace DORDETEC.Main.Clients
                         string groupName;
                         // If the group ID is not in _groupsMap, TryGetValue leaves groupName null,
                         // so the contact's saved group name becomes null.
-                        _groupsMap.TryGetValue(item.GroupID, out groupName);
+                        _groupsMap.TryGetValue(buddy.GroupID, out groupName);
                         newContact.data.groupName = groupName;
                         ExecuteWrapperHelper.Execute(newContact.Save);
                     }
@@ -604,21 +602,19 @@ namespace DORDETEC.Main.Clients
             }
         }
 
-        private void AddOrUpdateContact(SSIBuddy item, bool realBuddy = false)
+        private void AddOrUpdateContact(SSIBuddy buddy, bool realBuddy = false)
         {
             try
             {
-                if (item != null)
+                if (buddy != null)
                 {
-                    var buddy = item;
-                    var contacts = FindContact(buddy.Name);
-                    if (contacts == null)
+                    var old = FindContact(buddy.Name);
+                    if (old == null)
                     {
                         AddContact(buddy);
                     }
                     else
                     {
-                        var old =  contacts;
                         RemoveContact(old);
                         AddContact(buddy);
                         var newContact = FindContact(buddy.Name);
@@ -628,7 +624,7 @@ namespace DORDETEC.Main.Clients
                         newContact.IsReal = realBuddy;
                         newContact.InitVisualState();
                         string groupName;
-                        _groupsMap.TryGetValue(item.GroupID, out groupName);
+                        _groupsMap.TryGetValue(buddy.GroupID, out groupName);
                         newContact.data.groupName = groupName;
                         ExecuteWrapperHelper.Execute(newContact.Save);
                     }
@@ -771,9 +767,9 @@ namespace DORDETEC.Main.Clients
                         // nothing, contact stays null and the message is dropped.
                         if (!App.configuration.UserProfile.ignoreStrangers)
                         {
-                            var newMan = new SSIManager(OscarSession);
-                            var m = newMan.GetBuddyByName(e.Message.ScreenName);
-                            AddOrUpdateContact(m, false);
+                            var ssiManager = new SSIManager(OscarSession);
+                            var buddy = ssiManager.GetBuddyByName(e.Message.ScreenName);
+                            AddOrUpdateContact(buddy, false);
                             RefreshRoster();
                             contact = FindContact(e.Message.ScreenName);
                         }
@@ -813,16 +809,16 @@ namespace DORDETEC.Main.Clients
                         App.Instance().roster.Dispatch(() =>
                        {
                            var chatTab = App.Instance().GetChatWindow(profile.profileName);
-                           var contactTab = FindContact(receivedMessage.ScreenName);
-                           if (contactTab == null)
+                           var contact = FindContact(receivedMessage.ScreenName);
+                           if (contact == null)
                            {
                                if (!App.configuration.UserProfile.ignoreStrangers)
                                {
-                                   var newMan = new SSIManager(OscarSession);
-                                   var m = newMan.GetBuddyByName(receivedMessage.ScreenName);
-                                   AddOrUpdateContact(m, false);
+                                   var ssiManager = new SSIManager(OscarSession);
+                                   var buddy = ssiManager.GetBuddyByName(receivedMessage.ScreenName);
+                                   AddOrUpdateContact(buddy, false);
                                    RefreshRoster();
-                                   contactTab = FindContact(receivedMessage.ScreenName);
+                                   contact = FindContact(receivedMessage.ScreenName);
                                }
                                else
                                {
@@ -831,15 +827,15 @@ namespace DORDETEC.Main.Clients
                            }
                            else
                            {
-                               if (contactTab.data.ignore)
+                               if (contact.data.ignore)
                                {
                                    return;
                                }
                            }
 
-                           if (contactTab != null)
+                           if (contact != null)
                            {
-                               chatTab.ReceiveIcqMessage(contactTab, receivedMessage.Message);
+                               chatTab.ReceiveIcqMessage(contact, receivedMessage.Message);
                            }
                        }, true);
                     }
@@ -880,8 +876,8 @@ namespace DORDETEC.Main.Clients
                     UpdateUserStatus(userinfo);
                     if (contact != null)
                     {
-                        var s = OscarSession.SSI.GetBuddyByName(userinfo.ScreenName);
-                        AddOrUpdateContact(s, false);
+                        var buddy = OscarSession.SSI.GetBuddyByName(userinfo.ScreenName);
+                        AddOrUpdateContact(buddy, false);
                         contact.InitVisualState();
                         MainWindow.UpdateUserChatTab(userinfo.AvailableMessage, contact);
                     }
@@ -1059,8 +1055,7 @@ namespace DORDETEC.Main.Clients
                         LogWindow.Log("ICQ login failed: " + errorcode);
                         if (errorcode == LoginErrorCode.InvalidUsernameOrPassword)
                         {
-                            var login = DORDETEC.Resources.IcqProfileTitle;
-                            var accountWindow = new AccountLogin(profile.imId, login, 8);
+                            var accountWindow = new AccountLogin(profile.imId, DORDETEC.Resources.IcqProfileTitle, 8);
                             var result = accountWindow.ShowDialog();
                             if (result.GetValueOrDefault() && (result.HasValue))
                             {
@@ -1102,7 +1097,7 @@ namespace DORDETEC.Main.Clients
                 }));
         }
 
-        private void OnMasterGroupItemReceived(Session sess, int k)
+        private void OnMasterGroupItemReceived(Session sess, int numgroups)
         {
            
         }
@@ -1132,11 +1127,11 @@ namespace DORDETEC.Main.Clients
                                                                                     // internal error is shown.
                                                                                     if (profile.imId == sess.ScreenName)
                                                                                     {
-                                                                                        var existConact = FindContact(buddy.Name);
+                                                                                        var existContact = FindContact(buddy.Name);
                                                                                         AddOrUpdateContact(buddy, true);
-                                                                                        if (App.Instance().roster.rosterLoaded && existConact != null)
+                                                                                        if (App.Instance().roster.rosterLoaded && existContact != null)
                                                                                         {
-                                                                                            MainWindow.UpdateUserChatTab(string.Empty, existConact);
+                                                                                            MainWindow.UpdateUserChatTab(string.Empty, existContact);
                                                                                             RefreshRoster();
                                                                                         }
                                                                                     }
@@ -1228,7 +1223,7 @@ namespace DORDETEC.Main.Clients
 
         public override void UpdateContact(string imId, string nickname, string group)
         {
-            ushort add = 0;
+            ushort groupId = 0;
 
             // Contacts not on the server list are left untouched.
             var buddy = OscarSession.SSI.GetBuddyByName(imId);
@@ -1246,7 +1241,7 @@ namespace DORDETEC.Main.Clients
                 if (_groupsMap.Any(x => String.IsNullOrEmpty(x.Value)))
                 {
                     var map = _groupsMap.Single(x => String.IsNullOrEmpty(x.Value));
-                    add = (ushort)map.Key;
+                    groupId = (ushort)map.Key;
                 }
                 else
                 {
@@ -1254,7 +1249,7 @@ namespace DORDETEC.Main.Clients
                     // when OnGroupItemReceived reports it, so until then a second call would
                     // create the marker group again.
                     newGroup = OscarSession.SSI.AddGroup(EmptyGroupName);
-                    add = newGroup.ID;
+                    groupId = newGroup.ID;
                 }
             }
             if (sGroup == null && !String.IsNullOrEmpty(group))
@@ -1262,27 +1257,27 @@ namespace DORDETEC.Main.Clients
                 if (_groupsMap.Any(x=> x.Value == group))
                 {
                     var map = _groupsMap.Single(x => x.Value == group);
-                    add = (ushort)map.Key;
+                    groupId = (ushort)map.Key;
                 }
                 else
                 {
                     newGroup = OscarSession.SSI.AddGroup(group);
-                    add = newGroup.ID;
-                    _groupsMap.Add(add, group);
+                    groupId = newGroup.ID;
+                    _groupsMap.Add(groupId, group);
                 }
             }
 
             if (sGroup != null)
             {
                 // A group ID of 0 from the server keeps the ID chosen above. Any other ID wins.
-                // For example, sGroup.ID = 5 gives add = 5.
-                add = sGroup.ID == 0 ? add : sGroup.ID;
+                // For example, sGroup.ID = 5 gives groupId = 5.
+                groupId = sGroup.ID == 0 ? groupId : sGroup.ID;
             }
 
             buddy.DisplayName = nickname;
             // The buddy is moved only when the target ID differs from its current one. GroupID is
-            // then set to add so ModifyBuddy sends the new placement even when no move happened.
-            if (buddy.GroupID != add)
+            // then set to groupId so ModifyBuddy sends the new placement even when no move happened.
+            if (buddy.GroupID != groupId)
             {
                 if (newGroup == null)
                 {
@@ -1292,7 +1287,7 @@ namespace DORDETEC.Main.Clients
                 }
                 OscarSession.SSI.MoveBuddy(buddy, newGroup ?? sGroup, 0);
             }
-            buddy.GroupID = add;
+            buddy.GroupID = groupId;
             OscarSession.SSI.ModifyBuddy(buddy);
             AddOrUpdateContact(buddy, false);
         }
