@@ -142,7 +142,7 @@ namespace DORDETEC.Main
 
                 // Assigned inside the one-time block so the capabilities hook is attached only
                 // once. Every outgoing presence then carries the current capabilities version.
-                OnBeforePresenceOut = XmmpOnBeforePresenceOut;
+                OnBeforePresenceOut = XmppOnBeforePresenceOut;
 
                 _wasInited = true;
             }  
@@ -170,11 +170,11 @@ namespace DORDETEC.Main
         /// Recomputes the capabilities version from DiscoInfo just before sending. This means
         /// features added after start-up are reflected in the presence.
         /// </summary>
-        private void XmmpOnBeforePresenceOut(object sender, Presence pres)
+        private void XmppOnBeforePresenceOut(object sender, Presence pres)
         {
-            var temp = session.Capabilities;
-            temp.SetVersion(session.DiscoInfo);
-            pres.Capabilities = temp;
+            var caps = session.Capabilities;
+            caps.SetVersion(session.DiscoInfo);
+            pres.Capabilities = caps;
         }
 
         #region SendPresence()
@@ -312,18 +312,18 @@ namespace DORDETEC.Main
                         session.Port = Int32.Parse(profile.proxyPort);
                         break;
                     case SocketConnectionType.HTTP_CONNECT:
-                        var ttextcp = session.ClientSocket as ConnectClientSocket;
+                        var connectSocket = session.ClientSocket as ConnectClientSocket;
 
-                        if (ttextcp == null) break;
+                        if (connectSocket == null) break;
 
                         // HTTP CONNECT tunnelling works the same way as SOCKS5. The socket gets
                         // the real server and port, and the session connects to the proxy.
-                        ttextcp.HTTPConnectAddr = session.ConnectServer;
-                        ttextcp.HTTPConnectPort = profile.port;
+                        connectSocket.HTTPConnectAddr = session.ConnectServer;
+                        connectSocket.HTTPConnectPort = profile.port;
                         if (profile.useProxyAuth)
                         {
-                            ttextcp.HTTPProxyUser = profile.proxyUser;
-                            ttextcp.HTTPProxyPass = profile.proxyPass;
+                            connectSocket.HTTPProxyUser = profile.proxyUser;
+                            connectSocket.HTTPProxyPass = profile.proxyPass;
                         }
                         session.ConnectServer = profile.proxyHost;
                         session.Port = Int32.Parse(profile.proxyPort);
@@ -425,7 +425,7 @@ namespace DORDETEC.Main
         }
         #endregion
 
-        #region void Unsubscribe(ISJIMClient client, string subscriber)
+        #region void Unsubscribe(string imId)
 
         /// <summary>
         ///   Запрос на удаление авторизации
@@ -461,7 +461,7 @@ namespace DORDETEC.Main
         }
         #endregion
 
-        #region void CheckState(string msg, bool isPopup)
+        #region void CheckState(Presence pres)
 
         /// <summary>
         ///   Проверка состояние клиента и соответственно этому отправляет в сеть информацию о своем состоянии
@@ -473,8 +473,7 @@ namespace DORDETEC.Main
             // offline, the session is then closed. A disconnected session is reopened unless the
             // user chose offline. In any transitional state, a choice of offline closes the
             // session without saving the roster.
-            var tmp = session.XmppConnectionState;
-            switch (tmp)
+            switch (session.XmppConnectionState)
             {
                 case XmppConnectionState.SessionStarted:
                     SendPresence(pres);
@@ -571,8 +570,7 @@ namespace DORDETEC.Main
         /// </summary>
         public override void CheckReconnect()
         {
-            var tmp = session.XmppConnectionState;
-            if (tmp == XmppConnectionState.Disconnected && LastState != MyState.S_OFFLINE)
+            if (session.XmppConnectionState == XmppConnectionState.Disconnected && LastState != MyState.S_OFFLINE)
             {
                 InitProtocol();
                 BackgroundImSessionOpen();
@@ -623,17 +621,17 @@ namespace DORDETEC.Main
         }
         #endregion
 
-        #region void BackgroundOpenThread(object obj)
+        #region void BackgroundOpenThread(object state)
 
         /// <summary>
         /// Функция выполняющееся в потоке при создании подключения
         /// </summary>
-        /// <param name="obj">объект сессии Jabber</param>
-        private void BackgroundOpenThread(object obj)
+        /// <param name="state">объект сессии Jabber</param>
+        private void BackgroundOpenThread(object state)
         {
             LogWindow.Log("BackgroundOpenThread");
 
-            var session = obj as SJXmppSession;
+            var session = state as SJXmppSession;
             // The thread opens only a session that is still disconnected. This guards against a
             // second open when a connection attempt is already under way.
             if (session != null && session.XmppConnectionState == XmppConnectionState.Disconnected)
@@ -780,10 +778,10 @@ namespace DORDETEC.Main
 
                                                          if (answer.PublicKey != null)
                                                          {
-                                                             var client2 = App.Instance().roster.FindClientByProfileName(client.profileName) as SJXmppClient;
-                                                             if (client2 != null)
+                                                             var xmppClient = App.Instance().roster.FindClientByProfileName(client.profileName) as SJXmppClient;
+                                                             if (xmppClient != null)
                                                              {
-                                                                 var contact = client2.FindContact(iq.From.Bare);
+                                                                 var contact = xmppClient.FindContact(iq.From.Bare);
                                                                  if (contact != null)
                                                                  {
                                                                      if (contact.data.hasPGP)
@@ -818,7 +816,7 @@ namespace DORDETEC.Main
                                                                                  contact.data.pKeyFingerprint = answer.Fingerprint;
                                                                                  contact.data.pKeyData = answer.PublicKey;
 
-                                                                                 client2.SaveRosterContact(contact);
+                                                                                 xmppClient.SaveRosterContact(contact);
 
                                                                                  answer.PublicKey = myPkString;
                                                                                  answer.Fingerprint = myPKFingerprint;
@@ -842,7 +840,7 @@ namespace DORDETEC.Main
                                                                              contact.data.pKeyFingerprint = answer.Fingerprint;
                                                                              contact.data.pKeyData = answer.PublicKey;
 
-                                                                             client2.SaveRosterContact(contact);
+                                                                             xmppClient.SaveRosterContact(contact);
 
                                                                              answer.PublicKey = myPkString;
                                                                              answer.Fingerprint = myPKFingerprint;
@@ -1135,9 +1133,7 @@ namespace DORDETEC.Main
                                                             // check to see if this is our client
                                                             if (client != null && profile.profileName == client.profileName)
                                                             {
-                                                                var jabberID = DORDETEC.Resources.CommonJabberID;
-
-                                                                var dlg = new AccountLogin(profile.imId, jabberID);
+                                                                var dlg = new AccountLogin(profile.imId, DORDETEC.Resources.CommonJabberID);
                                                                 var result = dlg.ShowDialog();
 
                                                                 if (result != null && (bool)result)
@@ -1616,41 +1612,37 @@ namespace DORDETEC.Main
             {
                 if (item != null)
                 {
-                    var newItem = item;
+                    var oldContact = FindContact(item.Jid.Bare);
 
-                    var thisContact = FindContact(item.Jid.Bare);
-
-                    if (thisContact == null)
+                    if (oldContact == null)
                     {
                         // just add to roster
-                        AddContact(newItem, realRosterContact);
+                        AddContact(item, realRosterContact);
                     }
                     else
                     {
-                        var oldContant = thisContact;
-
                         // remove from roster, because the new contact can be in another
                         // group
                         if (!onlyRefresh)
                         {
                             // Without onlyRefresh, the old entry is removed and rebuilt, because
                             // the updated item may belong to different groups.
-                            RemoveContact(oldContant);
+                            RemoveContact(oldContact);
 
                             // add to roster new updated item
-                            AddContact(newItem);
+                            AddContact(item);
                         }
 
-                        var contact = FindContact(newItem.Jid.Bare);
+                        var contact = FindContact(item.Jid.Bare);
                         // The new entry keeps the old presence, show state and data object. Only
                         // the subscription and the real flag come from the new item.
-                        contact.state = oldContant.state;
-                        contact.presence = oldContant.presence;
-                        contact.data = oldContant.data;
-                        contact.data.subscr = newItem.Subscription;
+                        contact.state = oldContact.state;
+                        contact.presence = oldContact.presence;
+                        contact.data = oldContact.data;
+                        contact.data.subscr = item.Subscription;
                         contact.IsReal = realRosterContact;
-                        if (newItem.GetGroups().Count > 0)
-                            contact.data.groupName = newItem.GetGroups().Item(0).Value;
+                        if (item.GetGroups().Count > 0)
+                            contact.data.groupName = item.GetGroups().Item(0).Value;
 
                         contact.InitVisualState();
 
