@@ -5,13 +5,13 @@ namespace DORDETEC.Main
 {
     public class SjProtectedStorage : ISJProtectedStorage
     {
-        private static SjProtectedStorage _singletone = null;
+        private static SjProtectedStorage _singleton = null;
 
-        public static SjProtectedStorage Singletone
+        public static SjProtectedStorage Singleton
         {
             get
             {
-                return LazyInitializer.EnsureInitialized<SjProtectedStorage>(ref _singletone, () => new SjProtectedStorage());
+                return LazyInitializer.EnsureInitialized<SjProtectedStorage>(ref _singleton, () => new SjProtectedStorage());
             }
         }
 

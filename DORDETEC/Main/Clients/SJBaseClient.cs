@@ -113,20 +113,19 @@ namespace DORDETEC.Main.Clients
             {
                 for (var i = 0; i < StatusIconNames.Count(); i++)
                 {
-                    var x = GetRosterStatusIcon((StatusIcon)i);
+                    var icon = GetRosterStatusIcon((StatusIcon)i);
                     // Exactly one icon stays visible; all others collapse.
-                    x.Visibility = i == (int)show ? Visibility.Visible : Visibility.Collapsed;
+                    icon.Visibility = i == (int)show ? Visibility.Visible : Visibility.Collapsed;
                 }
             }), DispatcherPriority.Normal);
         }
 
-        private Image GetRosterStatusIcon(StatusIcon name)
+        private Image GetRosterStatusIcon(StatusIcon icon)
         {
-            var Name = StatusIconNames[(int)name];
+            var name = StatusIconNames[(int)icon];
             // Null if the template is not applied yet or lacks the name, in which case the loop
             // above throws.
-            var img = Template.FindName(Name, this) as Image;
-            return img;
+            return Template.FindName(name, this) as Image;
         }
         #region Roster Functions
         /// <summary>

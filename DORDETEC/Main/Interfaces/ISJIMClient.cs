@@ -89,6 +89,6 @@ namespace DORDETEC.Main.Interfaces
 
         void RebuildRoster();
 
-        void LoadRoster(string path);
+        void LoadRoster(string profileName);
     }
 }
