@@ -44,9 +44,9 @@ namespace DORDETEC.Main
             {
                 if (!to.PGPKeyAssigned)
                     throw new InvalidOperationException(DORDETEC.Resources.ErrorEncryptingMessage);
-                string s = PGP.PGPTools.EncryptWithTextKey(message, to.PGPPublicKey);
-                s = PGP.PGPTools.RemoveHeaderAndFooter(s);
-                agsXMPP.Xml.Dom.Element entry = new agsXMPP.Xml.Dom.Element("x", s, "jabber:x:encrypted");
+                string encrypted = PGP.PGPTools.EncryptWithTextKey(message, to.PGPPublicKey);
+                encrypted = PGP.PGPTools.RemoveHeaderAndFooter(encrypted);
+                agsXMPP.Xml.Dom.Element entry = new agsXMPP.Xml.Dom.Element("x", encrypted, "jabber:x:encrypted");
                 m = new agsXMPP.protocol.client.Message(new agsXMPP.Jid(to.FullJID), new agsXMPP.Jid(_Client.GetFullFrom()), agsXMPP.protocol.client.MessageType.chat, "encrypted message");
                 m.AddChild(entry);
             }
