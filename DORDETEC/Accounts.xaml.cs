@@ -51,7 +51,7 @@ namespace DORDETEC {
             }
         }
 
-        public static bool EncryptPasswod(String password, out String encrypted) {
+        public static bool EncryptPassword(String password, out String encrypted) {
             try {
                 // On failure the exception message is returned through the out parameter instead
                 // of ciphertext, so callers can show it to the user. The return value, not the
@@ -114,7 +114,7 @@ namespace DORDETEC {
                                 // If encryption fails, nothing is written to the configuration.
                                 // The message shown is the exception text left in
                                 // encryptedPassword.
-                                if (!EncryptPasswod(addAccWindow.PasswordTextBox.Password, out newProfile.encryptedPassword)) {
+                                if (!EncryptPassword(addAccWindow.PasswordTextBox.Password, out newProfile.encryptedPassword)) {
                                     MBox.Error(DORDETEC.Resources.ErrorEncryptAndSaveAccountData + ": " + newProfile.encryptedPassword);
                                     return;
                                 }
@@ -150,7 +150,7 @@ namespace DORDETEC {
                         if (!icqLogin.ProfileSavePassword) {
                             newProfile.encryptedPassword = "";
                         } else {
-                            if (!EncryptPasswod(icqLogin.IcqPasswordTextBox.Password, out newProfile.encryptedPassword)) {
+                            if (!EncryptPassword(icqLogin.IcqPasswordTextBox.Password, out newProfile.encryptedPassword)) {
                                 MBox.Error(DORDETEC.Resources.ErrorEncryptAndSaveAccountData + ": " + newProfile.encryptedPassword);
                                 return;
                             }

@@ -683,7 +683,7 @@ namespace DORDETEC.Main
 
                         if (login.savePassword == true)
                         {
-                            if (!Accounts.EncryptPasswod(login.PasswordTextBox.Password, out profile.encryptedPassword))
+                            if (!Accounts.EncryptPassword(login.PasswordTextBox.Password, out profile.encryptedPassword))
                             {
                                 MBox.Error(Resources.ErrorEncryptAndSaveAccountData + ": " + profile.encryptedPassword);
                                 return;

@@ -1080,7 +1080,7 @@ namespace DORDETEC.Main.Clients
                                     // If encryption fails, the method returns before the
                                     // configuration is reloaded and saved, so the new password is
                                     // used only for this run.
-                                    if (!Accounts.EncryptPasswod(accountWindow.PasswordTextBox.Password, out newPr.encryptedPassword))
+                                    if (!Accounts.EncryptPassword(accountWindow.PasswordTextBox.Password, out newPr.encryptedPassword))
                                     {
                                         MBox.Error(DORDETEC.Resources.ErrorEncryptAndSaveAccountData + ": " + newPr.encryptedPassword);
                                         return;

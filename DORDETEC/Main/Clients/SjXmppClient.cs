@@ -1156,7 +1156,7 @@ namespace DORDETEC.Main
                                                                     }
                                                                     else
                                                                     {
-                                                                        if (Accounts.EncryptPasswod(dlg.PasswordTextBox.Password, out p.encryptedPassword) == false)
+                                                                        if (Accounts.EncryptPassword(dlg.PasswordTextBox.Password, out p.encryptedPassword) == false)
                                                                         {
                                                                             MBox.Error(DORDETEC.Resources.ErrorEncryptAndSaveAccountData + ": " + p.encryptedPassword);
                                                                             return;
