@@ -26,7 +26,7 @@ namespace DORDETEC.Main
 		/// Keys whose inserts RunInsertsTransaction has committed; a key listed here is skipped on
 		/// later runs, so each queued insert runs at most once per instance.
 		/// </summary>
-		private ArrayList instertedPool = new ArrayList();
+		private ArrayList insertedPool = new ArrayList();
 
 		/// <summary>
 		/// Queued INSERT text by caller key; a second Insert with the same key is not queued and
@@ -228,7 +228,7 @@ namespace DORDETEC.Main
 			string value = "";
 			bool? returnCode = null;
 			foreach (KeyValuePair<string, string> kv in data) {
-				names += String.Format(" {0},", kv.Key.ToString());
+				names += String.Format(" {0},", kv.Key);
 				value = kv.Value;
 				if (value != null && value.Contains("'")) {
 					value = value.Replace("'", "''");
@@ -316,17 +316,15 @@ namespace DORDETEC.Main
 
 					using (SQLiteTransaction transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted)) {
 						try {
-							string value;
 							ArrayList inserted = new ArrayList();
 							foreach (KeyValuePair<string, string> kv in insertTransactionPool) {
-								if (!instertedPool.Contains(kv.Key)) {
-									value = kv.Value.ToString();
-									int insertResult = ExecuteNonQuery(value);
+								if (!insertedPool.Contains(kv.Key)) {
+									ExecuteNonQuery(kv.Value);
 									inserted.Add(kv.Key);
 								}
 							}
 							transaction.Commit();
-							instertedPool.AddRange(inserted);
+							insertedPool.AddRange(inserted);
 						}
 						catch (Exception e) {
 							transaction.Rollback();
@@ -355,7 +353,7 @@ namespace DORDETEC.Main
 					using (SQLiteTransaction transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted)) {
 						try {
 							foreach (string query in updateTransactionPool) {
-								int result = ExecuteNonQuery(query);
+								ExecuteNonQuery(query);
 							}
 							transaction.Commit();
 						}
