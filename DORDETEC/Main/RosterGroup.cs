@@ -15,8 +15,7 @@ namespace DORDETEC.Main
         {
             get
             {                
-                string search = this.Header as string;                
-                return search;
+                return this.Header as string;
             }
         }
         public string ShowName
@@ -52,7 +51,7 @@ namespace DORDETEC.Main
         private string GetGroupCounts()
         {
             int onlineCount = 0;
-            int ignoreCount = 0;
+            int notIgnoredCount = 0;
             for (int i = 0; i < Items.Count; i++)                
             {                      
                 RosterContact cont = Items[i] as RosterContact;
@@ -60,7 +59,7 @@ namespace DORDETEC.Main
                 {
                     if (!cont.data.ignore)
                     {
-                        ignoreCount++;
+                        notIgnoredCount++;
                         if (cont.isIcq)
                         {
                             if (cont.icqState != StatusCodes.Offline)
@@ -74,7 +73,7 @@ namespace DORDETEC.Main
                     }
                 }
             }
-            return " - " + onlineCount + "/" + ignoreCount;
+            return " - " + onlineCount + "/" + notIgnoredCount;
         }
 
         public List<RosterContact> GetAllContacts()
