@@ -200,20 +200,17 @@ namespace DORDETEC.Main
         // other ICQ clients that support ZalnoMex plugins
         public static string BuildIcqCryptedMsg(string msg)
         {
-            string sjMsg = "<pgp:msg>\r\n" + msg + "</pgp:msg>";
-            return sjMsg;
+            return "<pgp:msg>\r\n" + msg + "</pgp:msg>";
         }
 
         public static string BuildIcqPgpExchangeMsg(string pKey)
         {
-            string pgpExch = "<pgp:pkey>\r\n" + pKey + "</pgp:pkey>";
-            return pgpExch;
+            return "<pgp:pkey>\r\n" + pKey + "</pgp:pkey>";
         }
 
         public static string BuildIcqPgpCheckMsg(string fingerprint)
         {
-            string pgpExch = "<pgp:check>\r\n" + fingerprint + "</pgp:check>";
-            return pgpExch;
+            return "<pgp:check>\r\n" + fingerprint + "</pgp:check>";
         }
 
         public static bool IsIcqPgpNegotiation(string msg)
@@ -258,12 +255,12 @@ namespace DORDETEC.Main
 
         public static string ExtractIcqPgpMsg(string msg)
         {
-            string smgBody = "";
+            string msgBody = "";
 
-            smgBody = msg.Substring("<pgp:msg>".Length);	//remove starting sub string
-            smgBody = smgBody.Remove(smgBody.Length - "</pgp:msg>".Length);	//remove ending sub string
+            msgBody = msg.Substring("<pgp:msg>".Length);	//remove starting sub string
+            msgBody = msgBody.Remove(msgBody.Length - "</pgp:msg>".Length);	//remove ending sub string
 
-            return smgBody;
+            return msgBody;
         }
 
         public static string ExtractIcqPgpKey(string msg)
