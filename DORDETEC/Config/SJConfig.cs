@@ -116,8 +116,8 @@ namespace DORDETEC.Config
                 System.Reflection.BindingFlags.Public |
                 System.Reflection.BindingFlags.NonPublic;
 
-            var ufi = GetType().GetFields(bindings);
-            Array.ForEach(ufi, fi => fi.SetValue(up, fi.GetValue(this)));
+            var fields = GetType().GetFields(bindings);
+            Array.ForEach(fields, field => field.SetValue(up, field.GetValue(this)));
             return up;
         }
     }
@@ -212,10 +212,10 @@ namespace DORDETEC.Config
                 System.Reflection.BindingFlags.Public |
                 System.Reflection.BindingFlags.NonPublic;
 
-            var fi = GetType().GetFields(bindings);
-            foreach (var fi2 in fi)
+            var fields = GetType().GetFields(bindings);
+            foreach (var field in fields)
             {
-                fi2.SetValue(ip, fi2.GetValue(this));
+                field.SetValue(ip, field.GetValue(this));
             }
             return ip;
         }
@@ -286,32 +286,27 @@ namespace DORDETEC.Config
 
         public static string GetProfilesDir()
         {
-            var profileDir = GetSettingsDir() + "Profiles";
-            return profileDir;
+            return GetSettingsDir() + "Profiles";
         }
 
         public static string GetHistoryFileName()
         {
-            var dbFilePath = GetSettingsDir() + "history.db3";
-            return dbFilePath;
+            return GetSettingsDir() + "history.db3";
         }
 
         public static string GetContactsFileName()
         {
-            var dbFilePath = GetSettingsDir() + "contacts.db3";
-            return dbFilePath;
+            return GetSettingsDir() + "contacts.db3";
         }
 
         public static string GetDbConnectionString()
         {
-            var dbConnectionString = "Data Source=" + GetHistoryFileName();
-            return dbConnectionString;
+            return "Data Source=" + GetHistoryFileName();
         }
 
         public static string GetContactsConnectionString()
         {
-            var dbConnectionString = "Data Source=" + GetContactsFileName() + ";Version=3;Pooling=True;Max Pool Size=25;";
-            return dbConnectionString;
+            return "Data Source=" + GetContactsFileName() + ";Version=3;Pooling=True;Max Pool Size=25;";
         }
 
         public static string GetPublicKeyFileName()
@@ -330,8 +325,7 @@ namespace DORDETEC.Config
 
         public static string GetConfigFileName()
         {
-            var cfgPath = GetSettingsDir() + "profile.cfg";
-            return cfgPath;
+            return GetSettingsDir() + "profile.cfg";
         }
 
         public static string GetPortablePath()
