@@ -345,7 +345,7 @@ namespace DORDETEC.Main
             }
         }
 
-        #region XMPP calbacks
+        #region XMPP callbacks
         private ShowType GetXMPPState()
         {
             switch( this.LastState )

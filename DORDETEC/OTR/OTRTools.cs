@@ -53,7 +53,7 @@ namespace DORDETEC.OTR
             _exchangeMode = tab.Contact.IsIcq ? ExchangeMode.Other : _exchangeMode;
 
             _otrSessionManager = new OtrSessionManager(ProfileName);
-            _otrSessionManager.OnOtrEvent += OnOTRMangerEventHandler;
+            _otrSessionManager.OnOtrEvent += OnOtrManagerEventHandler;
 
             LogWindow.Log(
                 string.Format(
@@ -239,7 +239,7 @@ namespace DORDETEC.OTR
         /// </summary>
         /// <param name="source"></param>
         /// <param name="e"></param>
-        private void OnOTRMangerEventHandler(object source, OtrEventArgs e)
+        private void OnOtrManagerEventHandler(object source, OtrEventArgs e)
         {
             switch (e.GetOtrEvent())
             {
