@@ -116,9 +116,9 @@ namespace DORDETEC.Main
 			LogWindow.Log(string.Format("ExecuteSql: '{0}'", command.CommandText));
 
 			using (SQLiteDataReader reader = command.ExecuteReader()) {
-				DataTable Result = new DataTable();
-				Result.Load(reader);
-				return Result;
+				DataTable result = new DataTable();
+				result.Load(reader);
+				return result;
 			}
 		}
 
