@@ -245,12 +245,12 @@ namespace DORDETEC.Main
 
         public static string ExtractIcqPgpFingerprint(string msg)
         {
-            string key = "";
+            string fingerprint = "";
 
-            key = msg.Substring("<pgp:check>".Length);	//remove starting sub string
-            key = key.Remove(key.Length - "</pgp:check>".Length);	//remove ending sub string
+            fingerprint = msg.Substring("<pgp:check>".Length);	//remove starting sub string
+            fingerprint = fingerprint.Remove(fingerprint.Length - "</pgp:check>".Length);	//remove ending sub string
 
-            return key;
+            return fingerprint;
         }
 
         public static string ExtractIcqPgpMsg(string msg)
