@@ -898,7 +898,7 @@ namespace DORDETEC
                     foreach (SJChatTab tab in window.chatTabs.Items)
                     {
                         tab.UpdateTabClient(client);
-                        tab.ReinitEcryption();
+                        tab.ReinitEncryption();
                     }
                 }
             }

@@ -965,7 +965,7 @@ namespace DORDETEC.Main
         }
         #endregion
 
-        public void ReinitEcryption()
+        public void ReinitEncryption()
         {
 
         }
