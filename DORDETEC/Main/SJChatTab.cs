@@ -1150,14 +1150,14 @@ namespace DORDETEC.Main
 
         }
 
-        public void CheckTimer(object obj)
+        public void CheckTimer(object state)
         {
             Dispatch(() =>
                 {
                     if (typingSent && (typingActive || contact.isIcq))
                     {
 
-                        SJChatTab tab = obj as SJChatTab;
+                        SJChatTab tab = state as SJChatTab;
                         DateTime dt = DateTime.Now;
                         if ((dt - tab.lastInput).TotalSeconds > 2.0)
                         {
