@@ -200,9 +200,7 @@ namespace DORDETEC.Main
                     break;
             }
 
-            String copydata = sb.ToString();
-
-            App.SafeCopyText(copydata);
+            App.SafeCopyText(sb.ToString());
             e.Handled = true;
         }
 
@@ -247,9 +245,7 @@ namespace DORDETEC.Main
         private Image GetStatusIcon(RosterContact.StatusIcon name)
         {
             string s = StatusIconNames[(int)name];
-            Image i = this.Template.FindName(s, this) as Image;
-
-            return i;
+            return this.Template.FindName(s, this) as Image;
         }
         #endregion
 
@@ -1114,7 +1110,7 @@ namespace DORDETEC.Main
 
             TextPointer caret = tabContent.MessageHistory.CaretPosition.DocumentEnd;
 
-            if ((caret != null) && (caret != null))
+            if (caret != null)
                 tabContent.MessageHistory.CaretPosition = caret;
 
             tabContent.MessageHistory.EndChange();
