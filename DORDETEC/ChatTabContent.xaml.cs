@@ -58,16 +58,16 @@ namespace DORDETEC
                 if (!value)
                 {
                     EncryptedIcon.Visibility = Visibility.Hidden;
-                    EncrytedLabel.Visibility = Visibility.Hidden;
+                    EncryptedLabel.Visibility = Visibility.Hidden;
                     NotEncryptedIcon.Visibility = Visibility.Visible;
-                    NotEncrytedLabel.Visibility = Visibility.Visible;
+                    NotEncryptedLabel.Visibility = Visibility.Visible;
                 }
                 else
                 {
                     EncryptedIcon.Visibility = Visibility.Visible;
-                    EncrytedLabel.Visibility = Visibility.Visible;
+                    EncryptedLabel.Visibility = Visibility.Visible;
                     NotEncryptedIcon.Visibility = Visibility.Hidden;
-                    NotEncrytedLabel.Visibility = Visibility.Hidden;
+                    NotEncryptedLabel.Visibility = Visibility.Hidden;
                 }
             }
         }
