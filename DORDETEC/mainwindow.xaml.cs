@@ -2300,29 +2300,29 @@ namespace DORDETEC
 
         protected void CheckForInternetConnection()
         {
-            // boom holds the current reading and lastState the previous one; the branches act only
+            // connected holds the current reading and lastState the previous one; the branches act only
             // when they differ.
-            bool boom;
+            bool connected;
             bool lastState;
 
             Action doResume = null;
             Action doSuspend = null;
 
-            boom = App.IsInternetConnected;
+            connected = App.IsInternetConnected;
             // The loop acts only on changes of state. Starting lastState at the current value
             // means that being offline at startup raises no alert.
-            lastState = boom;
+            lastState = connected;
 
             while (!stopInternetCheckBackground)
             {
-                boom = App.IsInternetConnected;
-                if (boom == true)
+                connected = App.IsInternetConnected;
+                if (connected == true)
                 {
-                    if (lastState != boom)
+                    if (lastState != connected)
                     {
                         LogWindow.Log(String.Format("Internet.Available: Set client state from {0} to {1}", App.configuration.UserProfile.lastState, connectionEventLastState));
 
-                        lastState = boom;
+                        lastState = connected;
                         try
                         {
                             // The lambdas are created once and reused on every later transition;
@@ -2355,7 +2355,7 @@ namespace DORDETEC
                 }
                 else
                 {
-                    if (lastState != boom)
+                    if (lastState != connected)
                     {
                         App.Instance().ShowAlert(DORDETEC.Resources.CommonSocketError + " - No Internet Connection");
                         LogWindow.Log(String.Format("Internet.NA: Set client state from {0} to {1}", App.configuration.UserProfile.lastState, MyState.S_OFFLINE));
@@ -2387,7 +2387,7 @@ namespace DORDETEC
 
                         // lastState is updated only after the suspend work, unlike the available
                         // branch, which updates it first.
-                        lastState = boom;
+                        lastState = connected;
                     }
                     Thread.Sleep(1000);
                 }
