@@ -1957,18 +1957,18 @@ namespace DORDETEC
 
         private void MenuAddContact_Click(object sender, RoutedEventArgs e)
         {
-            ISJIMClient obj = mainRoster.SelectedItem as ISJIMClient;
-            if (obj != null)
+            ISJIMClient client = mainRoster.SelectedItem as ISJIMClient;
+            if (client != null)
             {
-                switch (obj.profile.proto)
+                switch (client.profile.proto)
                 {
                     case Protocols.XMPP:
-                        addContactWin = new AddContact(obj);
+                        addContactWin = new AddContact(client);
                         addContactWin.Show();
                         break;
                     // For ICQ
                     case Protocols.OSCAR:
-                        addIcqContactWin = new AddIcqContact(obj);
+                        addIcqContactWin = new AddIcqContact(client);
                         addIcqContactWin.Show();
                         break;
                 }
