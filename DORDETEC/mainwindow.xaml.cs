@@ -341,7 +341,7 @@ namespace DORDETEC
             return null;
         }
 
-        public void TimerProc(object obj)
+        public void TimerProc(object state)
         {
             Dispatch(() =>
             {
@@ -401,8 +401,7 @@ namespace DORDETEC
                     }
                     else
                     {
-                        BitmapFrame bf = BitmapFrame.Create(okIcon);
-                        trayIcon.IconSource = bf;
+                        trayIcon.IconSource = BitmapFrame.Create(okIcon);
                     }
                 }
                 catch (Exception ex)
