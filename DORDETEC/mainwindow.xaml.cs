@@ -557,7 +557,7 @@ namespace DORDETEC
             CloseWindowButton_MouseLeftButtonDown(sender, null);
         }
 
-        private void QiutButton_Click(object sender, RoutedEventArgs e)
+        private void QuitButton_Click(object sender, RoutedEventArgs e)
         {
             TryExit();
         }
@@ -1357,7 +1357,7 @@ namespace DORDETEC
 
         }
 
-        private void MenuItem_Autorize(object sender, RoutedEventArgs e)
+        private void MenuItem_Authorize(object sender, RoutedEventArgs e)
         {
             RosterContact contact = GetSelectedActiveContact();
             if (contact != null && contact.IsClientOnline == true)
