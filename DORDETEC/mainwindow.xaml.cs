@@ -1482,7 +1482,7 @@ namespace DORDETEC
             }
         }
 
-        public void TryToAssingPGPPublicKey(RosterContact contact)
+        public void TryToAssignPGPPublicKey(RosterContact contact)
         {
             if (contact.data.hasPGP == true)
             {
@@ -1494,7 +1494,7 @@ namespace DORDETEC
         }
 
 
-        public void TryToAssingPGPPublicKey(string imId, string publicKeyString)
+        public void TryToAssignPGPPublicKey(string imId, string publicKeyString)
         {
             for (int i = 0; i < mainRoster.Items.Count; i++)
             {
@@ -1527,7 +1527,7 @@ namespace DORDETEC
         {
             RosterContact contact = GetSelectedActiveContact();
             if (contact != null)
-                TryToAssingPGPPublicKey(contact);
+                TryToAssignPGPPublicKey(contact);
         }
         public void ShowPublicKeyExtractError()
         {
