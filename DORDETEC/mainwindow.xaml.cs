@@ -1779,8 +1779,7 @@ namespace DORDETEC
                     {
                         // Copies are added because a WPF element cannot sit in two TreeViews;
                         // changes must go back to the original through FindContact.
-                        RosterContact ro = contact.Copy();
-                        searchRoster.Items.Add(ro);
+                        searchRoster.Items.Add(contact.Copy());
                     }
                 }
             }
@@ -1800,9 +1799,9 @@ namespace DORDETEC
                 if (contact.Editable == false)
                 {
                     // Acts on the original roster contact, not the search copy.
-                    RosterContact cntct = contact.client.FindContact(contact.data.imId);
-                    if (cntct != null)
-                        ActivateChat(cntct);
+                    RosterContact original = contact.client.FindContact(contact.data.imId);
+                    if (original != null)
+                        ActivateChat(original);
                 }
             }
         }
@@ -2084,10 +2083,8 @@ namespace DORDETEC
                 {
                     try
                     {
-                        string fileToSave = dlg.FileName;
-
                         WaitWindow.Wait(DORDETEC.Resources.CommonExporting);
-                        OfflineContactManager.ExportContacts(client as SJXmppClient, fileToSave, new OfflineContactManager.ExportEnd(ExportEnd));
+                        OfflineContactManager.ExportContacts(client as SJXmppClient, dlg.FileName, new OfflineContactManager.ExportEnd(ExportEnd));
                     }
                     catch (Exception ex)
                     {
@@ -2134,11 +2131,8 @@ namespace DORDETEC
                 {
                     try
                     {
-
-                        string fileToOpen = dlg.FileName;
-
                         WaitWindow.Wait(DORDETEC.Resources.CommonImporting);
-                        OfflineContactManager.ImportContacts(client, fileToOpen, new OfflineContactManager.ImportEnd(ImportEnd));
+                        OfflineContactManager.ImportContacts(client, dlg.FileName, new OfflineContactManager.ImportEnd(ImportEnd));
                     }
                     catch (Exception ex)
                     {
