@@ -329,9 +329,8 @@ namespace DORDETEC
                 for (int c = 0; c < list.Count; c++)
                 {
                     RosterContact contact = list[c];
-                    // img is not used here; the first contact found with unread messages is
-                    // returned in account order, and null means none has any.
-                    Image img = contact.GetRosterBlinker();
+                    // The first contact found with unread messages is returned in account
+                    // order, and null means none has any.
                     if (contact.data.hasMessages == true)
                     {
                         return contact;
