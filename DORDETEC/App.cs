@@ -8,12 +8,10 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using ICSharpCode.SharpZipLib.Zip;
-using DORDETEC.Main;
 using System.Text;
 
 using BRAVOVEL.Base;
 
-using DORDETEC;
 using DORDETEC.Main;
 using DORDETEC.Main.Interfaces;
 using DORDETEC.Main.Helpers;
@@ -21,7 +19,6 @@ using DORDETEC.Config;
 using DORDETEC.Windows;
 
 using System.Runtime.InteropServices;
-using System.Threading;
 
 namespace DORDETEC
 {
