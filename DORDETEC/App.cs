@@ -467,7 +467,7 @@ namespace DORDETEC
             if (instantiated == false)
             {
                 //Если уже запущена.. Отправляем сообщение, выключаем все и умираем.
-                MBox.Error(String.Format(DORDETEC.Resources.ErrorAppAlreadyRunning, (object)userName));
+                MBox.Error(String.Format(DORDETEC.Resources.ErrorAppAlreadyRunning, userName));
                 Shutdown();
                 return;
             }
@@ -568,7 +568,7 @@ namespace DORDETEC
             {
                 if (IsInternetConnected)
                 {
-                    LeaveComments lc = new LeaveComments(true); ;
+                    LeaveComments lc = new LeaveComments(true);
                     lc.errorMsg = message;
                     lc.ShowDialog();
                 }
@@ -588,7 +588,7 @@ namespace DORDETEC
             {
                 if (IsInternetConnected)
                 {
-                    LeaveComments lc = new LeaveComments(true); ;
+                    LeaveComments lc = new LeaveComments(true);
                     lc.errorMsg = ex.Message;
                     lc.errorCallStack = ex.StackTrace;
                     lc.ShowDialog();
@@ -610,7 +610,7 @@ namespace DORDETEC
             {
                 if (IsInternetConnected)
                 {
-                    LeaveComments lc = new LeaveComments(true); ;
+                    LeaveComments lc = new LeaveComments(true);
                     lc.errorMsg = message;
                     lc.errorCallStack = ex.StackTrace;
                     lc.ShowDialog();
