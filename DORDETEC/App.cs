@@ -145,9 +145,9 @@ namespace DORDETEC
             configuration.Reload();
             if (configuration.UserProfile.appLanguage.Length == 0)
             {
-                System.Globalization.CultureInfo name = System.Threading.Thread.CurrentThread.CurrentUICulture;
-                if (name.TwoLetterISOLanguageName != null)
-                    configuration.UserProfile.appLanguage = name.TwoLetterISOLanguageName;
+                System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentUICulture;
+                if (culture.TwoLetterISOLanguageName != null)
+                    configuration.UserProfile.appLanguage = culture.TwoLetterISOLanguageName;
                 else
                     configuration.UserProfile.appLanguage = "en";
                 configuration.Save(); // Иначе не сохранится, а при первом запуске треба
@@ -283,13 +283,13 @@ namespace DORDETEC
                     }
 
                     sc = new System.Data.SQLite.SQLiteCommand("SELECT COUNT(id) FROM history WHERE encrypted=0", cn);
-                    long iNone = (long)sc.ExecuteScalar();
+                    long unencryptedCount = (long)sc.ExecuteScalar();
                     sc.Dispose();
                     cn.Close();
 
-                    if (iNone != 0)
+                    if (unencryptedCount != 0)
                     {
-                        MBox.Show(DORDETEC.Resources.CapsWarnin, String.Format(DORDETEC.Resources.CommonHistoryUnencrypted, iNone));
+                        MBox.Show(DORDETEC.Resources.CapsWarnin, String.Format(DORDETEC.Resources.CommonHistoryUnencrypted, unencryptedCount));
 
                         historyWindow = new History();
                         historyWindow.EncryptAllMessages();
