@@ -395,14 +395,14 @@ namespace DORDETEC.Main
         #region Blink
         public void StartBlink()
         {
-            Border tab = this.Template.FindName("BlinkElement", this) as Border;
-            tab.Visibility = Visibility.Visible;
+            Border blink = this.Template.FindName("BlinkElement", this) as Border;
+            blink.Visibility = Visibility.Visible;
         }
 
         public void StopBlink()
         {
-            Border tab = this.Template.FindName("BlinkElement", this) as Border;
-            tab.Visibility = Visibility.Collapsed;
+            Border blink = this.Template.FindName("BlinkElement", this) as Border;
+            blink.Visibility = Visibility.Collapsed;
         }
 
         #endregion
