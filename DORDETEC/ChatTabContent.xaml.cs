@@ -484,10 +484,10 @@ namespace DORDETEC
             {
                 // Only the Unicode text form is read, so pasted rich content arrives as plain
                 // text.
-                String cb = Clipboard.GetText(TextDataFormat.UnicodeText);
+                String text = Clipboard.GetText(TextDataFormat.UnicodeText);
 
                 DeleteSelectedText ();
-                InsertTextContent(cb);
+                InsertTextContent(text);
 
                 e.Handled = true;
             }
