@@ -629,14 +629,14 @@ namespace DORDETEC
                 MenuItem Mitem = new MenuItem();
                 Mitem.Style = (Style)FindResource("MenuItemAccount");
                 Mitem.Header = profile.profileName;
-                Mitem.Click += new RoutedEventHandler(profileItem_Click); ;
+                Mitem.Click += new RoutedEventHandler(profileItem_Click);
 
                 _Add_Contact.Items.Add(Mitem);
 
                 Mitem = new MenuItem();
                 Mitem.Style = (Style)FindResource("MenuItemAccount");
                 Mitem.Header = profile.profileName;
-                Mitem.Click += new RoutedEventHandler(profileItem_Click); ;
+                Mitem.Click += new RoutedEventHandler(profileItem_Click);
 
                 c_Add_Contact.Items.Add(Mitem);
             }
