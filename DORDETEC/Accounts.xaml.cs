@@ -220,8 +220,8 @@ namespace DORDETEC {
                     }
                 } else if (client.profile.proto == DORDETEC.Main.Protocols.OSCAR) {
                     CreateIcqProfile icqLogin = new CreateIcqProfile(client);
-                    bool? result2 = icqLogin.ShowDialog();
-                    if (result2.HasValue && result2 == true) {
+                    bool? startChange = icqLogin.ShowDialog();
+                    if (startChange.HasValue && startChange == true) {
                         SaveEditedProfile(client, origProfileName);
                     }
                 }

@@ -283,14 +283,14 @@ namespace DORDETEC.Main
                         session.ConnectServer = url;
                         break;
                     case SocketConnectionType.HTTP_BOSH:
-                        var url2 = "http://" + profile.proxyHost + ":" + profile.proxyPort;
+                        var boshUrl = "http://" + profile.proxyHost + ":" + profile.proxyPort;
                         if (profile.useProxyAuth)
                         {
                             var boshClientSocket = session.ClientSocket as BoshClientSocket;
 
                             if (boshClientSocket != null) boshClientSocket.Proxy.Credentials = new System.Net.NetworkCredential(profile.proxyUser, profile.proxyPass);
                         }
-                        session.ConnectServer = url2;
+                        session.ConnectServer = boshUrl;
                         break;
                     case SocketConnectionType.SOCKS5_PROXY:
                         var socks5Socket = session.ClientSocket as Socks5Socket;
