@@ -19,7 +19,7 @@ using BRAVOVEL.Base;
 
 
 using System.Runtime.Serialization;
-using SJ.Extentions;
+using SJ.Extensions;
 using DORDETEC.SjException;
 
 #endregion Using Directives

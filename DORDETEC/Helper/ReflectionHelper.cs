@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.Serialization;
-using SJ.Extentions;
+using SJ.Extensions;
 
 namespace DORDETEC.Helper
 {

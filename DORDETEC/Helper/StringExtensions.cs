@@ -1,9 +1,9 @@
-namespace SJ.Extentions
+namespace SJ.Extensions
 {
     /// <summary>
     /// Member names turned into serialization keys and back.
     /// </summary>
-    public static class StringExtentions
+    public static class StringExtensions
     {
         public static string FirstCharToLower(this string s)
         {
