@@ -14,7 +14,7 @@ namespace DORDETEC
     /// </summary>
 	public partial class CreatePGPKey : Window
 	{
-		public bool usePasword { get; set; }
+		public bool usePassword { get; set; }
 		private bool xSavePassword;
 		public bool savePassword 
 		{
@@ -126,7 +126,7 @@ namespace DORDETEC
 			App.configuration.UserProfile.pgpConfigured = true;
             // The passphrase is stored only when both checkboxes are set. Saving alone, without a
             // password, stores nothing.
-            if ( usePasword && savePassword ) {
+            if ( usePassword && savePassword ) {
 				App.configuration.UserProfile.pgpPassword = data.pass;
 			}
 			App.SaveConfig();
@@ -188,13 +188,13 @@ namespace DORDETEC
 
 			// The minimum of 6 characters applies only when a password is used. An unprotected key
 			// needs no password.
-			if ( usePasword && PasswordTextBox.Password.Length < 6 ) {
+			if ( usePassword && PasswordTextBox.Password.Length < 6 ) {
 				Main.MBox.Error(DORDETEC.Resources.ErrorShortKeyPassword);
 				PasswordTextBox.Focus();
 				return;
 			}
 
-			// Checked even when usePasword is false. Text typed into the boxes must still match,
+			// Checked even when usePassword is false. Text typed into the boxes must still match,
 			// although it is then ignored.
 			if ( PasswordTextBox.Password != PasswordRepeatTextBox.Password ) {
 				Main.MBox.Error(DORDETEC.Resources.ErrorPasswordMatch);
@@ -207,7 +207,7 @@ namespace DORDETEC
 			string pubKeyFile = SJConfig.GetPublicKeyFileName();
 			string id = PgpKeyId.Text + " <" + PgpKeyEmail.Text + ">";
 			string pass = null;
-			if ( usePasword ) {
+			if ( usePassword ) {
 				pass = PasswordTextBox.Password;
 			}
 
